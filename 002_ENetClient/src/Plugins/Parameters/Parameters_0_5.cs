@@ -22,7 +22,7 @@ namespace ENetClient.Plugins.Parameters
             dirRow.Add("name", "music.path");
             dirRow.Add("type", DIRECTORY_PARAMETER_TYPE);
             // The default is the current user's Music folder, read when the plugin is constructed.
-            dirRow.Add("default", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic));
+            dirRow.Add("default", System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyMusic));
             m_parameterInfo.Add(dirRow);
 		}
 

@@ -1,4 +1,3 @@
-using ENetClient.Plugins.HSProtocol;
 using System;
 using System.Collections.Generic;
 using System.Text;
