@@ -8,9 +8,10 @@ namespace hs_client_framework
 {
     /// <summary>
     /// A popup: a half transparent layer over the whole parent canvas that takes all clicks, with
-    /// a box in its middle that holds the header, the input fields and the click areas (their
-    /// x/y are inside the box). run puts it on the parent hidden, show brings it up in front, hide
-    /// takes it down for a later show, clear takes it off the parent with all it holds.
+    /// a box in its middle (sized by the header) that holds the header, the input fields and the
+    /// click areas (their x/y are inside the box). run puts it on the parent hidden, show brings
+    /// it up in front, hide takes it down for a later show, clear takes it off the parent with all
+    /// it holds.
     /// </summary>
     public class CAlphaPopupBase : Canvas
     {
@@ -35,6 +36,10 @@ namespace hs_client_framework
 
         public void show()
         {
+            Panel parent = Parent as Panel;
+            if (parent != null) CUi.place(this, 0, 0, CUi.width(parent), CUi.height(parent));
+            Canvas.SetLeft(myBox, (CUi.width(this) - CUi.width(myBox)) / 2);
+            Canvas.SetTop(myBox, (CUi.height(this) - CUi.height(myBox)) / 2);
             Panel.SetZIndex(this, 1000);
             Visibility = Visibility.Visible;
             lock (myOpen) if (!myOpen.Contains(this)) myOpen.Add(this);
@@ -126,7 +131,8 @@ namespace hs_client_framework
 
         public void run(CAlphaPopupBase _popup)
         {
-            CUi.place(_popup.myBox, (CUi.width(_popup) - myData.width) / 2, (CUi.height(_popup) - myData.height) / 2, myData.width, myData.height);
+            _popup.myBox.Width = myData.width;
+            _popup.myBox.Height = myData.height;
             CUi.place(this, 0, 0, myData.width, myData.height);
             Background = CUi.brush(myData.background, new SolidColorBrush(Color.FromRgb(0x30, 0x30, 0x30)));
             if (myData.icon != null)

@@ -49,10 +49,16 @@ namespace hs_client_framework
             int lineBreak = _text.IndexOf("\r\n");
             string line = lineBreak >= 0 ? _text.Substring(0, lineBreak) : _text;
             Typeface face = new Typeface(FontFamily, FontStyle, FontWeight, FontStretch);
-            int count = line.Length;
-            while (count > 0 && new FormattedText(line.Substring(0, count), CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                face, FontSize, Foreground).Width > CUi.width(this))
-                count--;
+            int count = 0;
+            for (int high = line.Length; count < high; )
+            {
+                int middle = (count + high + 1) / 2;
+                if (new FormattedText(line.Substring(0, middle), CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                    face, FontSize, Foreground).Width <= CUi.width(this))
+                    count = middle;
+                else
+                    high = middle - 1;
+            }
             if (count == line.Length)
                 return lineBreak >= 0 ? _text.Substring(0, lineBreak + 2) : _text;
             int space = count > 0 ? line.LastIndexOf(' ', count) : -1;
