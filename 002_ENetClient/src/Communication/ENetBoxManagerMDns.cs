@@ -80,7 +80,7 @@ namespace ENetClient.Communication
                     if (serviceRecord.CanonicalName.EndsWith(m_requestedServiceInstanceName.GetQueryString()))
                     {
                         // When several SRV records match, the last one wins.
-                        serviceHostName = serviceRecord.Target;
+                        serviceHostName = serviceRecord.Target.ToString();
                     }
                     LOG.LogWarning(string.Format("Host found '{0}' for '{1}'", serviceRecord.Target, serviceRecord.Name));
                 }

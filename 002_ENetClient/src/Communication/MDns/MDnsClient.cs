@@ -74,7 +74,7 @@ namespace ENetClient.Communication.MDns
                     if (srvRecord.CanonicalName.EndsWith(serviceInstanceName.GetQueryString()))
                     {
                         foundService = true;
-                        foundHost = srvRecord.Target;
+                        foundHost = srvRecord.Target.ToString();
                     }                    
                 }
 
