@@ -17,6 +17,8 @@ up)
     done
     ;;
 down)
+    # end the stand-ins a test left running in A
+    for p in $(ip netns pids A 2>/dev/null); do kill $p; done
     ip netns del A 2>/dev/null || true
     ip netns del B 2>/dev/null || true
     ;;
