@@ -46,6 +46,10 @@ namespace ENetClient.Plugins.Parameters
       m_parameters[parameters_1_2.GetPluginID()] = parameters_1_2;
       LOG.LogDebug("Parameter support registered for plug-in: " + parameters_1_2.GetPluginID());
 
+      AbstractParameters parameters_1_3 = new Parameters_1_3();
+      m_parameters[parameters_1_3.GetPluginID()] = parameters_1_3;
+      LOG.LogDebug("Parameter support registered for plug-in: " + parameters_1_3.GetPluginID());
+
       AbstractParameters parameters_1_4 = new Parameters_1_4();
       m_parameters[parameters_1_4.GetPluginID()] = parameters_1_4;
       LOG.LogDebug("Parameter support registered for plug-in: " + parameters_1_4.GetPluginID());
