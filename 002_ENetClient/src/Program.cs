@@ -12,6 +12,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 using System.Windows.Forms;
+using WebBrowser = ENetClient.Visualisation.WebBrowser;
 using Xilium.CefGlue;
 
 namespace ENetClient
