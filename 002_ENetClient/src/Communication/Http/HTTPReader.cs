@@ -57,6 +57,7 @@ namespace ENetClient.Communication.Http
         public void ProcessBytesInternal(byte[] bytes)
         {
             this.m_state = HTTPReader.State.PROCESSING_ATTRIBUTES;
+            this.m_remainingBytesToRead = -1; // a part without Content-Length runs to the end of its bytes
             this.ProcessBytes(bytes, bytes.Length);
             this.EndProcessingBytes();
         }
@@ -233,7 +234,7 @@ namespace ENetClient.Communication.Http
                     throw new System.IO.IOException(STR_CONTENT_LENGTH_CANT_BE_LESS_THAN_ZERO);
                 }
             }
-            else
+            else if (this.m_remainingBytesToRead >= 0)
             {
                 this.m_remainingBytesToRead = 0;
             }

@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ENetClient.Logging;
+using ENetClient.Logging.Consumer;
+using Xunit;
+
+namespace ENetClient.Tests
+{
+    public class LoggerTests
+    {
+        private class Lines : List<string>, IMessageConsumer
+        {
+            public void Log(string message)
+            {
+                Add(message);
+            }
+
+            public void Reset()
+            {
+                Clear();
+            }
+        }
+
+        [Fact]
+        public void AMessageIsFormattedOnceAtTheFirstLoggerWithConsumersAndGoesUpToItsAncestors()
+        {
+            Lines top = new Lines(), middle = new Lines();
+            LoggerFactory.GetLogger("hierarchy").AddMessageConsumer(top);
+            LoggerFactory.GetLogger("hierarchy.a").AddMessageConsumer(middle);
+
+            LoggerFactory.GetLogger("hierarchy.a.b.c").LogWarning("up");
+
+            Assert.Matches(@"^\d{4}\.\d\d\.\d\d \d\d:\d\d:\d\d\.\d{3} \[ warning \]\[base\.hierarchy\.a\.b\.c\] up$", Assert.Single(middle));
+            Assert.Equal(middle, top);
+        }
+
+        [Fact]
+        public void ALevelOffOnAParentStopsItsChildrensMessagesThere()
+        {
+            Lines top = new Lines(), child = new Lines();
+            LoggerFactory.GetLogger("levels").AddMessageConsumer(top);
+            LoggerFactory.GetLogger("levels.a").SetCanLogDebug(false);
+            LoggerFactory.GetLogger("levels.a.b").AddMessageConsumer(child);
+
+            LoggerFactory.GetLogger("levels.a.b").LogDebug("formatted below");
+            LoggerFactory.GetLogger("levels.a.c").LogDebug("not formatted below");
+            LoggerFactory.GetLogger("levels.a.b").LogInfo("info");
+
+            Assert.Equal(2, child.Count);
+            Assert.EndsWith("] info", Assert.Single(top));
+        }
+
+        [Fact]
+        public void TheFileConsumerSplitsBySizeAndPrunesTheOldestFilesByTotalSize()
+        {
+            using (ConfigurationFolder folder = new ConfigurationFolder("<entry key=\"log.path\" value=\"logs\" />"))
+            {
+                string logs = Directory.CreateDirectory(Path.Combine(folder.Path, "logs")).FullName;
+                File.WriteAllText(Path.Combine(logs, "earlier_client.log"), new string('x', 500));
+                File.WriteAllText(Path.Combine(logs, "empty_client.log"), "");
+                // Lines of 100 characters: a file is full after 3 of them (more than 250), and
+                // files of 1000 bytes in total are kept.
+                FileMessageConsumer consumer = new FileMessageConsumer(1000, "test", 250);
+                string[] messages = Enumerable.Range(0, 10).Select(i => i.ToString().PadRight(100, '.')).ToArray();
+                foreach (string message in messages)
+                {
+                    consumer.Log(message);
+                }
+
+                string[] files = Directory.GetFiles(logs).OrderBy(f => f).ToArray();
+                Assert.Equal(3, files.Length);
+                Assert.All(files, f => Assert.StartsWith("test_", Path.GetFileName(f)));
+                Assert.Equal(messages.Skip(3), files.SelectMany(File.ReadAllLines));
+            }
+        }
+    }
+}
