@@ -42,25 +42,32 @@ namespace ENetClient.Visualisation {
             }
         }
 
+        /// <summary>
+        /// Serves the pipe for the browser side, one connection after the other; if it fails, the next call starts it
+        /// again.
+        /// </summary>
         private static void ServePipe() {
             string pipeName = PIPE_NAME_PREFIX + Process.GetCurrentProcess().Id;
-            while (true) {
-                using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut)) {
-                    pipe.WaitForConnection();
-                    LOG.LogInfo("Browser connected to renderer pipe");
-                    StreamReader reader = new StreamReader(pipe);
-                    string line;
-                    while ((line = reader.ReadLine()) != null) {
-                        try {
+            try {
+                while (true) {
+                    using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut)) {
+                        pipe.WaitForConnection();
+                        LOG.LogInfo("Browser connected to renderer pipe");
+                        StreamReader reader = new StreamReader(pipe);
+                        string line;
+                        while ((line = reader.ReadLine()) != null) {
                             List<object> result = (List<object>)fastJSON.JSON.Instance.Parse(line);
                             lock (m_results) {
                                 m_results[(string)result[1]] = result[2];
                                 System.Threading.Monitor.PulseAll(m_results);
                             }
-                        } catch (Exception e) {
-                            LOG.LogError("Invalid result from browser: " + line + ", error: " + e);
                         }
                     }
+                }
+            } catch (Exception e) {
+                LOG.LogError("Renderer pipe failed: " + e);
+                lock (m_results) {
+                    m_pipeThread = null;
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace Xilium.CefGlue.WindowsForms {
         private static readonly Regex HIDDEN = new Regex("<(head|script|style)\\b.*?</\\1\\s*>|<!--.*?-->", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex TAG = new Regex("<[^>]*>");
 
-        private readonly TextBox m_view = new TextBox();
+        private readonly RichTextBox m_view = new RichTextBox();
         private readonly CefThread m_loader = new CefThread("CefLoader");
         private readonly CefBrowser m_browser;
         private readonly Lazy<CefWebClient> m_client;
@@ -30,9 +30,8 @@ namespace Xilium.CefGlue.WindowsForms {
         public CefWebBrowser() {
             m_browser = new CefBrowser(this);
             m_client = new Lazy<CefWebClient>(CreateWebClient);
-            m_view.Multiline = true;
             m_view.ReadOnly = true;
-            m_view.ScrollBars = ScrollBars.Vertical;
+            m_view.ScrollBars = RichTextBoxScrollBars.Vertical;
             m_view.Dock = DockStyle.Fill;
             m_view.KeyDown += OnViewKeyDown;
             m_view.ContextMenuStrip = new ContextMenuStrip();
