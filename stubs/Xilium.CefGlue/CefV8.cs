@@ -101,12 +101,10 @@ namespace Xilium.CefGlue {
         }
 
         public bool IsUndefined { get { return m_kind == Kind.Undefined; } }
-        public bool IsNull { get { return m_kind == Kind.Null; } }
         public bool IsBool { get { return m_kind == Kind.Bool; } }
         public bool IsInt { get { return m_kind == Kind.Int; } }
         public bool IsDouble { get { return m_kind == Kind.Int || m_kind == Kind.Double; } }
         public bool IsString { get { return m_kind == Kind.String; } }
-        public bool IsArray { get { return m_kind == Kind.Array; } }
         public bool IsFunction { get { return m_kind == Kind.Function; } }
         public bool IsObject { get { return m_kind >= Kind.Object; } }
 
@@ -139,12 +137,8 @@ namespace Xilium.CefGlue {
             return m_properties.TryGetValue(key, out value) ? value : CreateUndefined();
         }
 
-        public string[] GetKeys() {
-            return new List<string>(m_properties.Keys).ToArray();
-        }
-
         public bool SetValue(int index, CefV8Value value) {
-            if (!IsArray || index < 0) {
+            if (m_kind != Kind.Array || index < 0) {
                 return false;
             }
             while (m_items.Count <= index) {
@@ -152,14 +146,6 @@ namespace Xilium.CefGlue {
             }
             m_items[index] = value;
             return true;
-        }
-
-        public CefV8Value GetValue(int index) {
-            return index >= 0 && index < m_items.Count ? m_items[index] : CreateUndefined();
-        }
-
-        public int GetArrayLength() {
-            return m_items.Count;
         }
 
         /// <summary>
@@ -186,36 +172,18 @@ namespace Xilium.CefGlue {
                 return CreateInt((int)(long)value);
             } else if (value is long || value is double) {
                 return CreateDouble(Convert.ToDouble(value));
-            } else if (value is List<object>) {
-                List<object> list = (List<object>)value;
-                CefV8Value array = CreateArray(list.Count);
-                for (int i = 0; i < list.Count; i++) {
-                    array.SetValue(i, FromObject(list[i]));
-                }
-                return array;
-            } else if (value is IDictionary<string, object>) {
-                CefV8Value obj = CreateObject();
-                foreach (KeyValuePair<string, object> p in (IDictionary<string, object>)value) {
-                    obj.SetValue(p.Key, FromObject(p.Value));
-                }
-                return obj;
             }
             return CreateString(value.ToString());
         }
 
         /// <summary>
-        /// The value as JSON would write it (functions and undefined as null).
+        /// The value as JSON would write it (arrays as lists, other objects and undefined as null).
         /// </summary>
         internal object ToObject() {
             switch (m_kind) {
                 case Kind.Array:
                     return m_items.ConvertAll(v => v.ToObject());
                 case Kind.Object:
-                    Dictionary<string, object> d = new Dictionary<string, object>();
-                    foreach (KeyValuePair<string, CefV8Value> p in m_properties) {
-                        d[p.Key] = p.Value.ToObject();
-                    }
-                    return d;
                 case Kind.Function:
                     return null;
                 default:

@@ -96,18 +96,6 @@ namespace ENetClient.Visualisation {
                 return value.GetDoubleValue();
             } else if (value.IsString) {
                 return value.GetStringValue();
-            } else if (value.IsArray) {
-                object[] array = new object[value.GetArrayLength()];
-                for (int i = 0; i < array.Length; i++) {
-                    array[i] = ToObject(value.GetValue(i));
-                }
-                return array;
-            } else if (value.IsObject && !value.IsFunction) {
-                IDictionary<string, object> obj = new Dictionary<string, object>();
-                foreach (string key in value.GetKeys()) {
-                    obj[key] = ToObject(value.GetValue(key));
-                }
-                return obj;
             }
             return null;
         }
@@ -129,12 +117,6 @@ namespace ENetClient.Visualisation {
                     array.SetValue(i, ToV8Value(list[i]));
                 }
                 return array;
-            } else if (value is IDictionary<string, object>) {
-                CefV8Value obj = CefV8Value.CreateObject();
-                foreach (KeyValuePair<string, object> item in (IDictionary<string, object>)value) {
-                    obj.SetValue(item.Key, ToV8Value(item.Value));
-                }
-                return obj;
             }
             return CefV8Value.CreateString(value.ToString());
         }
