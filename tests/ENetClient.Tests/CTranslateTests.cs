@@ -5,6 +5,7 @@ using Xunit;
 
 namespace ENetClient.Tests
 {
+    [Collection("Translations")]
     public class CTranslateTests
     {
         [Fact]
