@@ -37,7 +37,7 @@ namespace ENetClient.Plugins
         private const String ENET_KEY_PREFIX = "enet.";
 
         private static IDictionary<String, Plugin> m_plugins = new Dictionary<String, Plugin>();
-        // This client holds no plug-ins of the page's own kind, so the list stays empty.
+        // No script-only plug-in is known to this client, so the list stays empty.
         private static IList<String> m_jsPlugins = new List<String>().AsReadOnly();
         private static IDictionary<String, PluginInstance> m_instances = new Dictionary<String, PluginInstance>();
         private static int m_lastInstanceID;
@@ -126,7 +126,7 @@ namespace ENetClient.Plugins
             }
             // Another plug-in's package may have replaced shared translation ids meanwhile.
             plugin.RestoreTranslationData();
-            PluginInstance instance = plugin.CreateInstance(uuid, ++m_lastInstanceID);
+            PluginInstance instance = plugin.CreateInstance(uuid, System.Threading.Interlocked.Increment(ref m_lastInstanceID));
             lock (m_instances)
             {
                 m_instances[uuid] = instance;
@@ -234,6 +234,10 @@ namespace ENetClient.Plugins
         public static void SetConfigurationModeEnabled(bool enabled)
         {
             m_configurationModeEnabled = enabled;
+            // Only instances take the mode (where WPF is missing there are none, and their code
+            // cannot load there).
+            if (m_instances.Count == 0)
+                return;
             foreach (Plugin plugin in GetPluginList())
                 plugin.SetConfigurationModeEnabled(enabled);
         }
@@ -252,6 +256,13 @@ namespace ENetClient.Plugins
         public static void SetLanguage(String language)
         {
             CTranslate.language = language ?? Configuration.GetInstance().GetLanguage();
+            // As for the configuration mode: instances only exist where WPF does.
+            if (m_instances.Count > 0)
+                UpdateInstanceTitles();
+        }
+
+        private static void UpdateInstanceTitles()
+        {
             foreach (PluginInstance instance in GetInstances())
             {
                 instance.GetPlugin().RestoreTranslationData();
