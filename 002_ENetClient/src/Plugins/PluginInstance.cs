@@ -38,7 +38,8 @@ namespace ENetClient.Plugins
         private bool m_initialized;
         private bool m_configurationMode;
         private bool m_suppressedConfigMode;
-        private Canvas m_canvas;
+        // A Canvas; typed object so that this class also loads where WPF is missing.
+        private object m_canvas;
         private bool m_showing;
         private System.Threading.Thread m_hiddingThread;
         private bool m_disposed;
@@ -359,7 +360,7 @@ namespace ENetClient.Plugins
             }
             try
             {
-                m_object.run(m_canvas);
+                m_object.run((Canvas)m_canvas);
             }
             catch (Exception e)
             {
@@ -529,7 +530,7 @@ namespace ENetClient.Plugins
                 {
                     MainForm.GetInstance().GetPluginHost().Visible = true;
                 }
-                m_canvas.UpdateLayout();
+                ((Canvas)m_canvas).UpdateLayout();
                 m_object.show(m_position);
                 // do not start configuration when suppressed or already showing:
                 if (m_suppressedConfigMode || m_showing)
@@ -542,7 +543,7 @@ namespace ENetClient.Plugins
                     AbstractParameters parameters = ParametersManager.GetParameters(m_plugin.GetID());
                     if (parameters != null)
                     {
-                        parameters.StartBuiltInConfiguration(this, m_canvas);
+                        parameters.StartBuiltInConfiguration(this, (Canvas)m_canvas);
                     }
                 }
             }
