@@ -42,25 +42,32 @@ namespace ENetClient.Visualisation {
             }
         }
 
+        /// <summary>
+        /// Serves the pipe for the browser side, one connection after the other; if it fails, the next call starts it
+        /// again.
+        /// </summary>
         private static void ServePipe() {
             string pipeName = PIPE_NAME_PREFIX + Process.GetCurrentProcess().Id;
-            while (true) {
-                using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut)) {
-                    pipe.WaitForConnection();
-                    LOG.LogInfo("Browser connected to renderer pipe");
-                    StreamReader reader = new StreamReader(pipe);
-                    string line;
-                    while ((line = reader.ReadLine()) != null) {
-                        try {
+            try {
+                while (true) {
+                    using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut)) {
+                        pipe.WaitForConnection();
+                        LOG.LogInfo("Browser connected to renderer pipe");
+                        StreamReader reader = new StreamReader(pipe);
+                        string line;
+                        while ((line = reader.ReadLine()) != null) {
                             List<object> result = (List<object>)fastJSON.JSON.Instance.Parse(line);
                             lock (m_results) {
                                 m_results[(string)result[1]] = result[2];
                                 System.Threading.Monitor.PulseAll(m_results);
                             }
-                        } catch (Exception e) {
-                            LOG.LogError("Invalid result from browser: " + line + ", error: " + e);
                         }
                     }
+                }
+            } catch (Exception e) {
+                LOG.LogError("Renderer pipe failed: " + e);
+                lock (m_results) {
+                    m_pipeThread = null;
                 }
             }
         }
@@ -89,18 +96,6 @@ namespace ENetClient.Visualisation {
                 return value.GetDoubleValue();
             } else if (value.IsString) {
                 return value.GetStringValue();
-            } else if (value.IsArray) {
-                object[] array = new object[value.GetArrayLength()];
-                for (int i = 0; i < array.Length; i++) {
-                    array[i] = ToObject(value.GetValue(i));
-                }
-                return array;
-            } else if (value.IsObject && !value.IsFunction) {
-                IDictionary<string, object> obj = new Dictionary<string, object>();
-                foreach (string key in value.GetKeys()) {
-                    obj[key] = ToObject(value.GetValue(key));
-                }
-                return obj;
             }
             return null;
         }
@@ -122,12 +117,6 @@ namespace ENetClient.Visualisation {
                     array.SetValue(i, ToV8Value(list[i]));
                 }
                 return array;
-            } else if (value is IDictionary<string, object>) {
-                CefV8Value obj = CefV8Value.CreateObject();
-                foreach (KeyValuePair<string, object> item in (IDictionary<string, object>)value) {
-                    obj.SetValue(item.Key, ToV8Value(item.Value));
-                }
-                return obj;
             }
             return CefV8Value.CreateString(value.ToString());
         }
