@@ -9,7 +9,7 @@ namespace ENetClient.Tests
 {
     public class LoggerTests
     {
-        private class Lines : List<string>, IMessageConsumer
+        internal class Lines : List<string>, IMessageConsumer
         {
             public void Log(string message)
             {

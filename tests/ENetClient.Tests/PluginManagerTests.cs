@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using ENetClient.Logging;
 using ENetClient.Plugins;
 using ENetClient.Settings;
 using hs_client_framework;
@@ -58,6 +59,12 @@ namespace ENetClient.Tests
             Assert.Equal("Seven", seven.GetName());
             Assert.Equal(3, seven.GetMaxInstances());
             Assert.Same(quad.GetAssembly(), seven.GetAssembly());
+
+            // The framework's log lines go into the client's log.
+            LoggerTests.Lines lines = new LoggerTests.Lines();
+            LoggerFactory.GetLogger("plugin.framework").AddMessageConsumer(lines);
+            CLog.logError(6, "TAG", "framework line", null);
+            Assert.EndsWith("[  error  ][base.plugin.framework] [6|TAG] framework line", Assert.Single(lines));
         }
 
         [Fact]

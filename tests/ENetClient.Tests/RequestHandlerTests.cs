@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using ENetClient.Plugins;
 using Xilium.CefGlue;
 using Xilium.CefGlue.WindowsForms;
 using Xunit;
@@ -63,6 +64,19 @@ namespace ENetClient.Tests
                 Assert.Null(Load("http://127.0.0.1/missing.html"));
                 // Neither this machine's address nor the box's: left to the network.
                 Assert.Null(Load("http://localhost/style.css"));
+            }
+        }
+
+        [Fact]
+        public void APluginURLIsAnsweredWithItsTemplateFilledIn()
+        {
+            using (ConfigurationFolder folder = new ConfigurationFolder("<entry key=\"plugins.path\" value=\"plugins\" /><entry key=\"https.enabled\" value=\"false\" />"))
+            {
+                Directory.CreateDirectory(Path.Combine(folder.Path, "plugins/templates"));
+                File.WriteAllText(Path.Combine(folder.Path, "plugins/templates/index.html"), "{plugin.id}|{plugin.name}|{plugin.maxInstances}|{plugin.hasBuiltInConfiguration}|{plugin.parameterInfo}");
+                PluginManager.Initialize();
+
+                Assert.Equal(new[] { "text/html", "hc-browser|Browser|0|false|null" }, Load("http://127.0.0.1/hc/browserPlugin/"));
             }
         }
     }
