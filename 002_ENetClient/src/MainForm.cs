@@ -44,8 +44,8 @@ namespace ENetClient
 
         private bool m_closeInterceptorEnabled = true;
         private bool m_closing;
-        // A PluginHosts, created on first plug-in use; typed object so that this form also loads
-        // where WPF is missing.
+        // A PluginHosts, created at start by CreatePluginHosts; typed object so that this form also
+        // loads where WPF is missing.
         private object m_pluginHosts;
 
         private MainForm()
@@ -141,12 +141,16 @@ namespace ENetClient
             canvas.Children.Clear();
         }
 
+        /// <summary>
+        /// Creates the plug-in hosts on this form's thread, before any plug-in runs.
+        /// </summary>
+        public void CreatePluginHosts()
+        {
+            m_pluginHosts = new PluginHosts(this);
+        }
+
         private PluginHosts GetPluginHosts()
         {
-            if (m_pluginHosts == null)
-            {
-                m_pluginHosts = new PluginHosts(this);
-            }
             return (PluginHosts)m_pluginHosts;
         }
 

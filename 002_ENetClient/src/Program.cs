@@ -8,6 +8,7 @@ using ENetClient.Settings;
 using ENetClient.Update;
 using ENetClient.Visualisation;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
@@ -19,11 +20,13 @@ namespace ENetClient
 {
     /// <summary>
     /// Start of the client. The same executable also runs as the browser's renderer sub-process
-    /// and, with "-monitor", as the monitor that watches the client.
+    /// and, with "-monitor", as the monitor that watches the client; "-taskkill &lt;pid&gt;", which the
+    /// update scripts run, ends a process and waits for its end.
     /// </summary>
     public static class Program
     {
         private const String MONITOR_ARGUMENT = "-monitor";
+        private const String TASKKILL_ARGUMENT = "-taskkill";
         private const String MONITOR_LOGGER_THREAD_NAME = "Monitor Logger";
 
         private static Logger LOG = LoggerFactory.GetLogger("client");
@@ -49,10 +52,16 @@ namespace ENetClient
             baseLogger.SetCanLogError(configuration.CanLogError());
             baseLogger.AddMessageConsumer(new NETConsole());
 
-            // The monitor's log lines reach the client's log through a pipe.
             if (Array.IndexOf(args, MONITOR_ARGUMENT) >= 0)
             {
                 MonitorProcess.StartMonitoringClient();
+                return;
+            }
+
+            int taskkillIndex = Array.IndexOf(args, TASKKILL_ARGUMENT);
+            if (taskkillIndex >= 0)
+            {
+                KillProcess(args[taskkillIndex + 1]);
                 return;
             }
 
@@ -64,12 +73,6 @@ namespace ENetClient
                 baseLogger.AddMessageConsumer(m_fileMessageConsumer);
             }
             LOG.LogInfo("Starting client, version: " + typeof(Program).Assembly.GetName().Version);
-
-            if (configuration.CanMonitor())
-            {
-                StartMonitorLogger();
-                MonitorProcess.StartMonitoringMonitor();
-            }
 
             HostManager.RegisterHosts();
             try
@@ -84,11 +87,21 @@ namespace ENetClient
                 LOG.LogError("Host system not supported: " + System.Environment.OSVersion);
             }
 
+            // The host set-up decides whether this client is monitored.
+            if (configuration.CanMonitor())
+            {
+                StartMonitorLogger();
+                MonitorProcess.StartMonitoringMonitor();
+            }
+
             Updater.CheckComplexUpdateSteps();
 
+            Application.EnableVisualStyles();
+            MainForm mainForm = MainForm.GetInstance();
             try
             {
                 PluginManager.Initialize();
+                mainForm.CreatePluginHosts();
                 ParametersManager.RegisterParameters();
             }
             catch (Exception e)
@@ -96,16 +109,14 @@ namespace ENetClient
                 LOG.LogError("Plug-in support not available: " + e);
             }
 
-            Application.EnableVisualStyles();
-            MainForm mainForm = MainForm.GetInstance();
             WebBrowser.GetInstance();
             Application.Run(mainForm);
             LOG.LogInfo("Client stopped");
         }
 
         /// <summary>
-        /// Serves the pipe that the monitor's NamedPipeMessageConsumer writes to; each line is an
-        /// already formatted log line.
+        /// The monitor's log lines reach the client's log through a pipe: this serves the pipe that
+        /// the monitor's NamedPipeMessageConsumer writes to; each line is an already formatted log line.
         /// </summary>
         private static void StartMonitorLogger()
         {
@@ -144,6 +155,23 @@ namespace ENetClient
                 Name = MONITOR_LOGGER_THREAD_NAME,
                 IsBackground = true
             }.Start();
+        }
+
+        /// <summary>
+        /// Ends the process with the given id and waits for its end; an id of no running process
+        /// is passed over, as the update script goes on either way.
+        /// </summary>
+        private static void KillProcess(string processId)
+        {
+            try
+            {
+                Process process = Process.GetProcessById(int.Parse(processId));
+                process.Kill();
+                process.WaitForExit();
+            }
+            catch (ArgumentException)
+            {
+            }
         }
 
         public static void FreeLogFile(string path)

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -14,10 +15,11 @@ namespace ENetClient.Tests
     /// </summary>
     public class BridgeTests
     {
-        [Fact]
-        public void PageCallReachesJsC9cAndItsResultComesBackOverThePipe()
+        private static string StartClient(string folderName, Action<Func<string, string>> calls)
         {
-            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bridge-test")).FullName;
+            string folder = Path.Combine(Path.GetTempPath(), folderName);
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "config.xml"), "<config><entry key=\"log.path\" value=\"logs\" /></config>");
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ENetClient.exe") + "\"")
             {
@@ -28,23 +30,54 @@ namespace ENetClient.Tests
             {
                 try
                 {
-                    string line;
-                    // Until the page has its objects.
-                    do
+                    Func<string, string> call = pageCall =>
                     {
-                        Thread.Sleep(200);
-                        client.StandardInput.WriteLine("c9c.combinePaths(\"a\", \"b\")");
+                        client.StandardInput.WriteLine(pageCall);
                         Task<string> read = client.StandardOutput.ReadLineAsync();
                         Assert.True(read.Wait(60000));
-                        line = read.Result;
-                    } while (line != null && line.StartsWith("Uncaught ReferenceError"));
-                    Assert.Equal("\"a/b\"", line);
+                        return read.Result;
+                    };
+                    // Until the page has its objects.
+                    while (call("c9c.combinePaths(\"a\", \"b\")").StartsWith("Uncaught ReferenceError"))
+                    {
+                        Thread.Sleep(200);
+                    }
+                    calls(call);
                 }
                 finally
                 {
                     client.Kill();
                 }
             }
+            return folder;
+        }
+
+        [Fact]
+        public void PageCallReachesJsC9cAndItsResultComesBackOverThePipe()
+        {
+            StartClient("bridge-test", call => Assert.Equal("\"a/b\"", call("c9c.combinePaths(\"a\", \"b\")")));
+        }
+
+        [Fact]
+        public void PageListsAndReadsTheClientsLogFilesOnly()
+        {
+            string names = null, contents = null, outside = null;
+            string folder = StartClient("logs-test", call =>
+            {
+                names = call("c9c.getLogFileNames()");
+                string name = names.Trim('[', ']', '"');
+                contents = call("c9c.getLogFileContents(\"" + name + "\")");
+                outside = call("c9c.getLogFileContents(\"../config.xml\")");
+            });
+            // Reading frees the log file; the client's next lines go to a new one.
+            string[] files = Directory.GetFiles(Path.Combine(folder, "logs"));
+            Array.Sort(files);
+            Assert.Equal("[\"" + Path.GetFileName(files[0]) + "\"]", names);
+            Assert.EndsWith("_client.log", files[0]);
+            string read = Encoding.UTF8.GetString(Convert.FromBase64String(contents.Trim('"')));
+            Assert.NotEmpty(read);
+            Assert.Equal(File.ReadAllText(files[0]), read);
+            Assert.Equal("null", outside);
         }
     }
 }

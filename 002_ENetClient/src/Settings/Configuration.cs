@@ -77,8 +77,10 @@ namespace ENetClient.Settings
                 catch (Exception)
                 {
                     LOG.LogInfo("Generating a new configuration file");
-                    // Reset builds an empty root; nothing is saved yet because SetValue only
-                    // writes when a file already exists, so a missing file is never created here.
+                    // Reset reads the kept keys from an empty root and builds a new one; nothing is
+                    // saved yet because SetValue only writes when a file already exists, so a
+                    // missing file is never created here.
+                    m_xml = new XElement(CONFIG_ELEMENT_NAME);
                     Reset();
                 }
             }
