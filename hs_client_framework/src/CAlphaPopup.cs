@@ -43,7 +43,6 @@ namespace hs_client_framework
             Panel.SetZIndex(this, 1000);
             Visibility = Visibility.Visible;
             lock (myOpen) if (!myOpen.Contains(this)) myOpen.Add(this);
-            myInputList.focusFirst();
         }
 
         public void hide()
@@ -60,26 +59,16 @@ namespace hs_client_framework
         }
 
         /// <summary>
-        /// A key of the popup: from a click area (its key), or 1 for Enter and 2 for Escape typed
-        /// into the popup. Here 2 closes the popup; a popup gives the keys their meaning.
+        /// A key of the popup, from a click area (its key). Here 2 closes the popup; a popup gives
+        /// the keys their meaning.
         /// </summary>
         public virtual void onKeyUp(int _key, bool _isPrimary)
         {
             if (_key == 2) hide();
         }
 
-        protected override void OnKeyUp(KeyEventArgs e)
-        {
-            if (e.Key == Key.Enter || e.Key == Key.Escape)
-            {
-                e.Handled = true;
-                onKeyUp(e.Key == Key.Enter ? 1 : 2, true);
-            }
-        }
-
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
-            CQuadEnvironment._item.resetMyTouchTimeout();
             e.Handled = true;
         }
 
@@ -110,12 +99,6 @@ namespace hs_client_framework
             myFields.RemoveAll(f => f.Parent == null);
             myFields.Add(field);
             return field;
-        }
-
-        internal void focusFirst()
-        {
-            myFields.RemoveAll(f => f.Parent == null);
-            if (myFields.Count > 0) myFields[0].focus();
         }
     }
 
@@ -187,12 +170,6 @@ namespace hs_client_framework
             if (CTastatur.myTarget == myBox) CTastatur.myTarget = null;
             CUi.remove(this);
         }
-
-        internal void focus()
-        {
-            CTastatur.myTarget = myBox;
-            Dispatcher.BeginInvoke(new System.Action(() => myBox.Focus()), System.Windows.Threading.DispatcherPriority.Input);
-        }
     }
 
     /// <summary>
@@ -252,7 +229,6 @@ namespace hs_client_framework
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             e.Handled = true;
-            CQuadEnvironment._item.resetMyTouchTimeout();
             myPopup.onKeyUp(myData.key, true);
         }
     }

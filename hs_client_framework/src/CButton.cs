@@ -61,27 +61,21 @@ namespace hs_client_framework
         protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
         {
             myPressed = myActive;
-            if (myPressed) RenderTransform = new TranslateTransform(1, 1);
             e.Handled = true;
         }
 
         protected override void OnMouseLeave(MouseEventArgs e)
         {
             myPressed = false;
-            RenderTransform = null;
         }
 
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
             bool click = myPressed && myActive;
             myPressed = false;
-            RenderTransform = null;
             e.Handled = true;
             if (click && onShortClick != null)
-            {
-                CQuadEnvironment._item.resetMyTouchTimeout();
                 onShortClick();
-            }
         }
     }
 }

@@ -1,11 +1,10 @@
 using System;
-using System.Diagnostics;
 
 namespace hs_client_framework
 {
     /// <summary>
-    /// Log of the plug-ins. Each call makes one line and hands it to the client's handler, or to
-    /// Trace while no handler is set. Uses no WPF type, so it also works where WPF is missing.
+    /// Log of the plug-ins. Each call makes one line and hands it to the client's handler. Uses no
+    /// WPF type, so it also works where WPF is missing.
     /// </summary>
     public static class CLog
     {
@@ -27,10 +26,6 @@ namespace hs_client_framework
             Action<string> handler = _error ? errorHandler : infoHandler;
             if (handler != null)
                 handler(line);
-            else if (_error)
-                Trace.TraceError(line);
-            else
-                Trace.TraceInformation(line);
         }
     }
 }

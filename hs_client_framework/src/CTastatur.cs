@@ -97,7 +97,6 @@ namespace hs_client_framework
 
         private void press(string _key)
         {
-            CQuadEnvironment._item.resetMyTouchTimeout();
             if (_key == SHIFT)
             {
                 myShift = !myShift;

@@ -15,24 +15,29 @@ namespace ENetClient.Tests
     /// </summary>
     public class BridgeTests
     {
-        private static string StartClient(string folderName, Action<Func<string, string>> calls)
+        /// <summary>
+        /// Starts the client in a new folder with these config entries and its data path under the folder; calls
+        /// gets a function that types a page call (none for null) and reads the next output line. Gives the folder.
+        /// </summary>
+        internal static string StartClient(string folderName, string configEntries, Action<Func<string, string>> calls)
         {
             string folder = Path.Combine(Path.GetTempPath(), folderName);
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "config.xml"), "<config><entry key=\"log.path\" value=\"logs\" /></config>");
+            File.WriteAllText(Path.Combine(folder, "config.xml"), "<config><entry key=\"log.path\" value=\"logs\" />" + configEntries + "</config>");
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ENetClient.exe") + "\"")
             {
                 WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(folder, "appdata");
             using (Process client = Process.Start(start))
             {
                 try
                 {
                     Func<string, string> call = pageCall =>
                     {
-                        client.StandardInput.WriteLine(pageCall);
+                        if (pageCall != null) client.StandardInput.WriteLine(pageCall);
                         Task<string> read = client.StandardOutput.ReadLineAsync();
                         Assert.True(read.Wait(60000));
                         return read.Result;
@@ -55,14 +60,14 @@ namespace ENetClient.Tests
         [Fact]
         public void PageCallReachesJsC9cAndItsResultComesBackOverThePipe()
         {
-            StartClient("bridge-test", call => Assert.Equal("\"a/b\"", call("c9c.combinePaths(\"a\", \"b\")")));
+            StartClient("bridge-test", "", call => Assert.Equal("\"a/b\"", call("c9c.combinePaths(\"a\", \"b\")")));
         }
 
         [Fact]
         public void PageListsAndReadsTheClientsLogFilesOnly()
         {
             string names = null, contents = null, outside = null;
-            string folder = StartClient("logs-test", call =>
+            string folder = StartClient("logs-test", "", call =>
             {
                 names = call("c9c.getLogFileNames()");
                 string name = names.Trim('[', ']', '"');

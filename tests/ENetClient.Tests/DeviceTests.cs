@@ -11,7 +11,7 @@ namespace ENetClient.Tests
 {
     /// <summary>
     /// Starts the device stand-ins in network namespace A (addresses from tests/netns.sh); the tests
-    /// run in namespace B. Only tests/run.sh sets DEVICES_NETNS; without it nothing is started.
+    /// run in namespace B. Only tests/run.sh sets DEVICES_NETNS; without it the device tests fail.
     /// </summary>
     public class StandIns : IDisposable
     {
@@ -23,11 +23,11 @@ namespace ENetClient.Tests
 
         public StandIns()
         {
-            if (NETNS == null) return;
-            string web = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "device-web")).FullName;
+            if (NETNS == null) throw new InvalidOperationException("The device tests need the network namespaces: run them with bash tests/run.sh");
+            string web = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/Devices/web"));
             m_processes = new[]
             {
-                Start("enetbox " + BOX + " \"eNet Server\" SELSATIA " + SERIAL + " " + web),
+                Start("enetbox " + BOX + " \"eNet Server\" SELSATIA " + SERIAL + " \"" + web + "\""),
                 Start("tksipgateway " + TKS),
                 Start("micromaticgateway " + MSW4 + " \"Linux UPnP/1.0 MSW4/1.0\""),
             };
@@ -67,7 +67,6 @@ namespace ENetClient.Tests
         [Fact]
         public void BoxSearchFindsTheBoxWithItsSerialNumber()
         {
-            if (StandIns.NETNS == null) return;
             IPAddress found = Wait<IPAddress>(onFound => ENetBoxManagerMDns.StartSearch(ip => onFound(ip)));
             ENetBoxManagerMDns.StopSearch();
             Assert.Equal(StandIns.BOX, found.ToString());
@@ -77,7 +76,6 @@ namespace ENetClient.Tests
         [Fact]
         public void BoxCheckReadsTheDescription()
         {
-            if (StandIns.NETNS == null) return;
             Assert.True(Wait<bool>(onChecked => ENetBoxManagerMDns.CheckENetBoxIP(StandIns.BOX, valid => onChecked(valid))));
             Assert.False(Wait<bool>(onChecked => ENetBoxManagerMDns.CheckENetBoxIP(StandIns.NOTHING, valid => onChecked(valid))));
             Assert.Equal(StandIns.SERIAL, new JsENetBoxManager(null).readMacNumber(StandIns.BOX));
@@ -86,7 +84,6 @@ namespace ENetClient.Tests
         [Fact]
         public void TKSIPGatewaySearchFindsTheGateway()
         {
-            if (StandIns.NETNS == null) return;
             IPAddress found = Wait<IPAddress>(onFound => TKSIPGatwayManager.StartSearch(ip => onFound(ip)));
             TKSIPGatwayManager.StopSearch();
             Assert.Equal(StandIns.TKS, found.ToString());
@@ -95,7 +92,6 @@ namespace ENetClient.Tests
         [Fact]
         public void TKSIPGatewayCheckLoadsTheImage()
         {
-            if (StandIns.NETNS == null) return;
             Assert.True(Wait<bool>(onChecked => TKSIPGatwayManager.CheckTKSIPGatewayIP(StandIns.TKS, valid => onChecked(valid))));
             Assert.False(Wait<bool>(onChecked => TKSIPGatwayManager.CheckTKSIPGatewayIP(StandIns.NOTHING, valid => onChecked(valid))));
         }
@@ -103,7 +99,6 @@ namespace ENetClient.Tests
         [Fact]
         public void MSW4GatewaySearchFindsTheGateway()
         {
-            if (StandIns.NETNS == null) return;
             IPAddress found = Wait<IPAddress>(onFound => MSW4Manager.StartSearch(ip => onFound(ip)));
             MSW4Manager.StopSearch();
             Assert.Equal(StandIns.MSW4, found.ToString());
@@ -112,9 +107,8 @@ namespace ENetClient.Tests
         [Fact]
         public void MSW4GatewayCheckWantsItsServerName()
         {
-            if (StandIns.NETNS == null) return;
             Assert.True(Wait<bool>(onChecked => MSW4Manager.CheckMSW4GatewayIP(StandIns.MSW4, valid => onChecked(valid))));
-            // The box's web server answers, but not as the gateway.
+            // The box's web server answers its page, but not as the gateway.
             Assert.False(Wait<bool>(onChecked => MSW4Manager.CheckMSW4GatewayIP(StandIns.BOX, valid => onChecked(valid))));
             Assert.False(Wait<bool>(onChecked => MSW4Manager.CheckMSW4GatewayIP(StandIns.NOTHING, valid => onChecked(valid))));
         }

@@ -27,12 +27,9 @@ namespace ENetClient.Plugins
         private const String CURRENT_USER = "ENetClient";
 
         /// <summary>
-        /// K-object values and archives travel between the page and the plug-ins as broadcasts
-        /// whose key starts with this prefix and whose value is '|'-separated: "enet.value"
-        /// ("kobject|value") and "enet.archive" ("archive|JSON") to the plug-ins; "enet.value.set"
-        /// and "enet.value.toggle" ("kobject|value"), "enet.event.register" and
-        /// "enet.event.unregister" ("kobject"), "enet.archive.request"
-        /// ("requestID|archive|count|start|end", dates in invariant culture) from them.
+        /// K-object values and archives from the page go to the plug-ins as broadcasts whose key
+        /// starts with this prefix and whose value is '|'-separated: "enet.value" ("kobject|value")
+        /// and "enet.archive" ("archive|JSON").
         /// </summary>
         private const String ENET_KEY_PREFIX = "enet.";
 
@@ -356,53 +353,12 @@ namespace ENetClient.Plugins
 
         /// <summary>
         /// A plug-in's broadcast goes to the page and to every instance, its sender included: the
-        /// sender's parameters act on it (e.g. Parameters_1_6 on "tksc.visible"). Its K-object
-        /// requests go to the page.
+        /// sender's parameters act on it (e.g. Parameters_1_6 on "tksc.visible").
         /// </summary>
         private static void OnPluginBroadcast(String key, String value)
         {
-            if (!key.StartsWith(ENET_KEY_PREFIX))
-            {
-                WebBrowser.GetInstance().SendBroadcastMessage(key, value);
-                SendToInstances(key, value);
-                return;
-            }
-            String[] parts = value.Split('|');
-            JsPluginManager jsPluginManager = WebBrowser.GetInstance().GetJSPluginManager();
-            switch (key.Substring(ENET_KEY_PREFIX.Length))
-            {
-                case "value.set":
-                    jsPluginManager.setENetValue(GetKObjectMapping(parts[0]), Double.Parse(parts[1], CultureInfo.InvariantCulture));
-                    break;
-                case "value.toggle":
-                    jsPluginManager.toggleENetValue(GetKObjectMapping(parts[0]), Double.Parse(parts[1], CultureInfo.InvariantCulture));
-                    break;
-                case "event.register":
-                    jsPluginManager.registerENetEvent(GetKObjectMapping(parts[0]));
-                    break;
-                case "event.unregister":
-                    jsPluginManager.unregisterENetEvent(GetKObjectMapping(parts[0]));
-                    break;
-                case "archive.request":
-                    String mappingUUID;
-                    lock (m_archives)
-                    {
-                        mappingUUID = m_archives[Int32.Parse(parts[1]) - 1].Key;
-                    }
-                    jsPluginManager.requestENetArchive(Int32.Parse(parts[0]), mappingUUID, Int32.Parse(parts[2]), DateTime.Parse(parts[3], CultureInfo.InvariantCulture), DateTime.Parse(parts[4], CultureInfo.InvariantCulture));
-                    break;
-                default:
-                    LOG.LogWarning("Unknown e-Net request from plug-in: " + key + " -> " + value);
-                    break;
-            }
-        }
-
-        private static String GetKObjectMapping(String kObject)
-        {
-            lock (m_kObjects)
-            {
-                return m_kObjects[Int32.Parse(kObject) - 1];
-            }
+            WebBrowser.GetInstance().SendBroadcastMessage(key, value);
+            SendToInstances(key, value);
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace ENetClient.Communication.Ssdp
         /// </summary>
         public void TriggerSearch(TargetType targetType)
         {
-            byte[] request = Encoding.UTF8.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: " + MULTICAST_ENDPOINT + "\r\nMAN: \"ssdp:discover\"\r\nMX: 2\r\nST: " + targetType + "\r\n\r\n");
+            byte[] request = Encoding.UTF8.GetBytes("M-SEARCH * HTTP/1.1\r\nHOST: " + MULTICAST_ENDPOINT + "\r\nMAN: \"ssdp:discover\"\r\nMX: 2\r\nST: " + targetType.GetTypeString() + "\r\n\r\n");
             try
             {
                 m_udpClient.Send(request, request.Length, MULTICAST_ENDPOINT);

@@ -3,20 +3,19 @@ namespace ENetClient.Communication.Ssdp
     /// <summary>
     /// Search target (ST header) of an SSDP M-SEARCH request.
     /// </summary>
-    public sealed class TargetType
+    public class TargetType
     {
-        public static readonly TargetType SSDP_ALL = new TargetType("ssdp:all");
+        public static TargetType SSDP_ALL = new TargetType("ssdp:all");
+        private string m_type;
 
-        private readonly string m_value;
-
-        private TargetType(string value)
+        private TargetType(string type)
         {
-            m_value = value;
+            this.m_type = type;
         }
 
-        public override string ToString()
+        public string GetTypeString()
         {
-            return m_value;
+            return this.m_type;
         }
     }
 }
