@@ -75,39 +75,39 @@ namespace ENetClient.Tests
 
         /// <summary>
         /// The page's performAutoUpdate in the running client: the setup file lands in the data path and the
-        /// install starts (7); where the server has no setup file, the download fails (6).
+        /// install starts (7); where the server has no setup file, the download fails (6); with the server
+        /// stopped, no update is found (3).
         /// </summary>
         [Fact]
         public void PerformAutoUpdateDownloadsTheSetupFileIntoTheDataPath()
         {
             string noSetup = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "update-server-no-setup")).FullName;
             File.Copy(Path.Combine(STAND_IN, "enet-client_setup3.config"), Path.Combine(noSetup, "enet-client_setup3.config"), true);
-            foreach (string folder in new[] { STAND_IN, noSetup })
+            foreach (Tuple<string, int> folderAndResult in new[] { Tuple.Create(STAND_IN, 7), Tuple.Create(noSetup, 6), Tuple.Create((string)null, 3) })
             {
-                string url, result = null;
-                Process server = StartUpdateServer(folder, out url);
+                string url = "http://127.0.0.1:1", result = null;
+                Process server = folderAndResult.Item1 == null ? null : StartUpdateServer(folderAndResult.Item1, out url);
                 try
                 {
                     string clientFolder = BridgeTests.StartClient("update-test", "<entry key=\"update.url\" value=\"" + url + "\" />", call =>
                     {
                         Assert.Equal("null", call("c9c.performAutoUpdate()"));
-                        do result = call(null); while (!result.Contains("onAutoUpdateResult(6)") && !result.Contains("onAutoUpdateResult(7)"));
+                        do result = call(null); while (!result.Contains("onAutoUpdateResult(") || result.Contains("onAutoUpdateResult(5)"));
                     });
-                    string[] setup = Directory.GetFiles(Path.Combine(clientFolder, "appdata"), "update.msi", SearchOption.AllDirectories);
-                    if (folder == STAND_IN)
+                    Assert.Contains("onAutoUpdateResult(" + folderAndResult.Item2 + ")", result);
+                    if (folderAndResult.Item2 == 7)
                     {
-                        Assert.Contains("onAutoUpdateResult(7)", result);
+                        string[] setup = Directory.GetFiles(Path.Combine(clientFolder, "appdata"), "update.msi", SearchOption.AllDirectories);
                         Assert.Equal(File.ReadAllBytes(Path.Combine(STAND_IN, "enet-client_setup_3.1.0.msi")), File.ReadAllBytes(setup[0]));
-                    }
-                    else
-                    {
-                        Assert.Contains("onAutoUpdateResult(6)", result);
                     }
                 }
                 finally
                 {
-                    server.Kill();
-                    server.WaitForExit();
+                    if (server != null)
+                    {
+                        server.Kill();
+                        server.WaitForExit();
+                    }
                 }
             }
         }
