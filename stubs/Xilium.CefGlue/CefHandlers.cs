@@ -2,6 +2,7 @@
 // The stand-in's browser calls them as a browser would (see CefWebBrowser).
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Xilium.CefGlue.WindowsForms;
 
@@ -63,8 +64,8 @@ namespace Xilium.CefGlue {
         protected internal abstract void Cancel();
 
         /// <summary>
-        /// ProcessRequest, GetResponseHeaders, then ReadResponse until the announced length (or, if unknown, until
-        /// nothing more comes).
+        /// ProcessRequest, GetResponseHeaders, then ReadResponse into a buffer of BUFFER_SIZE, as a browser does, until
+        /// the announced length (or, if unknown, until nothing more comes).
         /// </summary>
         internal byte[] Read(CefRequest request, CefResponse response, out string redirectUrl) {
             CefCallback callback = new CefCallback();
@@ -77,7 +78,7 @@ namespace Xilium.CefGlue {
             MemoryStream ms = new MemoryStream();
             int bytesRead;
             while (string.IsNullOrEmpty(redirectUrl) && (length < 0 || ms.Length < length)
-                   && ReadResponse(ms, (int)(length < 0 ? BUFFER_SIZE : Math.Min(BUFFER_SIZE, length - ms.Length)), out bytesRead, callback) && bytesRead > 0) {
+                   && ReadResponse(ms, BUFFER_SIZE, out bytesRead, callback) && bytesRead > 0) {
             }
             return ms.ToArray();
         }
@@ -197,7 +198,50 @@ namespace Xilium.CefGlue {
         None
     }
 
+    /// <summary>
+    /// The stand-in's HTTPS fetch leaves certificates to .NET, so it reports no certificate errors and makes none of these.
+    /// </summary>
     public sealed class CefSslInfo {
+
+        private readonly CefX509Certificate m_certificate;
+
+        internal CefSslInfo(X509Certificate2 certificate) {
+            m_certificate = new CefX509Certificate(certificate);
+        }
+
+        public CefX509Certificate GetX509Certificate() {
+            return m_certificate;
+        }
+    }
+
+    public sealed class CefX509Certificate {
+
+        private readonly X509Certificate2 m_certificate;
+
+        internal CefX509Certificate(X509Certificate2 certificate) {
+            m_certificate = certificate;
+        }
+
+        public CefX509CertPrincipal GetSubject() {
+            return new CefX509CertPrincipal(m_certificate.GetNameInfo(X509NameType.SimpleName, false));
+        }
+
+        public DateTime GetValidStart() {
+            return m_certificate.NotBefore;
+        }
+
+        public DateTime GetValidExpiry() {
+            return m_certificate.NotAfter;
+        }
+    }
+
+    public sealed class CefX509CertPrincipal {
+
+        internal CefX509CertPrincipal(string commonName) {
+            CommonName = commonName;
+        }
+
+        public string CommonName { get; private set; }
     }
 
     public sealed class CefAuthCallback {

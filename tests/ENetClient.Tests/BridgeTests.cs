@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,14 +19,16 @@ namespace ENetClient.Tests
         /// <summary>
         /// Starts the client in a new folder with these config entries and its data path under the folder; calls
         /// gets a function that types a page call (none for null) and reads the next output line. Gives the folder.
+        /// With netns, the client runs in that network namespace.
         /// </summary>
-        internal static string StartClient(string folderName, string configEntries, Action<Func<string, string>> calls)
+        internal static string StartClient(string folderName, string configEntries, Action<Func<string, string>> calls, string netns = null)
         {
             string folder = Path.Combine(Path.GetTempPath(), folderName);
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "config.xml"), "<config><entry key=\"log.path\" value=\"logs\" />" + configEntries + "</config>");
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ENetClient.exe") + "\"")
+            string mono = "mono \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ENetClient.exe") + "\"";
+            ProcessStartInfo start = new ProcessStartInfo(netns == null ? "mono" : "ip", netns == null ? mono.Substring(5) : "netns exec " + netns + " " + mono)
             {
                 WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
             };
@@ -83,6 +86,41 @@ namespace ENetClient.Tests
             Assert.NotEmpty(read);
             Assert.Equal(File.ReadAllText(files[0]), read);
             Assert.Equal("null", outside);
+        }
+
+        [Fact]
+        public void APageOfAnotherAddressCannotCallTheClient()
+        {
+            using (HttpListener remote = new HttpListener())
+            {
+                remote.Prefixes.Add("http://127.0.0.2:8097/");
+                remote.Start();
+                StartClient("remote-test", "", call =>
+                {
+                    Assert.Equal("null", call("c9c.gotoURL(\"http://127.0.0.2:8097/\", false)"));
+                    Task<HttpListenerContext> request = remote.GetContextAsync();
+                    Assert.True(request.Wait(30000));
+                    HttpListenerContext context = request.Result;
+                    byte[] page = Encoding.UTF8.GetBytes("<html><head><title>Remote</title></head><body>remote</body></html>");
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                    context.Response.Close();
+                    Thread.Sleep(1000);
+                    // The browser side gives no result: the renderer's call runs out of time.
+                    Assert.StartsWith("Uncaught Error: No result", call("c9c.combinePaths(\"a\", \"b\")"));
+                });
+            }
+        }
+
+        [Fact]
+        public void ANetConfigurationThatCannotBeSetIsReportedAndTheClientGoesOn()
+        {
+            StartClient("netconfig-test", "", call =>
+            {
+                string[] lines = { call("c9c.setNetConfiguration(\"eth0\", \"no address\", \"\", \"\", \"\")"), call(null) };
+                Assert.Contains("null", lines);
+                Assert.Contains("if (typeof c9c.onNetConfigurationSet !== 'undefined') { c9c.onNetConfigurationSet(false); }", lines);
+                Assert.Equal("\"a/b\"", call("c9c.combinePaths(\"a\", \"b\")"));
+            });
         }
     }
 }

@@ -90,6 +90,18 @@ namespace ENetClient.Tests
         }
 
         [Fact]
+        public void TKSIPGatewaySearchWithoutANetworkLeavesTheClientRunning()
+        {
+            // Namespace C has no network: the search's broadcast cannot be sent.
+            BridgeTests.StartClient("nonetwork-test", "", call =>
+            {
+                Assert.Equal("null", call("c9c.startDiscoveringData(\"tksipgateway\")"));
+                Thread.Sleep(2000);
+                Assert.Equal("\"a/b\"", call("c9c.combinePaths(\"a\", \"b\")"));
+            }, "C");
+        }
+
+        [Fact]
         public void TKSIPGatewayCheckLoadsTheImage()
         {
             Assert.True(Wait<bool>(onChecked => TKSIPGatwayManager.CheckTKSIPGatewayIP(StandIns.TKS, valid => onChecked(valid))));

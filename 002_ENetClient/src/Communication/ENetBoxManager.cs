@@ -68,12 +68,16 @@ namespace ENetClient.Communication
                         // CheckENetBoxIP, by contrast, requires an exact friendly name.
                         if (myname.StartsWith(NEW_ENETBOX_NAME) || myname.StartsWith(ENETBOX_NAME))
                         {
-                            // The Contains check runs outside the lock; only Add is locked.
+                            // Checked again under the lock, so each address is added and reported once.
                             if (!m_ipAddresses.Contains(ipAddress))
                             {
                                 LOG.LogInfo("eNetBox found at: " + ipAddress);
                                 lock (m_ipAddresses)
                                 {
+                                    if (m_ipAddresses.Contains(ipAddress))
+                                    {
+                                        return;
+                                    }
                                     m_ipAddresses.Add(ipAddress);
                                 }
                                 if(foundListener != null)
@@ -86,7 +90,9 @@ namespace ENetClient.Communication
                 }
             });
 
-            // Trigger search so nobody has to wait for M-SEARCH
+            // Trigger search so nobody has to wait for M-SEARCH; the thread keeps its own server, as
+            // StopSearch clears the field
+            SSDPServer ssdpServer = m_ssdpServer;
             m_triggerThread = new Thread(() =>
             {
                 try
@@ -96,7 +102,7 @@ namespace ENetClient.Communication
                     while (true)
                     {
                         // search again
-                        m_ssdpServer.TriggerSearch(TargetType.SSDP_ALL);
+                        ssdpServer.TriggerSearch(TargetType.SSDP_ALL);
                         // The search is repeated every 5 seconds until the thread is interrupted.
                         Thread.Sleep(5000);
                     }
@@ -162,11 +168,16 @@ namespace ENetClient.Communication
         /// </summary>
         public static void CheckENetBoxIP(string ipAddress, OnChecked checkedListener)
         {
+            bool valid = false;
             try
             {
                 // Port 4004 over plain HTTP is fixed. Any failure ends in the catch and reports
                 // false.
-                XDocument root = XDocument.Parse(new System.Net.WebClient().DownloadString("http://" + ipAddress + ":4004/gen-desc.xml"));
+                XDocument root;
+                using (System.Net.WebClient webClient = new System.Net.WebClient())
+                {
+                    root = XDocument.Parse(webClient.DownloadString("http://" + ipAddress + ":4004/gen-desc.xml"));
+                }
                 string ns = root.Root.GetDefaultNamespace().NamespaceName;
                 XElement device = root.Descendants(XName.Get(DEVICE_ENTRY_NAME, ns)).FirstOrDefault();
                 if (device != null)
@@ -177,9 +188,7 @@ namespace ENetClient.Communication
                         if (NEW_ENETBOX_NAME.Equals(name.Value) || ENETBOX_NAME.Equals(name.Value))
                         {
                             XElement manufacturer = device.Descendants(XName.Get(MANUFACTURER_ENTRY_NAME, ns)).FirstOrDefault();
-                            // Every path calls the listener exactly once.
-                            checkedListener((manufacturer != null) && MANUFACTURER_NAME.Equals(manufacturer.Value));
-                            return;
+                            valid = (manufacturer != null) && MANUFACTURER_NAME.Equals(manufacturer.Value);
                         }
                     }
                 }
@@ -188,7 +197,8 @@ namespace ENetClient.Communication
             {
                 // ignore: not existing or not reachble...
             }
-            checkedListener(false);
+            // Every path calls the listener exactly once, outside the try.
+            checkedListener(valid);
         }
     }
 }

@@ -112,7 +112,7 @@ namespace ENetClient.Communication
                     if (addressRecord.Name.Equals(serviceHostName))
                     {
                         IPAddress ipAddress = addressRecord.Address;
-                        // The Contains check runs outside the lock; only Add is locked.
+                        // Checked again under the lock, so each address is added and reported once.
                         if (!m_ipAddresses.Contains(ipAddress))
                         {
                             LOG.LogWarning(string.Format("eNetBox found at: {0}", ipAddress));
@@ -124,6 +124,10 @@ namespace ENetClient.Communication
                             }
                             lock (m_ipAddresses)
                             {
+                                if (m_ipAddresses.Contains(ipAddress))
+                                {
+                                    continue;
+                                }
                                 m_ipAddresses.Add(ipAddress);
                             }
                             // The listener runs on the mDNS client's callback thread.
@@ -233,11 +237,16 @@ namespace ENetClient.Communication
         /// </summary>
         public static void CheckENetBoxIP(string ipAddress, OnChecked checkedListener)
         {
+            bool valid = false;
             try
             {
                 // The description is always fetched over plain HTTP on port 4004, whatever the
                 // HTTPS setting. A download or parse error ends in the catch and reports false.
-                XDocument root = XDocument.Parse(new System.Net.WebClient().DownloadString("http://" + ipAddress + ":4004/gen-desc.xml"));
+                XDocument root;
+                using (System.Net.WebClient webClient = new System.Net.WebClient())
+                {
+                    root = XDocument.Parse(webClient.DownloadString("http://" + ipAddress + ":4004/gen-desc.xml"));
+                }
                 string ns = root.Root.GetDefaultNamespace().NamespaceName;
                 XElement device = root.Descendants(XName.Get(DEVICE_ENTRY_NAME, ns)).FirstOrDefault();
                 if (device != null)
@@ -250,10 +259,7 @@ namespace ENetClient.Communication
                         if (NEW_ENETBOX_NAME.Equals(name.Value) || ENETBOX_NAME.Equals(name.Value))
                         {
                             XElement manufacturer = device.Descendants(XName.Get(MANUFACTURER_ENTRY_NAME, ns)).FirstOrDefault();
-                            // Every path calls the listener exactly once, either here or at the
-                            // end.
-                            checkedListener((manufacturer != null) && MANUFACTURER_NAME.Equals(manufacturer.Value));
-                            return;
+                            valid = (manufacturer != null) && MANUFACTURER_NAME.Equals(manufacturer.Value);
                         }
                     }
                 }
@@ -262,7 +268,8 @@ namespace ENetClient.Communication
             {
                 // ignore: not existing or not reachable...
             }
-            checkedListener(false);
+            // Every path calls the listener exactly once, outside the try.
+            checkedListener(valid);
         }
     }
 }

@@ -53,6 +53,11 @@ namespace ENetClient.Communication
                 {
                     // The same port is used for listening and as the broadcast target.
                     m_udpClient = new UdpClient(PORT);
+                    if (m_listenerThread != Thread.CurrentThread)
+                    {
+                        // stopped before the client was bound: the finally closes it
+                        return;
+                    }
                     m_udpClient.MulticastLoopback = false;
                     m_udpClient.EnableBroadcast = true;
                     IPEndPoint fromEndpoint = new IPEndPoint(IPAddress.Any, PORT);
@@ -142,11 +147,17 @@ namespace ENetClient.Communication
                     // ignore: application is exiting
                     return;
                 }
+                catch (SocketException e)
+                {
+                    // no network to send to: the listener goes on, the search sends no more
+                    LOG.LogWarning("Can't send TKS IP gatway search: " + e.Message);
+                    return;
+                }
                 finally
                 {
                     try
                     {
-                        socket.Disconnect(false);
+                        socket.Close();
                     }
                     catch (Exception e)
                     {
@@ -211,6 +222,7 @@ namespace ENetClient.Communication
             {
                 webClient.DownloadStringCompleted += new DownloadStringCompletedEventHandler((sender, e) =>
                 {
+                    webClient.Dispose();
                     if (e.Error != null || e.Cancelled)
                     {
                         checkedListener(false);

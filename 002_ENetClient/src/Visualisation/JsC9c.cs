@@ -228,14 +228,15 @@ namespace ENetClient.Visualisation
           LOG.LogWarning("File is not located on removable drive: " + fileName + ", drive: " + rootDirectory);
           return false;
         }
-        FileStream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough | FileOptions.SequentialScan);
-        // Invalid base64 throws here and is reported as false. The file has already been created
-        // or truncated by this point.
-        byte[] fileBytes = Convert.FromBase64String(data);
-        fileStream.Write(fileBytes, 0, fileBytes.Length);
-        // make sure file is flushed with windows "force unit access" for USB sticks bug
-        fileStream.Flush();
-        fileStream.Close();
+        using (FileStream fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough | FileOptions.SequentialScan))
+        {
+          // Invalid base64 throws here and is reported as false. The file has already been created
+          // or truncated by this point, and is closed again.
+          byte[] fileBytes = Convert.FromBase64String(data);
+          fileStream.Write(fileBytes, 0, fileBytes.Length);
+          // make sure file is flushed with windows "force unit access" for USB sticks bug
+          fileStream.Flush();
+        }
         // The caller is blocked for SAVE_WAIT_TIME after the close, and true is returned only once
         // that wait has ended.
         Thread.Sleep(SAVE_WAIT_TIME);
@@ -307,8 +308,8 @@ namespace ENetClient.Visualisation
         }
       }
 
-      // If no drive matched, data stays null and the callback still fires. Concatenating null
-      // yields an empty string, so the page receives onFileLoaded("").
+      // If no drive matched or the read fails, data stays null and the callback still fires.
+      // Concatenating null yields an empty string, so the page receives onFileLoaded("").
       string data = null;
       if (foundDrive)
       {
@@ -326,7 +327,6 @@ namespace ENetClient.Visualisation
         catch (Exception ex)
         {
           LOG.LogWarning("Exception occurred while reading file: " + fileName + ", from: " + rootDirectory + ", exception: " + ex);
-          return;
         }
       }
       else
@@ -350,10 +350,10 @@ namespace ENetClient.Visualisation
       saveFileDialog.Title = title;
       saveFileDialog.Filter = filter;
       saveFileDialog.FileName = defaultFileName;
-      saveFileDialog.ShowDialog();
+      bool? chosen = saveFileDialog.ShowDialog();
 
-      // An empty file name counts as nothing chosen, and false is returned.
-      if (string.IsNullOrEmpty(saveFileDialog.FileName))
+      // A cancelled dialog or an empty file name counts as nothing chosen, and false is returned.
+      if (chosen != true || string.IsNullOrEmpty(saveFileDialog.FileName))
       {
         return false;
       }
@@ -362,12 +362,13 @@ namespace ENetClient.Visualisation
 
       try
       {
-        FileStream fileStream = new FileStream(defaultFileName, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough | FileOptions.SequentialScan);
-        byte[] fileBytes = Convert.FromBase64String(data);
-        fileStream.Write(fileBytes, 0, fileBytes.Length);
-        // make sure file is flushed with windows "force unit access" for USB sticks bug
-        fileStream.Flush();
-        fileStream.Close();
+        using (FileStream fileStream = new FileStream(defaultFileName, FileMode.Create, FileAccess.Write, FileShare.None, 65536, FileOptions.WriteThrough | FileOptions.SequentialScan))
+        {
+          byte[] fileBytes = Convert.FromBase64String(data);
+          fileStream.Write(fileBytes, 0, fileBytes.Length);
+          // make sure file is flushed with windows "force unit access" for USB sticks bug
+          fileStream.Flush();
+        }
         // The caller is blocked for SAVE_WAIT_TIME after the close, and true is returned only once
         // that wait has ended.
         Thread.Sleep(SAVE_WAIT_TIME);
@@ -571,12 +572,21 @@ namespace ENetClient.Visualisation
       new Thread(delegate ()
       {
         // Empty strings are passed to the host as null. A non-empty string is parsed as an IP
-        // address.
-        bool result = HostManager.GetHost().SetNetConfiguration(networkInterfaceID,
-                                                                 string.IsNullOrEmpty(ipAddress) ? null : IPAddress.Parse(ipAddress),
-                                                                 string.IsNullOrEmpty(subnetMask) ? null : IPAddress.Parse(subnetMask),
-                                                                 string.IsNullOrEmpty(gateway) ? null : IPAddress.Parse(gateway),
-                                                                 string.IsNullOrEmpty(dns) ? null : IPAddress.Parse(dns));
+        // address; one that is none, like any other failure, gives false.
+        bool result;
+        try
+        {
+          result = HostManager.GetHost().SetNetConfiguration(networkInterfaceID,
+                                                             string.IsNullOrEmpty(ipAddress) ? null : IPAddress.Parse(ipAddress),
+                                                             string.IsNullOrEmpty(subnetMask) ? null : IPAddress.Parse(subnetMask),
+                                                             string.IsNullOrEmpty(gateway) ? null : IPAddress.Parse(gateway),
+                                                             string.IsNullOrEmpty(dns) ? null : IPAddress.Parse(dns));
+        }
+        catch (Exception ex)
+        {
+          LOG.LogWarning("Exception occurred while setting net configuration: " + ex);
+          result = false;
+        }
         // onNetConfigurationSet() might not be available when the java coded is executed
         // so execute this in separate thread instead of sparking a infinite loop in js
         // code (which can crash the task manager on windows)
@@ -619,8 +629,11 @@ namespace ENetClient.Visualisation
         {
           // The ping waits at most 10,000 ms. Any status other than Success, and any exception, is
           // reported as -1. Otherwise the round trip time is reported in milliseconds.
-          PingReply reply = new Ping().Send(target, 10000);
-          time = (reply.Status == IPStatus.Success) ? (int)reply.RoundtripTime : -1;
+          using (Ping ping = new Ping())
+          {
+            PingReply reply = ping.Send(target, 10000);
+            time = (reply.Status == IPStatus.Success) ? (int)reply.RoundtripTime : -1;
+          }
         }
         catch (Exception)
         {
@@ -801,7 +814,8 @@ namespace ENetClient.Visualisation
       {
         // The plugin with ID "1-6" is sent EXIT before the gateway search. The flag records that
         // this happened, so stopDiscoveringData sends START only when this method stopped it.
-        PluginInstance pluginInstance = PluginManager.GetPluginByID("1-6").GetFirstInstance();
+        Plugin plugin = PluginManager.GetPluginByID("1-6");
+        PluginInstance pluginInstance = plugin == null ? null : plugin.GetFirstInstance();
         if (pluginInstance != null)
         {
           pluginInstance.ReceiveBroadcast("1-6", "EXIT");
@@ -855,7 +869,8 @@ namespace ENetClient.Visualisation
         if (m_stoppedWhileDiscoveringTKSC)
         {
           m_stoppedWhileDiscoveringTKSC = false;
-          PluginInstance pluginInstance = PluginManager.GetPluginByID("1-6").GetFirstInstance();
+          Plugin plugin = PluginManager.GetPluginByID("1-6");
+          PluginInstance pluginInstance = plugin == null ? null : plugin.GetFirstInstance();
           if (pluginInstance != null)
           {
             pluginInstance.ReceiveBroadcast("1-6", "START");
@@ -963,7 +978,8 @@ namespace ENetClient.Visualisation
         {
           // The plugin "1-6" is sent EXIT before installing. It is sent START again only on a
           // verified install, so on any failure it stays stopped.
-          PluginInstance pluginInstance = PluginManager.GetPluginByID("1-6").GetFirstInstance();
+          Plugin plugin = PluginManager.GetPluginByID("1-6");
+          PluginInstance pluginInstance = plugin == null ? null : plugin.GetFirstInstance();
           if (pluginInstance != null)
           {
             pluginInstance.ReceiveBroadcast("1-6", "EXIT");
@@ -1028,6 +1044,7 @@ namespace ENetClient.Visualisation
         // The key's default value holds the registered path. Only its directory is kept, and the
         // expected file name is joined to it before checking that the file exists.
         String tkscPath = (String)key.GetValue("");
+        key.Close();
         tkscPath = Path.Combine(Path.GetDirectoryName(tkscPath), TKSC_FILE_NAME);
         return tkscPath != null && File.Exists(tkscPath);
       }

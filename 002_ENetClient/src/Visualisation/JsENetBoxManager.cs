@@ -87,8 +87,11 @@ namespace ENetClient.Visualisation
         public string readMacNumber(string ipAddress)
         {
             try {
-                WebClient webClient = new WebClient();
-                string deviceDescriptorXMLString = webClient.DownloadString("http://" + ipAddress + ":4004/gen-desc.xml");
+                string deviceDescriptorXMLString;
+                using (WebClient webClient = new WebClient())
+                {
+                    deviceDescriptorXMLString = webClient.DownloadString("http://" + ipAddress + ":4004/gen-desc.xml");
+                }
 
                 XDocument deviceDescriptor = XDocument.Parse(deviceDescriptorXMLString);
                 // Element lookups must use the document's default namespace; plain local names

@@ -84,7 +84,7 @@ namespace ENetClient.Visualisation {
             s.Locale = Configuration.GetInstance().GetLanguage();
             s.MultiThreadedMessageLoop = true;
             s.SingleProcess = false;
-            s.IgnoreCertificateErrors = true;
+            s.IgnoreCertificateErrors = false;
 
             CefRuntime.Initialize(new CefMainArgs(System.Environment.GetCommandLineArgs()), s, new App(), IntPtr.Zero);
 
@@ -121,7 +121,7 @@ namespace ENetClient.Visualisation {
 
             CefBrowserSettings browserSettings = new CefBrowserSettings();
             browserSettings.WebSecurity = CefState.Disabled;
-            browserSettings.UniversalAccessFromFileUrls = CefState.Enabled;
+            browserSettings.UniversalAccessFromFileUrls = CefState.Disabled;
 
             m_overridingEnabled = true;
 
@@ -214,6 +214,14 @@ namespace ENetClient.Visualisation {
             return changed;
         }
 
+        /// <summary>
+        /// Whether the URL is one of the client's own pages (127.0.0.1) or the eNetBox's.
+        /// </summary>
+        private bool IsOwnURL(string url) {
+            Uri uri;
+            return Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Host == "127.0.0.1" || uri.Host == m_eNetBoxIPAddress);
+        }
+
         public JsPluginManager GetJSPluginManager() {
             return m_jsPluginManager;
         }
@@ -302,6 +310,10 @@ namespace ENetClient.Visualisation {
                 object[] msg = ((List<object>)fastJSON.JSON.Instance.Parse(message.Name)).ToArray();
 
                 int processId = (int)((long)msg[0]);
+                if (!WebBrowser.GetInstance().IsOwnURL(browser.GetMainFrame().Url)) {
+                    LOG.LogError("Call from a page that is neither the client's nor the eNetBox's refused: " + browser.GetMainFrame().Url);
+                    return false;
+                }
                 System.IO.StreamWriter writer;
                 if (!m_pipeWriters.TryGetValue(processId, out writer)) {
                     System.IO.Pipes.NamedPipeClientStream pipeStream = new System.IO.Pipes.NamedPipeClientStream("ENetClientRendererPipe_" + processId);
@@ -313,6 +325,7 @@ namespace ENetClient.Visualisation {
                         m_pipeWriters[processId] = writer;
                         LOG.LogInfo("Connected to renderer pipe");
                     } catch (TimeoutException) {
+                        pipeStream.Dispose();
                         LOG.LogError("Can't connect to renderer pipe!");
                         return false;
                     }
@@ -370,7 +383,7 @@ namespace ENetClient.Visualisation {
                 int count = parameterInfos.Length;
                 object[] r = new object[count];
                 for (int j = 0; j < count; j++) {
-                    if (arguments[j] != null) {
+                    if (j < arguments.Length && arguments[j] != null) {
                         Type t = parameterInfos[j].ParameterType;
                         try {
                             switch (Type.GetTypeCode(t)) {
@@ -450,10 +463,10 @@ namespace ENetClient.Visualisation {
             }
 
             protected override bool ReadResponse(System.IO.Stream response, int bytesToRead, out int bytesRead, CefCallback callback) {
-                response.Write(m_data, m_offset, bytesToRead);
-                bytesRead = bytesToRead;
-                m_offset += bytesToRead;
-                return true;
+                bytesRead = Math.Min(bytesToRead, m_data.Length - m_offset);
+                response.Write(m_data, m_offset, bytesRead);
+                m_offset += bytesRead;
+                return bytesRead > 0;
             }
 
             protected override bool CanGetCookie(CefCookie cookie) {
@@ -679,12 +692,15 @@ namespace ENetClient.Visualisation {
 
             protected override void OnProtocolExecution(CefBrowser browser, string url, out bool allowOSExecution) {
                 LOG.LogDebug("---> OnProtocolExecution: url = " + url);
-                allowOSExecution = true;
+                allowOSExecution = false;
             }
 
             protected override bool OnCertificateError(CefBrowser browser, CefErrorCode certError, string requestUrl, CefSslInfo sslInfo, CefRequestCallback callback) {
                 LOG.LogWarning("CEF has detected an certificate error, code: " + certError + ", requested url: " + requestUrl);
-                callback.Continue(true);
+                // only the eNetBox's own certificate is accepted, by the same CN and dates as the client's other connections
+                CefX509Certificate certificate = sslInfo.GetX509Certificate();
+                DateTime now = DateTime.Now;
+                callback.Continue(certificate != null && CERTIFICATE_CN.Equals(certificate.GetSubject().CommonName) && certificate.GetValidStart() <= now && certificate.GetValidExpiry() >= now);
                 return true;
             }
 

@@ -9,8 +9,8 @@ using ENetClient.Logging;
 namespace ENetClient.Communication.MDns
 {
     /// <summary>
-    /// Wraps one MulticastService; only the first StartServiceQuery creates it, and
-    /// StopServiceQuery stops it without clearing it, so later starts return early.
+    /// Wraps one MulticastService; StartServiceQuery creates it, repeated starts return early
+    /// until StopServiceQuery stops and clears it.
     /// </summary>
     class MDnsClient
     {
@@ -123,6 +123,7 @@ namespace ENetClient.Communication.MDns
             if (m_mdns != null)
             {
                 m_mdns.Stop();
+                m_mdns = null;
             }
         }
     }
