@@ -100,5 +100,49 @@ namespace ENetClient.Tests
                 server.Stop();
             }
         }
+
+        [Fact]
+        public void AServerStartsWithANegativeConnectionLimit()
+        {
+            Server server = new Server();
+            server.Start(0, -1);
+            server.Stop();
+        }
+
+        [Theory]
+        [InlineData("Transfer-Encoding: chunked\r\n\r\n5\r\nHel", "lo\r\n0\r\n\r\n", "Hello")]
+        [InlineData("transfer-encoding: chunked\r\n\r\n5\r\nHello\r\n0\r\n\r\n", "", "Hello")]
+        [InlineData("Content-Length: 7\r\n\r\n\r\nHello", "", "\r\nHello")]
+        public void AResponseBodyComesBackWhole(string first, string second, string body)
+        {
+            TcpListener box = new TcpListener(IPAddress.Loopback, 0);
+            box.Start();
+            Client client = new Client();
+            try
+            {
+                client.Connect("127.0.0.1", ((IPEndPoint)box.LocalEndpoint).Port);
+                using (TcpClient peer = box.AcceptTcpClient())
+                {
+                    byte[] head = Encoding.UTF8.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\n" + first);
+                    peer.GetStream().Write(head, 0, head.Length);
+                    Thread.Sleep(200);
+                    peer.GetStream().Write(Encoding.UTF8.GetBytes(second), 0, second.Length);
+                    Assert.True(client.Answered.WaitOne(5000), "no answer; client: " + client.Error);
+                }
+                Assert.Equal(body, Encoding.UTF8.GetString(client.Data[""].GetContent()));
+            }
+            finally
+            {
+                box.Stop();
+            }
+        }
+
+        [Fact]
+        public void FormattedPropertiesKeepEachHeaderOnce()
+        {
+            IDictionary<string, string> properties = new Dictionary<string, string> { { "content-type", "text/plain" } };
+            HTTPAttributeManager.FormatProperties(properties);
+            Assert.Equal("Content-Type: text/plain\r\n\r\n", Encoding.UTF8.GetString(HTTPAttributeManager.ToBytes(properties)));
+        }
     }
 }

@@ -18,7 +18,7 @@ namespace ENetClient.Communication.Http
         /// Set by Connect and cleared by the reader thread, so Connect can wait until that thread
         /// has run.
         /// </summary>
-        private bool m_starting;
+        private volatile bool m_starting;
 
         private class InputProcessor : AbstractInputProcessor
         {

@@ -67,7 +67,7 @@ namespace ENetClient.Communication.Http
                 {
                 }
                 // Gives back the slot taken in OnTCPConnected when the connection closes.
-                m_server.m_connectionCounter++;
+                System.Threading.Interlocked.Increment(ref m_server.m_connectionCounter);
             }
 
             public override bool IsConnectionOpen()
@@ -136,15 +136,26 @@ namespace ENetClient.Communication.Http
             m_tcpListener = new TcpListener(m_bindAll ? IPAddress.Any : IPAddress.Loopback, port);
             // The same value is also the listener's backlog; zero or less gives the default
             // backlog.
-            m_tcpListener.Start(maxSimultaneousConnections);
+            m_tcpListener.Start((maxSimultaneousConnections <= 0) ? (int)SocketOptionName.MaxConnections : maxSimultaneousConnections);
+            TcpListener tcpListener = m_tcpListener;
             m_listenerThread = new System.Threading.Thread(new System.Threading.ThreadStart(delegate ()
             {
-                // Ends only when m_listenerThread becomes null; Stop only clears m_tcpListener.
-                while (m_listenerThread != null)
+                // Ends when Stop stops this listener: a blocked accept then throws a
+                // SocketException, a later one an InvalidOperationException.
+                try
                 {
-                    OnTCPConnected(m_tcpListener.AcceptTcpClient());
+                    while (m_listenerThread != null)
+                    {
+                        OnTCPConnected(tcpListener.AcceptTcpClient());
+                    }
+                    tcpListener.Stop();
                 }
-                m_tcpListener.Stop();
+                catch (SocketException)
+                {
+                }
+                catch (InvalidOperationException)
+                {
+                }
             }
             ));
             m_listenerThread.Name = LISTENER_THREAD_NAME;
@@ -155,10 +166,9 @@ namespace ENetClient.Communication.Http
 
         private void OnTCPConnected(TcpClient tcpClient)
         {
-            // Unsynchronized; it is decremented on the listener thread and incremented on the
-            // reader threads.
-            m_connectionCounter--;
-            int maxSimultaneousConnections = m_connectionCounter;
+            // Decremented on the listener thread and incremented on the reader threads, so both go
+            // through Interlocked.
+            int maxSimultaneousConnections = System.Threading.Interlocked.Decrement(ref m_connectionCounter);
             AbstractInputProcessor inputProcessor = null;
             try
             {

@@ -18,6 +18,7 @@ namespace ENetClient.Communication.Http
                     if (!formattedKey.Equals(key))
                     {
                         (properties)[formattedKey] = pair.Value;
+                        properties.Remove(key);
                     }
                 }
             }
@@ -101,6 +102,10 @@ namespace ENetClient.Communication.Http
             if (HTTPAttribute.CONNECTION.GetAttribute().Equals(key, System.StringComparison.InvariantCultureIgnoreCase))
             {
                 return HTTPAttribute.CONNECTION.GetAttribute();
+            }
+            if (HTTPAttribute.TRANSFER_ENCODING.GetAttribute().Equals(key, System.StringComparison.InvariantCultureIgnoreCase))
+            {
+                return HTTPAttribute.TRANSFER_ENCODING.GetAttribute();
             }
             return key;
         }

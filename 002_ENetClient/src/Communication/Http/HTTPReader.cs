@@ -124,7 +124,7 @@ namespace ENetClient.Communication.Http
                                         this.m_state = HTTPReader.State.PROCESSING_BODY;
                                     }
                                 }
-                                if (line != null && line.Length == 0)
+                                if (this.m_hasChunk && line != null && line.Length == 0)
                                 {
                                     this.m_byteBuffer.RemoveAnteriorBytes(2);
                                     this.m_remainingBytesToRead -= 2;
@@ -202,7 +202,7 @@ namespace ENetClient.Communication.Http
                                 this.FinalizeBodyProcessing();
                             }
                         }
-                        if (this.m_hasChunk)
+                        if (this.m_hasChunk && this.m_byteBuffer.HasBytes())
                         {
                             loop = true;
                         }

@@ -161,11 +161,12 @@ namespace ENetClient.Communication.Http.Element
                                 // non-numeric code raises FormatException, rewrapped as
                                 // ArgumentException. An out-of-range number raises
                                 // OverflowException, which is not caught here.
-                                m_status = HTTPHeaderStatus.Parse(Int32.Parse(code));
-                                if (m_status == null)
+                                HTTPHeaderStatus status = HTTPHeaderStatus.Parse(Int32.Parse(code));
+                                if (status == null)
                                 {
                                     throw new ArgumentException(STR_CANT_PARSE_HEADER + header);
                                 }
+                                m_status = status;
                             }
                             catch(FormatException e)
                             {
@@ -178,11 +179,12 @@ namespace ENetClient.Communication.Http.Element
 
                             try
                             {
-                                m_status = HTTPHeaderStatus.Parse(Int32.Parse(code));
-                                if (m_status == null)
+                                HTTPHeaderStatus status = HTTPHeaderStatus.Parse(Int32.Parse(code));
+                                if (status == null)
                                 {
                                     throw new ArgumentException(STR_CANT_PARSE_HEADER + header);
                                 }
+                                m_status = status;
 
                                 // The received reason phrase is kept as the alternative text, so
                                 // GetStatusText returns it rather than the default for the code,

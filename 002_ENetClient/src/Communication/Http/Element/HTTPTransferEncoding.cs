@@ -9,7 +9,7 @@ namespace ENetClient.Communication.Http.Element {
         public static HTTPTransferEncoding COMPRESS = new HTTPTransferEncoding("compress");
         public static HTTPTransferEncoding DEFLATE = new HTTPTransferEncoding("deflate");
         public static HTTPTransferEncoding GZIP = new HTTPTransferEncoding("gzip");
-        public static HTTPTransferEncoding IDENTITY = new HTTPTransferEncoding("itentity");
+        public static HTTPTransferEncoding IDENTITY = new HTTPTransferEncoding("identity");
 
         private string m_type;
 
