@@ -1,8 +1,12 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using ENetClient.Logging;
 using ENetClient.Plugins;
 using ENetClient.Settings;
+using ENetClient.Visualisation;
 using hs_client_framework;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
@@ -81,6 +85,34 @@ namespace ENetClient.Tests
             Assert.Equal(day, PluginManager.GetArchive(week, 1));
             Assert.Equal(hour, PluginManager.GetArchive(week, 0));
             Assert.NotEqual(day, PluginManager.GetArchive(PluginManager.GetArchive("archive-b"), 1));
+        }
+
+        [Fact]
+        public void ValueUpdatesReachThePageInTheOrderTheyWereMade()
+        {
+            JsPluginManager manager = new JsPluginManager(new Xilium.CefGlue.WindowsForms.CefWebBrowser().Browser);
+            string[] expected = Enumerable.Range(0, 100).Select(i => "if (typeof pluginManager.onENetValueSet !== 'undefined') { pluginManager.onENetValueSet(\"mapping\", " + i + "); }").ToArray();
+            TextWriter output = Console.Out;
+            StringWriter scripts = new StringWriter();
+            Console.SetOut(scripts);
+            string[] lines = null;
+            try
+            {
+                for (int i = 0; i < expected.Length; i++)
+                    manager.setENetValue("mapping", i);
+                for (int wait = 0; wait < 100 && (lines == null || lines.Length < expected.Length); wait++)
+                {
+                    Thread.Sleep(100);
+                    // The console writer locks itself while a script is written.
+                    lock (Console.Out)
+                        lines = scripts.ToString().Split('\n').Where(line => line.Contains("onENetValueSet")).Select(line => line.TrimEnd('\r')).ToArray();
+                }
+            }
+            finally
+            {
+                Console.SetOut(output);
+            }
+            Assert.Equal(expected, lines);
         }
     }
 }

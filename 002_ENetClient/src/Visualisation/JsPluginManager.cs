@@ -11,7 +11,8 @@ namespace ENetClient.Visualisation
     /// <summary>
     /// Bridge between the web interface and native plugins. Calls toward plugins go straight to the
     /// plugin manager; calls toward the page run script on a new background thread each, so the
-    /// caller never waits and the threads do not keep the process alive.
+    /// caller never waits and the threads do not keep the process alive; value updates wait for
+    /// each other, so they keep their order.
     /// </summary>
     public class JsPluginManager : AbstractWebGUIInterface
     {
@@ -35,6 +36,12 @@ namespace ENetClient.Visualisation
         private const string REQUEST_ENET_ARCHIVE_THREAD_NAME = "Request e-Net Archive";
 
         private Xilium.CefGlue.CefBrowser m_webBrowser;
+
+        /// <summary>
+        /// The thread of the last value update (set or toggle): the next one waits for it, so the
+        /// page gets the updates in the order they were made.
+        /// </summary>
+        private System.Threading.Thread m_valueThread;
 
         public JsPluginManager(Xilium.CefGlue.CefBrowser webBrowser) : base()
         {
@@ -139,20 +146,30 @@ namespace ENetClient.Visualisation
 
         public void setENetValue(string mappingUUID, double value)
         {
-            new System.Threading.Thread(() => {
+            System.Threading.Thread previous = null;
+            System.Threading.Thread thread = new System.Threading.Thread(() => {
+                if (previous != null) previous.Join();
+                previous = null; // so that finished updates are not held in a chain
                 // Invariant culture keeps the decimal point a dot; a comma-decimal culture would
                 // write 1,5 and split it into two arguments.
                 m_webBrowser.GetMainFrame().ExecuteJavaScript("if (typeof pluginManager.onENetValueSet !== 'undefined') { pluginManager.onENetValueSet(" + ToJsString(mappingUUID) + ", " + value.ToString(CultureInfo.InvariantCulture) + "); }", "JsPluginManager.setENetValue", 0);
             })
-            { Name = SET_ENET_VALUE_THREAD_NAME, IsBackground = true }.Start();
+            { Name = SET_ENET_VALUE_THREAD_NAME, IsBackground = true };
+            previous = System.Threading.Interlocked.Exchange(ref m_valueThread, thread);
+            thread.Start();
         }
 
         public void toggleENetValue(string mappingUUID, double value)
         {
-            new System.Threading.Thread(() => {
+            System.Threading.Thread previous = null;
+            System.Threading.Thread thread = new System.Threading.Thread(() => {
+                if (previous != null) previous.Join();
+                previous = null;
                 m_webBrowser.GetMainFrame().ExecuteJavaScript("if (typeof pluginManager.onENetValueToggle !== 'undefined') { pluginManager.onENetValueToggle(" + ToJsString(mappingUUID) + ", " + value.ToString(CultureInfo.InvariantCulture) + "); }", "JsPluginManager.toggleENetValue", 0);
             })
-            { Name = TOGGLE_ENET_VALUE_THREAD_NAME, IsBackground = true }.Start();
+            { Name = TOGGLE_ENET_VALUE_THREAD_NAME, IsBackground = true };
+            previous = System.Threading.Interlocked.Exchange(ref m_valueThread, thread);
+            thread.Start();
         }
 
         public void registerENetEvent(string mappingUUID)
