@@ -43,9 +43,9 @@ namespace ENetClient.Plugins
                             var v1 = from e in xml.Elements("class") select (String)e.Attribute("nsclient");
                             this.m_mainClassName = v1.FirstOrDefault();
                             var v2 = from e in xml.Elements("class") select (String)e.Attribute("max_instance_count");
-                            // A missing attribute makes Parse throw, which also skips the master
-                            // id below, because all three share one try block.
-                            this.m_maxInstances = Int32.Parse(v2.FirstOrDefault());
+                            // A missing attribute gives 0; an unparsable one makes Parse throw, which
+                            // also skips the master id below, because all three share one try block.
+                            this.m_maxInstances = Int32.Parse(v2.FirstOrDefault() ?? "0");
                             var v3 = from e in xml.Elements("master") select (String)e.Attribute("id");
                             this.m_masterPluginID = v3.FirstOrDefault();
                         }

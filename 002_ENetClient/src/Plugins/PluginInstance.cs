@@ -266,7 +266,7 @@ namespace ENetClient.Plugins
             m_oldProjectData = projectData;
             m_oldUserData = userData;
             // run new object:
-            if (!m_initialized)
+            if (!m_initialized && m_object != null)
             {
                 LOG.LogInfo("Plug-in object initialization: " + m_uuid + ", ID: " + m_object._id + ", title: " + m_object._title);
             }
@@ -514,6 +514,8 @@ namespace ENetClient.Plugins
                 if (m_configurationMode)
                 {
                     m_showingConfiguration = false;
+                    // Removed first: ShowReal runs again on a position change while showing.
+                    MainForm.GetInstance().GetPluginFrameworkCanvas().LayoutUpdated -= m_layoutHandler;
                     MainForm.GetInstance().GetPluginFrameworkCanvas().LayoutUpdated += m_layoutHandler;
                     // When suppressed or already showing, the plain plug-in host is used.
                     // Otherwise the framework host carries the built-in configuration.
@@ -657,13 +659,13 @@ namespace ENetClient.Plugins
             {
                 return;
             }
-            // Set first so that repeated Dispose calls return at once and Show is refused from now
-            // on.
-            m_disposed = true;
             if (m_showing)
             {
                 Hide();
             }
+            // Set after the hide, which a disposed instance refuses, so that repeated Dispose calls
+            // return at once and Show is refused from now on.
+            m_disposed = true;
             LOG.LogInfo("Disposing plug-in instance: " + m_uuid);
             AbstractParameters parameters = ParametersManager.GetParameters(m_plugin.GetID());
             if (parameters != null)

@@ -25,7 +25,7 @@ namespace ENetClient.Plugins.Parameters
 
         /// <summary>
         /// The inner canvas that last got the layout listener, so repeated resize calls on the same
-        /// canvas do not stack extra LayoutUpdated handlers.
+        /// canvas do not stack extra LayoutUpdated handlers; null once that listener removed itself.
         /// </summary>
         Canvas m_layoutUpdatedListenerRegistered;
 
@@ -222,8 +222,8 @@ namespace ENetClient.Plugins.Parameters
             {
                 Canvas inner = (Canvas)canvas.Children[0];
 
-                // Registers only once per inner canvas and only after it has a child, which is
-                // cast to Image.
+                // Registers only while this inner canvas has no listener and only after it has a
+                // child, which is cast to Image.
                 if (inner.Children.Count > 0 && m_layoutUpdatedListenerRegistered != inner)
                 {
                     m_layoutUpdatedListenerRegistered = inner;
@@ -260,8 +260,12 @@ namespace ENetClient.Plugins.Parameters
                         else
                         {
                             // Once the image is hidden the handler removes itself, and it is
-                            // registered again on the next call that sees a new inner canvas.
+                            // registered again on the next call, for this inner canvas too.
                             pluginHost.Child.LayoutUpdated -= eventHandler[0];
+                            if (m_layoutUpdatedListenerRegistered == inner)
+                            {
+                                m_layoutUpdatedListenerRegistered = null;
+                            }
                         }
                     };
 

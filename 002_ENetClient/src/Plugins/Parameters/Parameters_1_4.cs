@@ -185,20 +185,20 @@ namespace ENetClient.Plugins.Parameters {
 				if (modType.Equals("#GAS")) {
 					type = "Gas";
 					if (module.TryGetValue("previous.consumption.gas", out value)) {
-		                // The dot is swapped for a comma before parsing with the current culture,
-		                // so "12.5" parses as 12.5 only where the comma is the decimal separator.
+		                // A comma is swapped for a dot before parsing with the invariant culture,
+		                // so "12.5" and "12,5" both parse as 12.5 whatever the current culture.
 		                // A failed parse leaves consumption at 0.
-		                Double.TryParse(value.ToString().Replace(".", ","), out consumption);
+		                Double.TryParse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out consumption);
 		            }
 				} else if (modType.Equals("#WATER")) {
 					type = "Water";
 					if (module.TryGetValue("previous.consumption.water", out value)) {
-		                Double.TryParse(value.ToString().Replace(".", ","), out consumption);
+		                Double.TryParse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out consumption);
 		            }
 				} else if (modType.Equals("#POWER")) {
 					type = "Power";
 					if (module.TryGetValue("previous.consumption.power", out value)) {
-		                Double.TryParse(value.ToString().Replace(".", ","), out consumption);
+		                Double.TryParse(value.ToString().Replace(",", "."), NumberStyles.Float, CultureInfo.InvariantCulture, out consumption);
 		            }
 				} else {
 					continue;
@@ -211,10 +211,9 @@ namespace ENetClient.Plugins.Parameters {
 					DateTime billing_date = DateTime.MaxValue;
 		            if (module.TryGetValue("billing_date", out value)) {
 		                if (long.TryParse(value.ToString(), out long javaDate)) {
-		                    // The stored value is scaled by 10 into 100 ns ticks counted from
-		                    // 0001-01-01. For example, 1,000,000 becomes 10,000,000 ticks, which
-		                    // is one second after that origin.
-		                    billing_date = new DateTime(javaDate*10);
+		                    // The stored value is milliseconds since 1970-01-01, as the page's other
+		                    // times. For example, 86,400,000 becomes 1970-01-02.
+		                    billing_date = new DateTime(1970, 1, 1) + TimeSpan.FromMilliseconds(javaDate);
 		                }
 		            }
 					var lowerThreshold = 0.0;

@@ -306,9 +306,9 @@ namespace ENetClient.Plugins.Parameters
                                         pluginInstance.ShowReal()));
                             }
                             // The timer removes itself so the next resize starts a new hide/show
-                            // cycle.
+                            // cycle (a dispose may have removed it already).
                             lock (m_timers) {
-                                m_timers[pluginInstance].Enabled = false; // stop waiting
+                                ((System.Timers.Timer)sender).Enabled = false; // stop waiting
                                 m_timers.Remove(pluginInstance);
                             }
                         };
@@ -336,7 +336,11 @@ namespace ENetClient.Plugins.Parameters
                 LOG.LogInfo("TKS-C visible received: " + value);
                 // Ignored while a resize timer is pending, because that timer will show the
                 // instance itself.
-                if (!m_timers.ContainsKey(pluginInstance)) {
+                bool resizing;
+                lock (m_timers) {
+                    resizing = m_timers.ContainsKey(pluginInstance);
+                }
+                if (!resizing) {
                     // Throws FormatException unless the value is "true" or "false".
                     if (!Boolean.Parse(value) && pluginInstance.IsShowing()) {
                         MainForm.GetInstance().Invoke((MainForm.ShowHideReal)(() => pluginInstance.ShowReal()));
@@ -420,6 +424,7 @@ namespace ENetClient.Plugins.Parameters
             }
 			
             var tkComPath = (String) tkComKey.GetValue("");
+            tkComKey.Close();
 			
             if (tkComPath == null) {
                 return false;

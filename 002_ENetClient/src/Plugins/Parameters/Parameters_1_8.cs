@@ -43,7 +43,8 @@ namespace ENetClient.Plugins.Parameters
 
       try
       {
-        List<IDictionary<string, object>> playlists = new List<IDictionary<string, object>>();
+        // Lists of objects, as CreateUserData reads them (and as the page's JSON comes back).
+        List<object> playlists = new List<object>();
 
         // The data is parsed a second time here, independently of the base parse.
         IEnumerable<XElement> playlistsElements = XElement.Load(XmlReader.Create(new MemoryStream(data))).Elements("playlists");
@@ -54,7 +55,7 @@ namespace ENetClient.Plugins.Parameters
           {
             IDictionary<string, object> playlist = new Dictionary<string, object>();
 
-            List<IDictionary<string, object>> playlistItems = new List<IDictionary<string, object>>();
+            List<object> playlistItems = new List<object>();
             IEnumerable<XElement> serviceSubElements = playlistElement.Elements("item");
             foreach(XElement serviceSubElement in serviceSubElements)
             {

@@ -41,7 +41,8 @@ namespace ENetClient.Plugins.Parameters
 
       try
       {
-        List<IDictionary<string, object>> devices = new List<IDictionary<string, object>>();
+        // A list of objects, as CreateUserData reads it (and as the page's JSON comes back).
+        List<object> devices = new List<object>();
 
         IEnumerable<XElement> deviceListElements = XElement.Load(XmlReader.Create(new MemoryStream(data))).Elements("devicelist");
         foreach(XElement deviceListElement in deviceListElements)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 /// <summary>
@@ -127,14 +128,15 @@ namespace ENetClient.Plugins.Parameters
         scaleObject = 1.0;
       }
       double scale;
-      // The scale is parsed from its text form, so it may arrive as a double or a string. Text
-      // that cannot be parsed also gives 1.0.
-      if(!Double.TryParse(scaleObject.ToString(), out scale))
+      // The scale is parsed from its text form (with a decimal point), so it may arrive as a double
+      // or a string. Text that cannot be parsed also gives 1.0.
+      if(!Double.TryParse(Convert.ToString(scaleObject, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out scale))
       {
         scale = 1.0;
       }
 
-      return Encoding.UTF8.GetBytes((string)url + " " + scale);
+      // Written with a decimal point, as BrowserQuadContent reads it.
+      return Encoding.UTF8.GetBytes((string)url + " " + scale.ToString(CultureInfo.InvariantCulture));
     }
   }
 }

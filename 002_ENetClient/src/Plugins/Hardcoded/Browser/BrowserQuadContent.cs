@@ -1,6 +1,7 @@
 using fastJSON;
 using hs_client_framework;
 using System;
+using System.Globalization;
 using System.Text;
 using System.Windows.Controls;
 using System.Windows.Forms.Integration;
@@ -23,6 +24,8 @@ namespace ENetClient.Plugins.Hardcoded.Browser
 
         private ClientBrowser m_browser;
 
+        private WindowsFormsHost m_host;
+
         private WebBrowser.FocusHandler m_focusHandler;
 
         public BrowserQuadContent()
@@ -40,8 +43,8 @@ namespace ENetClient.Plugins.Hardcoded.Browser
         }
 
         /// <summary>
-        /// Project data is UTF-8 text "url [scale]"; a missing or unparsable scale falls back to
-        /// 1.0, and with no space the whole text is the URL.
+        /// Project data is UTF-8 text "url [scale]", the scale with a decimal point; a missing or
+        /// unparsable scale falls back to 1.0, and with no space the whole text is the URL.
         /// </summary>
         public void onProjectData(byte[] _data)
         {
@@ -50,7 +53,7 @@ namespace ENetClient.Plugins.Hardcoded.Browser
             m_scale = 1.0;
             if (dataParts.Length > 1)
             {
-                if (!double.TryParse(dataParts[1], out m_scale))
+                if (!double.TryParse(dataParts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out m_scale))
                     m_scale = 1.0;
             }
         }
@@ -88,6 +91,7 @@ namespace ENetClient.Plugins.Hardcoded.Browser
             Canvas.SetTop(host, 40);
             host.Height = 480;
             m_display.Children.Add(host);
+            m_host = host;
 
             // The shared browser's focus event is used to hand focus back to this browser; clear
             // removes the handler again.
@@ -106,7 +110,7 @@ namespace ENetClient.Plugins.Hardcoded.Browser
 
         /// <summary>
         /// Undoes show: unhooks focus, hides the plugin keyboard, removes the host and frees the
-        /// browser.
+        /// browser and the host.
         /// </summary>
         public void clear()
         {
@@ -117,6 +121,8 @@ namespace ENetClient.Plugins.Hardcoded.Browser
             m_display.Children.Clear();
             m_browser.Dispose();
             m_browser = null;
+            m_host.Dispose();
+            m_host = null;
         }
 
         public void onBroadcast(string _key, string _value)
