@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -72,6 +73,35 @@ namespace ENetClient.Tests
                 Assert.Equal(3, files.Length);
                 Assert.All(files, f => Assert.StartsWith("test_", Path.GetFileName(f)));
                 Assert.Equal(messages.Skip(3), files.SelectMany(File.ReadAllLines));
+            }
+        }
+
+        [Fact]
+        public void TheFileConsumerGoesOnInANewFileWhenTheNextOneCannotBeCreated()
+        {
+            using (ConfigurationFolder folder = new ConfigurationFolder("<entry key=\"log.path\" value=\"logs\" />"))
+            {
+                string logs = Directory.CreateDirectory(Path.Combine(folder.Path, "logs")).FullName;
+                // Another writer holds the names the second file can get over the next seconds.
+                DateTime now = DateTime.Now;
+                FileStream[] held = Enumerable.Range(0, 10).Select(s => File.Open(Path.Combine(logs, "test_" + now.AddSeconds(s).ToString("yyyy-MM-dd-HH-mm-ss") + "_1_client.log"), FileMode.Create, FileAccess.Write, FileShare.None)).ToArray();
+                FileMessageConsumer consumer = new FileMessageConsumer("test", 150L);
+                try
+                {
+                    foreach (FileStream file in held)
+                    {
+                        file.WriteByte(0);
+                        file.Flush();
+                    }
+                    consumer.Log("first".PadRight(100));
+                    consumer.Log("second".PadRight(100));
+                    consumer.Log("third");
+                }
+                finally
+                {
+                    foreach (FileStream file in held) file.Dispose();
+                }
+                Assert.Equal(new[] { "third" }, File.ReadAllLines(Directory.GetFiles(logs, "test_*_2_client.log").Single()));
             }
         }
     }

@@ -171,6 +171,7 @@ namespace ENetClient.Logging.Consumer
 
                     lock(m_logNames)
                     {
+                        m_logNames.Clear();
                         foreach (string name_ in logNames)
                         {
                             m_logNames.Add(name_);
@@ -196,6 +197,9 @@ namespace ENetClient.Logging.Consumer
                 }
                 catch (IOException)
                 {
+                    // Nothing is written until a later Log call creates a file.
+                    m_fileStream = null;
+                    return;
                 }
 
                 // AutoFlush keeps the on-disk length current, and size pruning reads that length
@@ -227,6 +231,7 @@ namespace ENetClient.Logging.Consumer
                 if (m_fileStream == null)
                 {
                     CreateLogFile(m_name);
+                    if (m_fileStream == null) return;
                 }
 
                 lock(m_fileStream)
@@ -328,6 +333,8 @@ namespace ENetClient.Logging.Consumer
                     m_fileStream = null;
                 }
 
+				// The folder is only created by the first Log call.
+				if (!Directory.Exists(Settings.Configuration.GetInstance().GetLogPath())) return;
 				foreach (string path in Directory.GetFiles(Settings.Configuration.GetInstance().GetLogPath()))
                 {
                     try
