@@ -112,8 +112,9 @@ namespace ENetClient.Monitor
                     // The monitor is found by the same executable name and a command line ending
                     // in " -monitor".
                     String processName = Process.GetCurrentProcess().MainModule.ModuleName;
-                    var searcher = new ManagementClass("Win32_Process");
-                    foreach (ManagementObject obj in searcher.GetInstances())
+                    using var searcher = new ManagementClass("Win32_Process");
+                    using var instances = searcher.GetInstances();
+                    foreach (ManagementObject obj in instances)
                     {
                         if (obj["Name"].Equals(processName))
                         {
@@ -192,8 +193,9 @@ namespace ENetClient.Monitor
             int? hostProcessId = null;
 
             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
-            var searcher = new ManagementClass("Win32_Process");
-            foreach (ManagementObject obj in searcher.GetInstances())
+            using var searcher = new ManagementClass("Win32_Process");
+            using var instances = searcher.GetInstances();
+            foreach (ManagementObject obj in instances)
             {
                 if (obj["Name"].Equals(processName))
                 {
@@ -328,8 +330,9 @@ namespace ENetClient.Monitor
                             }
 
                             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
-                            var searcher = new ManagementClass("Win32_Process");
-                            foreach (ManagementObject obj in searcher.GetInstances())
+                            using var searcher = new ManagementClass("Win32_Process");
+                            using var instances = searcher.GetInstances();
+                            foreach (ManagementObject obj in instances)
                             {
                                 if (obj["Name"].Equals(processName))
                                 {
@@ -343,6 +346,9 @@ namespace ENetClient.Monitor
                                             hostProcess = Process.GetProcessById(int.Parse(obj["ProcessID"].ToString()));
                                             if (hostProcess.Id != killedHostProcessId)
                                             {
+                                                // The first CPU sample is measured from here.
+                                                lastProcessTime = hostProcess.TotalProcessorTime;
+                                                lastTime = DateTime.Now;
                                                 break;
                                             }
                                         }
@@ -478,8 +484,8 @@ namespace ENetClient.Monitor
                                 LOG_MONITOR.LogInfo("Killing host process, PID: " + hostProcess.Id);
                                 hostProcess.Kill();
                                 hostProcess.WaitForExit();
-                                hostProcess.Close();
                                 LOG_MONITOR.LogInfo("Host process killed, PID: " + hostProcess.Id);
+                                hostProcess.Close();
                             }
                             catch (Exception)
                             {
