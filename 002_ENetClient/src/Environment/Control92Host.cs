@@ -129,7 +129,7 @@ namespace ENetClient.Environment
 
         public override void SetMousePointerVisible(bool visible)
         {
-            RegistryKey key = Registry.CurrentUser.OpenSubKey("Control Panel\\Cursors", true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey("Control Panel\\Cursors", true);
             if (key == null)
             {
                 return;
@@ -196,7 +196,7 @@ namespace ENetClient.Environment
             const string KEY_SYSTEM = "System";
             const string KEY_DISABLE_TASK_MANAGER = "DisableTaskMgr";
 
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(KEY_ACCESS, true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(KEY_ACCESS, true);
             if (key == null)
             {
                 return;
@@ -220,6 +220,7 @@ namespace ENetClient.Environment
             {
                 subKeySystem.SetValue(KEY_DISABLE_TASK_MANAGER, enabled ? 0 : 1);
             }
+            subKeySystem.Close();
         }
 
         public override void ApplyAutoBoot(bool allowRestart, bool showDialog)
@@ -227,7 +228,7 @@ namespace ENetClient.Environment
             // UAC prompts are turned off before the client is made the shell.
             setUacState(false);
 
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY_WIN_LOGON, true);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY_WIN_LOGON, true);
             if (key == null)
             {
                 return;
@@ -290,7 +291,7 @@ namespace ENetClient.Environment
         
         public override bool IsAutoBoot()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY_WIN_LOGON, false);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY_WIN_LOGON, false);
             if (key == null)
             {
                 return false;
@@ -306,7 +307,7 @@ namespace ENetClient.Environment
 
         public override bool RemoveAutoBoot(bool allowRestart)
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY_WIN_LOGON, true);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY_WIN_LOGON, true);
             if (key == null)
             {
                 return false;
@@ -341,7 +342,7 @@ namespace ENetClient.Environment
         /// </summary>
         public void setUacState(bool enable)
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", true);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", true);
             if (key == null)
             {
                 LOG.LogWarning("Registry key HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System not found.");
@@ -500,9 +501,9 @@ namespace ENetClient.Environment
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // we just return false
+                LOG.LogError("Couldn't set network configuration: " + e);
             }
             // Reached after a timeout or any exception.
             return false;

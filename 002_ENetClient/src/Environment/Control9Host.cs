@@ -107,7 +107,7 @@ namespace ENetClient.Environment
         /// </summary>
         public override void SetMousePointerVisible(bool visible)
         {
-            RegistryKey mouseCursorKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Control Panel\\Cursors", true);
+            using RegistryKey mouseCursorKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Control Panel\\Cursors", true);
             if(null == mouseCursorKey) return;
             string curPath = Path.Combine(Directory.GetCurrentDirectory(), "blank.cur");
             if (visible)
@@ -163,7 +163,7 @@ namespace ENetClient.Environment
         /// </summary>
         public override void SetSystemAccess(bool enabled)
         {
-            RegistryKey policiesKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies", true);
+            using RegistryKey policiesKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Policies", true);
             if (null == policiesKey) return;
             RegistryKey systemKey = policiesKey.OpenSubKey("System", true);
             if (systemKey == null)
@@ -173,10 +173,13 @@ namespace ENetClient.Environment
                 if (enabled) return;
                 systemKey = policiesKey.CreateSubKey("System");
             }
-            object taskManagerDisabledValue = systemKey.GetValue("DisableTaskMgr");
-            // Skips the write when the stored value already matches the request.
-            if (taskManagerDisabledValue is int && enabled == ((int)taskManagerDisabledValue == 0)) return;
-            systemKey.SetValue("DisableTaskMgr", enabled ? 0 : 1);
+            using (systemKey)
+            {
+                object taskManagerDisabledValue = systemKey.GetValue("DisableTaskMgr");
+                // Skips the write when the stored value already matches the request.
+                if (taskManagerDisabledValue is int && enabled == ((int)taskManagerDisabledValue == 0)) return;
+                systemKey.SetValue("DisableTaskMgr", enabled ? 0 : 1);
+            }
         }
 
         /// <summary>
@@ -185,7 +188,7 @@ namespace ENetClient.Environment
         /// </summary>
         public override void ApplyAutoBoot(bool allowRestart, bool showDialog)
         {
-            RegistryKey winlogonKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", true);
+            using RegistryKey winlogonKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", true);
             if(null == winlogonKey) return;
             string location = Assembly.GetEntryAssembly().Location;
             // Only an executable that lies under the working directory is registered as the shell.
@@ -250,7 +253,7 @@ namespace ENetClient.Environment
         /// </summary>
         public override bool IsAutoBoot()
         {
-            RegistryKey winlogonKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", false);
+            using RegistryKey winlogonKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", false);
             if(null == winlogonKey) return false;
             string location = Assembly.GetEntryAssembly().Location;
             if (!location.StartsWith(Directory.GetCurrentDirectory())) return false;
@@ -263,7 +266,7 @@ namespace ENetClient.Environment
         /// </summary>
         public override bool RemoveAutoBoot(bool allowRestart)
         {
-            RegistryKey winlogonKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", true);
+            using RegistryKey winlogonKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon", true);
             if(null == winlogonKey) return false;
             object value = winlogonKey.GetValue("Shell");
             if (value is string && ((string)value).Equals("explorer.exe")) return false;
@@ -380,7 +383,7 @@ namespace ENetClient.Environment
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception e) { LOG.LogError("Couldn't set network configuration: " + e); }
             return false;
         }
     }
