@@ -745,14 +745,16 @@ namespace ENetClient.Update
 
             // start tks-c setup as process
             LOG.LogInfo("Starting setup: " + tkscFile);
+            Exception setupError = null;
             try
             {
                 Process process = Process.Start(tkscFile);
                 process.WaitForExit();
                 process.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                setupError = e;
             }
 
             // delete tks-c setup
@@ -767,6 +769,8 @@ namespace ENetClient.Update
             // setup exited, show this application again
             LOG.LogInfo("Setup exited, showing SELSATIA eNet Client...");
             mainForm.Invoke(new MainForm.ShowHideReal(mainForm.Show));
+            // A setup that could not be run is reported to the caller as a failed install.
+            if (setupError != null) throw setupError;
         }
 
         private static void PerformComplexInstallTKSC()
