@@ -253,7 +253,7 @@ namespace hs_client_quad_vWS
                                 imDesignType = 1;
                                 int.TryParse(xmlDesign.GetAttribute("type"), out imDesignType);
                                 myDesignType = imDesignType;
-                                myRestartTime = xmlDesign.GetAttribute("restart");
+                                myRestartTime = xmlDesign.GetAttribute("restart") ?? "off";
                                 break;
                             case "btn_config":
                                 dataBtnConfig = new CButtonData(xmlDesign);
@@ -650,8 +650,12 @@ namespace hs_client_quad_vWS
             if (myCommandQueue.Count > 0)
             {
                 CLog.logInfo(VISU_ID, LOG_TAG, "CommandQueue = " + myCommandQueue.Count);
-                string command = myCommandQueue[0];
-                myCommandQueue.RemoveAt(0);
+                string command;
+                lock (this)
+                {
+                    command = myCommandQueue[0];
+                    myCommandQueue.RemoveAt(0);
+                }
                 ProcessCommand(command);
             }
         }
@@ -1070,11 +1074,11 @@ namespace hs_client_quad_vWS
         private void tksc_Invite()
         {
             CLog.logInfo(VISU_ID, LOG_TAG, "INVITE");
-            if (myLoginData.SendMute == true)
+            if ((myLoginData != null) && (myLoginData.SendMute == true))
             {
                 CQuadEnvironment._item.sendBroadcast("audio.mute", "on");
             }
-            if (myLoginData.CanBringToFront == true)
+            if ((myLoginData != null) && (myLoginData.CanBringToFront == true))
             {
                 bringOnTop();
                 CLog.logInfo(VISU_ID, LOG_TAG, "...bring On Top");
@@ -1083,7 +1087,7 @@ namespace hs_client_quad_vWS
 
         private void tksc_Bye()
         {
-            if (myLoginData.SendMute == true)
+            if ((myLoginData != null) && (myLoginData.SendMute == true))
             {
                 CQuadEnvironment._item.sendBroadcast("audio.mute", "off");
             }
@@ -1144,10 +1148,12 @@ namespace hs_client_quad_vWS
 
         private string GetTKSPath()
         {
-            Microsoft.Win32.RegistryKey tksKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\tks-communicator.exe", false);
-            if (tksKey != null)
+            using (Microsoft.Win32.RegistryKey tksKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\tks-communicator.exe", false))
             {
-                return (string)tksKey.GetValue("", "");
+                if (tksKey != null)
+                {
+                    return (string)tksKey.GetValue("", "");
+                }
             }
             return "";
         }
@@ -1358,7 +1364,7 @@ namespace hs_client_quad_vWS
                 strXML.WriteEndDocument();
                 strXML.Close();
 
-                CQuadEnvironment._item.uploadUserDef(myId, stream.GetBuffer());
+                CQuadEnvironment._item.uploadUserDef(myId, stream.ToArray());
             }
             catch (Exception ex)
             {
