@@ -366,7 +366,7 @@ namespace ENetClient.Visualisation {
                 }
 
                 object[] res = new object[3];
-                res[0] = (int)1;
+                res[0] = 1;
                 res[1] = messageId;
                 res[2] = method.Invoke(jsClazz, arguments);
 
