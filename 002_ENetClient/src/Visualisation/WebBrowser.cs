@@ -738,9 +738,9 @@ namespace ENetClient.Visualisation {
 
                 if (keyEventType == CefKeyEventType.RawKeyDown) {
                     CefEventFlags mod = keyEvent.Modifiers;
-                    bool keyAlt = ((int)mod & (int)CefEventFlags.AltDown) == (int)CefEventFlags.AltDown;
-                    bool keyCtrl = ((int)mod & (int)CefEventFlags.ControlDown) == (int)CefEventFlags.ControlDown;
-                    bool keyShiftDown = ((int)mod & (int)CefEventFlags.ShiftDown) == (int)CefEventFlags.ShiftDown;
+                    bool keyAlt = (mod & CefEventFlags.AltDown) == CefEventFlags.AltDown;
+                    bool keyCtrl = (mod & CefEventFlags.ControlDown) == CefEventFlags.ControlDown;
+                    bool keyShiftDown = (mod & CefEventFlags.ShiftDown) == CefEventFlags.ShiftDown;
 
                     int keyCode = keyEvent.WindowsKeyCode;
                     switch (keyCode) {
