@@ -96,9 +96,9 @@ namespace ENetClient.Visualisation {
             if (configuration.IsHTTPSEnabled()) {
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = delegate (object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors sslPolicyErrors) {
                     bool certOk = false;
-                    foreach (string s0 in certificate.Subject.Split(',')) {
-                        string[] s1 = s0.Split('=');
-                        if (s1.Length == 2 && "CN".Equals(s1[0]) && CERTIFICATE_CN.Equals(s1[1])) {
+                    foreach (string subjectPart in certificate.Subject.Split(',')) {
+                        string[] nameAndValue = subjectPart.Split('=');
+                        if (nameAndValue.Length == 2 && "CN".Equals(nameAndValue[0]) && CERTIFICATE_CN.Equals(nameAndValue[1])) {
                             certOk = true;
                             break;
                         }
