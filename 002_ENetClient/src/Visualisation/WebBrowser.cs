@@ -336,29 +336,29 @@ namespace ENetClient.Visualisation {
                 string methodName = (string)msg[3];
                 object[] arguments = ((List<object>)msg[4]).ToArray();
 
-                object jsClazz;
+                object jsObject;
 
                 switch (javaScriptContext) {
                     case "c9c":
-                        jsClazz = WebBrowser.GetInstance().m_c9c;
+                        jsObject = WebBrowser.GetInstance().m_c9c;
                         break;
                     case "c9cConfiguration":
-                        jsClazz = Configuration.GetInstance();
+                        jsObject = Configuration.GetInstance();
                         break;
                     case "eNetBoxManager":
-                        jsClazz = WebBrowser.GetInstance().m_eNetBoxManager;
+                        jsObject = WebBrowser.GetInstance().m_eNetBoxManager;
                         break;
                     case "pluginManager":
-                        jsClazz = WebBrowser.GetInstance().m_jsPluginManager;
+                        jsObject = WebBrowser.GetInstance().m_jsPluginManager;
                         break;
                     default:
                         LOG.LogError("Processing method not found: " + javaScriptContext + "." + methodName);
                         return false;
                 }
 
-                LOG.LogInfo("   Executing .NET method: " + jsClazz.GetType().Name + "." + methodName);
+                LOG.LogInfo("   Executing .NET method: " + jsObject.GetType().Name + "." + methodName);
 
-                MethodInfo method = jsClazz.GetType().GetMethod(methodName);
+                MethodInfo method = jsObject.GetType().GetMethod(methodName);
                 arguments = MakeArgumentsCompatible(method.GetParameters(), arguments);
 
                 foreach (object argument in arguments) {
@@ -368,7 +368,7 @@ namespace ENetClient.Visualisation {
                 object[] res = new object[3];
                 res[0] = 1;
                 res[1] = messageId;
-                res[2] = method.Invoke(jsClazz, arguments);
+                res[2] = method.Invoke(jsObject, arguments);
 
                 LOG.LogInfo("      result: " + res[2]);
 
