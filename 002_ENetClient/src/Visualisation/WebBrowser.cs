@@ -261,7 +261,7 @@ namespace ENetClient.Visualisation {
             LOG.LogInfo("Going to page: " + url);
             if (ignoreCache) {
                 EventHandler<LoadEndEventArgs> loadHandler = null;
-                loadHandler = delegate (object sender, LoadEndEventArgs u) {
+                loadHandler = delegate (object sender, LoadEndEventArgs e) {
                     LOG.LogInfo("Reloading new page while ignoring cache...");
                     m_webBrowser.LoadEnd -= loadHandler;
                     m_webBrowser.Browser.Reload();
