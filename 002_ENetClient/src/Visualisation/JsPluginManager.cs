@@ -193,12 +193,12 @@ namespace ENetClient.Visualisation
             // Dates become milliseconds since 1970-01-01 minus the program's time offset. For
             // example, startDate 1970-01-02 00:00 with an offset of one hour gives 86,400,000 −
             // 3,600,000 = 82,800,000.
-            DateTime dateTime = new DateTime(1970, 1, 1);
+            DateTime epoch = new DateTime(1970, 1, 1);
             TimeSpan timeOffset = Program.GetTimeOffset();
             // Computed before the thread starts so the thread captures plain numbers rather than
             // the dates.
-            double startTime = ((startDate - dateTime) - timeOffset).TotalMilliseconds;
-            double endTime = ((endDate - dateTime) - timeOffset).TotalMilliseconds;
+            double startTime = ((startDate - epoch) - timeOffset).TotalMilliseconds;
+            double endTime = ((endDate - epoch) - timeOffset).TotalMilliseconds;
             new System.Threading.Thread(() => {
                 m_webBrowser.GetMainFrame().ExecuteJavaScript("if (typeof pluginManager.onENetArchiveRequest !== 'undefined') { pluginManager.onENetArchiveRequest(" + requestID + ", " + ToJsString(mappingUUID) + ", " + count + ", " + startTime.ToString(CultureInfo.InvariantCulture) + ", " + endTime.ToString(CultureInfo.InvariantCulture) + "); }", "JsPluginManager.requestENetArchive", 0);
             })
