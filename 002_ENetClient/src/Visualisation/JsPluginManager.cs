@@ -51,22 +51,22 @@ namespace ENetClient.Visualisation
         public string[] getPluginURLs()
         {
             IList<string> uiModuleURLs = Plugins.PluginManager.GetJsPlugins();
-            IDictionary<string, Plugins.Plugin> loadedPluginInstances = Plugins.PluginManager.GetPlugins();
-            // Only the instance dictionary is locked; the array size is taken inside the lock so
-            // the second loop cannot overrun it if instances are added concurrently.
-            lock (loadedPluginInstances)
+            IDictionary<string, Plugins.Plugin> plugins = Plugins.PluginManager.GetPlugins();
+            // Only the plugin dictionary is locked; the array size is taken inside the lock so
+            // the second loop cannot overrun it if plugins are added concurrently.
+            lock (plugins)
             {
-                // Module URLs fill the front of the array and instance ids the rest, e.g. 2 URLs
-                // and 3 instances give 5 entries with ids at indices 2 to 4.
-                string[] retVal = new string[uiModuleURLs.Count + loadedPluginInstances.Count];
+                // Module URLs fill the front of the array and plugin URLs the rest, e.g. 2 module
+                // URLs and 3 plugins give 5 entries with plugin URLs at indices 2 to 4.
+                string[] retVal = new string[uiModuleURLs.Count + plugins.Count];
                 int i = 0;
                 foreach (string url in uiModuleURLs)
                 {
                     retVal[i++] = url;
                 }
-                foreach (string id in loadedPluginInstances.Keys)
+                foreach (string pluginURL in plugins.Keys)
                 {
-                    retVal[i++] = id;
+                    retVal[i++] = pluginURL;
                 }
 
                 return retVal;
