@@ -422,14 +422,14 @@ namespace hs_client_quad_vWS
                 string sCommon = GetCommonDocumentsFolder();
                 string sEC = sCommon + "\\GIRA\\TKS-Communicator\\EC.txt";
                 CLog.logInfo(VISU_ID, LOG_TAG, "EC-Path = " + sEC);
-                bool bOhneFehler = File.Exists(GetTKSPath());
+                bool bTKSCexists = File.Exists(GetTKSPath());
                 bool bECexists = File.Exists(sEC);
-                if (bOhneFehler && (bECexists == true))
+                if (bTKSCexists && (bECexists == true))
                 {
                     myInstallationState = InstallationState.Complete;
                     tksc_TryStart();
                 }
-                else if (bOhneFehler)
+                else if (bTKSCexists)
                 {
                     myInstallationState = InstallationState.NoECTXT;
                 }
@@ -452,14 +452,14 @@ namespace hs_client_quad_vWS
                 string sCommon = GetCommonDocumentsFolder();
                 string sEC = sCommon + "\\GIRA\\TKS-Communicator\\EC.txt";
                 CLog.logInfo(VISU_ID, LOG_TAG, "EC-Path = " + sEC);
-                bool bOhneFehler = File.Exists(GetTKSPath());
+                bool bTKSCexists = File.Exists(GetTKSPath());
                 bool bECexists = File.Exists(sEC);
-                if (bOhneFehler && (bECexists == true))
+                if (bTKSCexists && (bECexists == true))
                 {
                     myInstallationState = InstallationState.Complete;
                     tksc_TryStart();
                 }
-                else if (bOhneFehler)
+                else if (bTKSCexists)
                 {
                     myInstallationState = InstallationState.NoECTXT;
                 }
