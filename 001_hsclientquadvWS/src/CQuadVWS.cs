@@ -60,7 +60,7 @@ namespace hs_client_quad_vWS
         private UdpClient udpClient;
         private IPEndPoint endP;
         private UdpClient udpServer;
-        private UdpState s;
+        private UdpState receiveState;
         // polling
         private delegate void DlgVWSCommand();
         private enum InstallationState
@@ -201,7 +201,7 @@ namespace hs_client_quad_vWS
                     catch (Exception) { }
                     udpServer = null;
                 }
-                s = null;
+                receiveState = null;
             }
         }
 
@@ -406,10 +406,10 @@ namespace hs_client_quad_vWS
                         endP = new IPEndPoint(IPAddress.Any, myReceivePort);
                         udpServer = new UdpClient(endP);
 
-                        s = new UdpState();
-                        s.endP = endP;
-                        s.udp = udpServer;
-                        udpServer.BeginReceive(new AsyncCallback(onReceiveUDP), s);
+                        receiveState = new UdpState();
+                        receiveState.endP = endP;
+                        receiveState.udp = udpServer;
+                        udpServer.BeginReceive(new AsyncCallback(onReceiveUDP), receiveState);
                         CLog.logInfo(VISU_ID, LOG_TAG, "UDP-Server now listening on Port " + myReceivePort);
                     }
                 }
@@ -752,7 +752,7 @@ namespace hs_client_quad_vWS
                 }
                 finally
                 {
-                    u.BeginReceive(new AsyncCallback(onReceiveUDP), s);
+                    u.BeginReceive(new AsyncCallback(onReceiveUDP), receiveState);
                 }
             }
         }
