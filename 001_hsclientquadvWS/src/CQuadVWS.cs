@@ -780,14 +780,14 @@ namespace hs_client_quad_vWS
                 }
                 catch (Exception ex)
                 {
-                    CLog.logError("TKS-C", "Error on send UDP: ", ex);
-                    CLog.logInfo("TKS-C", "Error on send UDP: " + ex.ToString());
+                    CLog.logError(LOG_TAG, "Error on send UDP: ", ex);
+                    CLog.logInfo(LOG_TAG, "Error on send UDP: " + ex.ToString());
                 }
                 finally
                 {
                     if (sendBytes.Length != intSend)
                     {
-                        CLog.logInfo("TKS-C", "UDP-Send (Error): " + sendBytes.Length + " / " + intSend);
+                        CLog.logInfo(LOG_TAG, "UDP-Send (Error): " + sendBytes.Length + " / " + intSend);
                     }
                 }
             }
