@@ -1349,20 +1349,20 @@ namespace hs_client_quad_vWS
             try
             {
                 MemoryStream stream = new MemoryStream();
-                XmlWriter strXML = XmlWriter.Create(stream);
-                strXML.WriteStartDocument();
-                strXML.WriteStartElement("userdef");
+                XmlWriter xmlWriter = XmlWriter.Create(stream);
+                xmlWriter.WriteStartDocument();
+                xmlWriter.WriteStartElement("userdef");
 
-                strXML.WriteStartElement("logins");
+                xmlWriter.WriteStartElement("logins");
                 foreach (TKSLoginData userLogIn in myLogIns)
                 {
-                    userLogIn.WriteToXML(strXML);
+                    userLogIn.WriteToXML(xmlWriter);
                 }
-                strXML.WriteEndElement();
+                xmlWriter.WriteEndElement();
 
-                strXML.WriteEndElement();
-                strXML.WriteEndDocument();
-                strXML.Close();
+                xmlWriter.WriteEndElement();
+                xmlWriter.WriteEndDocument();
+                xmlWriter.Close();
 
                 CQuadEnvironment._item.uploadUserDef(myId, stream.ToArray());
             }
