@@ -46,8 +46,7 @@ namespace hs_client_quad_vWS
                             // Each body element adds one visible line slot. The number of slots
                             // sets the page size used by scrolling.
                             case "body":
-                                CTextData tData = new CTextData(_xml); 
-                                myBodyListData.Add(tData);
+                                myBodyListData.Add(new CTextData(_xml));
                                 break;
                         }
                     }
