@@ -60,7 +60,7 @@ namespace hs_client_quad_vWS
         private UdpClient udpClient;
         private IPEndPoint endP;
         private UdpClient udpServer;
-        private UdpState s;
+        private UdpState receiveState;
         // polling
         private delegate void DlgVWSCommand();
         private enum InstallationState
@@ -201,7 +201,7 @@ namespace hs_client_quad_vWS
                     catch (Exception) { }
                     udpServer = null;
                 }
-                s = null;
+                receiveState = null;
             }
         }
 
@@ -406,10 +406,10 @@ namespace hs_client_quad_vWS
                         endP = new IPEndPoint(IPAddress.Any, myReceivePort);
                         udpServer = new UdpClient(endP);
 
-                        s = new UdpState();
-                        s.endP = endP;
-                        s.udp = udpServer;
-                        udpServer.BeginReceive(new AsyncCallback(onReceiveUDP), s);
+                        receiveState = new UdpState();
+                        receiveState.endP = endP;
+                        receiveState.udp = udpServer;
+                        udpServer.BeginReceive(new AsyncCallback(onReceiveUDP), receiveState);
                         CLog.logInfo(VISU_ID, LOG_TAG, "UDP-Server now listening on Port " + myReceivePort);
                     }
                 }
@@ -422,14 +422,14 @@ namespace hs_client_quad_vWS
                 string sCommon = GetCommonDocumentsFolder();
                 string sEC = sCommon + "\\GIRA\\TKS-Communicator\\EC.txt";
                 CLog.logInfo(VISU_ID, LOG_TAG, "EC-Path = " + sEC);
-                bool bOhneFehler = File.Exists(GetTKSPath());
+                bool bTKSCexists = File.Exists(GetTKSPath());
                 bool bECexists = File.Exists(sEC);
-                if (bOhneFehler && (bECexists == true))
+                if (bTKSCexists && (bECexists == true))
                 {
                     myInstallationState = InstallationState.Complete;
                     tksc_TryStart();
                 }
-                else if (bOhneFehler)
+                else if (bTKSCexists)
                 {
                     myInstallationState = InstallationState.NoECTXT;
                 }
@@ -452,14 +452,14 @@ namespace hs_client_quad_vWS
                 string sCommon = GetCommonDocumentsFolder();
                 string sEC = sCommon + "\\GIRA\\TKS-Communicator\\EC.txt";
                 CLog.logInfo(VISU_ID, LOG_TAG, "EC-Path = " + sEC);
-                bool bOhneFehler = File.Exists(GetTKSPath());
+                bool bTKSCexists = File.Exists(GetTKSPath());
                 bool bECexists = File.Exists(sEC);
-                if (bOhneFehler && (bECexists == true))
+                if (bTKSCexists && (bECexists == true))
                 {
                     myInstallationState = InstallationState.Complete;
                     tksc_TryStart();
                 }
-                else if (bOhneFehler)
+                else if (bTKSCexists)
                 {
                     myInstallationState = InstallationState.NoECTXT;
                 }
@@ -752,7 +752,7 @@ namespace hs_client_quad_vWS
                 }
                 finally
                 {
-                    u.BeginReceive(new AsyncCallback(onReceiveUDP), s);
+                    u.BeginReceive(new AsyncCallback(onReceiveUDP), receiveState);
                 }
             }
         }
@@ -780,14 +780,14 @@ namespace hs_client_quad_vWS
                 }
                 catch (Exception ex)
                 {
-                    CLog.logError("TKS-C", "Error on send UDP: ", ex);
-                    CLog.logInfo("TKS-C", "Error on send UDP: " + ex.ToString());
+                    CLog.logError(LOG_TAG, "Error on send UDP: ", ex);
+                    CLog.logInfo(LOG_TAG, "Error on send UDP: " + ex.ToString());
                 }
                 finally
                 {
                     if (sendBytes.Length != intSend)
                     {
-                        CLog.logInfo("TKS-C", "UDP-Send (Error): " + sendBytes.Length + " / " + intSend);
+                        CLog.logInfo(LOG_TAG, "UDP-Send (Error): " + sendBytes.Length + " / " + intSend);
                     }
                 }
             }
@@ -1349,20 +1349,20 @@ namespace hs_client_quad_vWS
             try
             {
                 MemoryStream stream = new MemoryStream();
-                XmlWriter strXML = XmlWriter.Create(stream);
-                strXML.WriteStartDocument();
-                strXML.WriteStartElement("userdef");
+                XmlWriter xmlWriter = XmlWriter.Create(stream);
+                xmlWriter.WriteStartDocument();
+                xmlWriter.WriteStartElement("userdef");
 
-                strXML.WriteStartElement("logins");
+                xmlWriter.WriteStartElement("logins");
                 foreach (TKSLoginData userLogIn in myLogIns)
                 {
-                    userLogIn.WriteToXML(strXML);
+                    userLogIn.WriteToXML(xmlWriter);
                 }
-                strXML.WriteEndElement();
+                xmlWriter.WriteEndElement();
 
-                strXML.WriteEndElement();
-                strXML.WriteEndDocument();
-                strXML.Close();
+                xmlWriter.WriteEndElement();
+                xmlWriter.WriteEndDocument();
+                xmlWriter.Close();
 
                 CQuadEnvironment._item.uploadUserDef(myId, stream.ToArray());
             }
