@@ -143,10 +143,10 @@ namespace ENetClient.Communication.Http
                         if (line != null)
                         {
                             var lineString = Encoding.UTF8.GetString(line);
-                            int colon = lineString.IndexOf(";");
-                            if (colon > -1)
+                            int semicolon = lineString.IndexOf(";");
+                            if (semicolon > -1)
                             {
-                                lineString = lineString.Substring(0, colon);
+                                lineString = lineString.Substring(0, semicolon);
                             }
                             if (System.Int32.TryParse(lineString, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out this.m_remainingBytesToRead) && this.m_remainingBytesToRead == 0)
                             {
