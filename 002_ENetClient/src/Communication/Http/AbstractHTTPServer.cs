@@ -168,7 +168,7 @@ namespace ENetClient.Communication.Http
         {
             // Decremented on the listener thread and incremented on the reader threads, so both go
             // through Interlocked.
-            int maxSimultaneousConnections = System.Threading.Interlocked.Decrement(ref m_connectionCounter);
+            int remainingConnections = System.Threading.Interlocked.Decrement(ref m_connectionCounter);
             AbstractInputProcessor inputProcessor = null;
             try
             {
@@ -191,7 +191,7 @@ namespace ENetClient.Communication.Http
                 {
                     // When the last slot is used, the listener thread waits for this connection's
                     // reader to finish before accepting again. This caps concurrency at the limit.
-                    if (maxSimultaneousConnections == 0)
+                    if (remainingConnections == 0)
                     {
                         if (inputProcessor != null)
                         {
