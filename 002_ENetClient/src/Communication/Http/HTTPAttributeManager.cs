@@ -117,12 +117,12 @@ namespace ENetClient.Communication.Http
             {
                 if (bytes[(int)i] == HTTPAttributeManager.ATTRIBUTE_ASSIGNMENT_CHARACTER)
                 {
-                    var key2 = new byte[i];
-                    Array.Copy(bytes, 0, key2, 0, (int)i);
-                    var value2 = new byte[length - i];
-                    Array.Copy(bytes, i + 1, value2, 0, value2.Length);
-                    var key = System.Text.Encoding.UTF8.GetString(key2).Trim();
-                    var value = System.Text.Encoding.UTF8.GetString(value2).Trim();
+                    var keyBytes = new byte[i];
+                    Array.Copy(bytes, 0, keyBytes, 0, (int)i);
+                    var valueBytes = new byte[length - i];
+                    Array.Copy(bytes, i + 1, valueBytes, 0, valueBytes.Length);
+                    var key = System.Text.Encoding.UTF8.GetString(keyBytes).Trim();
+                    var value = System.Text.Encoding.UTF8.GetString(valueBytes).Trim();
                     (properties)[HTTPAttributeManager.FormatPropertyKey(key)] = value;
                     return;
                 }
