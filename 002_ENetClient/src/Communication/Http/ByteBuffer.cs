@@ -131,9 +131,9 @@ namespace ENetClient.Communication.Http
             var length = this.m_buffer.Length;
             for (var i = 0; i < length; i++)
             {
-                if (this.m_buffer[(int)i] == testByte)
+                if (this.m_buffer[i] == testByte)
                 {
-                    return (int)i;
+                    return i;
                 }
             }
             return -1;
@@ -153,8 +153,8 @@ namespace ENetClient.Communication.Http
                         return new byte[0];
                     }
                     var newArray = new byte[i];
-                    Array.Copy(this.m_buffer, 0, newArray, 0, (int)i);
-                    this.RemoveAnteriorBytes((int)(i + 2));
+                    Array.Copy(this.m_buffer, 0, newArray, 0, i);
+                    this.RemoveAnteriorBytes(i + 2);
                     return newArray;
                 }
             }
@@ -174,7 +174,7 @@ namespace ENetClient.Communication.Http
                         return new byte[0];
                     }
                     var newArray = new byte[i];
-                    Array.Copy(this.m_buffer, 0, newArray, 0, (int)i);
+                    Array.Copy(this.m_buffer, 0, newArray, 0, i);
                     return newArray;
                 }
             }

@@ -115,10 +115,10 @@ namespace ENetClient.Communication.Http
             var length = bytes.Length - 1;
             for (var i = 1; i < length; i++)
             {
-                if (bytes[(int)i] == HTTPAttributeManager.ATTRIBUTE_ASSIGNMENT_CHARACTER)
+                if (bytes[i] == HTTPAttributeManager.ATTRIBUTE_ASSIGNMENT_CHARACTER)
                 {
                     var keyBytes = new byte[i];
-                    Array.Copy(bytes, 0, keyBytes, 0, (int)i);
+                    Array.Copy(bytes, 0, keyBytes, 0, i);
                     var valueBytes = new byte[length - i];
                     Array.Copy(bytes, i + 1, valueBytes, 0, valueBytes.Length);
                     var key = System.Text.Encoding.UTF8.GetString(keyBytes).Trim();
