@@ -46,7 +46,7 @@ namespace ENetClient.Communication.Http.Attachment {
 
                 // Byte 0 carries version bits above bit 2, then begin (bit 2), end (bit 1) and
                 // chunk (bit 0). Bytes 1 to 3 are not read.
-                int version = (int)headerBytes[0];
+                int version = headerBytes[0];
 
                 int msgBegin = (version >> 2) & 0x01;
                 if (msgBegin == 1) {
@@ -65,9 +65,9 @@ namespace ENetClient.Communication.Http.Attachment {
                 bool chunkFlag = (version & 0x01) == 1;
 
                 // Big-endian lengths: bytes 4-5 ID, 6-7 type, 8-11 data.
-                int idLength = ((((int)headerBytes[4]) << 8) & 0xffff) | (((int)headerBytes[5]) & 0xff);
-                int typeLength = ((((int)headerBytes[6]) << 8) & 0xffff) | (((int)headerBytes[7]) & 0xff);
-                int dataLength = ((((int)headerBytes[8]) << 24) & unchecked((int)0xff000000)) | ((((int)headerBytes[9]) << 16) & 0xff0000) | ((((int)headerBytes[10]) << 8) & 0xff00) | ((int)headerBytes[11] & 0xff);
+                int idLength = ((headerBytes[4] << 8) & 0xffff) | (headerBytes[5] & 0xff);
+                int typeLength = ((headerBytes[6] << 8) & 0xffff) | (headerBytes[7] & 0xff);
+                int dataLength = ((headerBytes[8] << 24) & unchecked((int)0xff000000)) | ((headerBytes[9] << 16) & 0xff0000) | ((headerBytes[10] << 8) & 0xff00) | (headerBytes[11] & 0xff);
                 // Padding up to the next multiple of 4, e.g. length 5 pads 3, length 8 pads 0.
                 int idOffset = (4 - (idLength % 4)) % 4;
                 int typeOffset = (4 - (typeLength % 4)) % 4;
@@ -80,7 +80,7 @@ namespace ENetClient.Communication.Http.Attachment {
 
                 // Summed as long so large lengths cannot overflow. Example: ID 5, type 10, data 7
                 // gives 12+5+3+10+2+7+1 = 40 bytes.
-                long totalLength = 12L + idLength + idOffset + typeLength + typeOffset + (long)dataLength + dataOffset;
+                long totalLength = 12L + idLength + idOffset + typeLength + typeOffset + dataLength + dataOffset;
                 if (headerBytes.Length < totalLength) {
                     throw new IOException(STR_NOT_ENOUGH_BYTES + headerBytes.Length + ", has end tag: " + endFound);
                 }
