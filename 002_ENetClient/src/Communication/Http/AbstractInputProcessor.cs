@@ -58,7 +58,7 @@ namespace ENetClient.Communication.Http
             {
                 m_currentTimeout = 0;
                 // Milliseconds: 10000 ticks make one ms.
-                m_lastTime = DateTime.Now.Ticks / 10000;
+                m_lastTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 byte[] bytes = new byte[BUFFER_SIZE];
                 int len;
                 while (IsConnectionOpen())
@@ -91,11 +91,11 @@ namespace ENetClient.Communication.Http
                         }
                         // Any received data resets the idle time.
                         m_currentTimeout = 0;
-                        m_lastTime = DateTime.Now.Ticks / 10000;
+                        m_lastTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                     }
                     else
                     {
-                        long currTime = DateTime.Now.Ticks / 10000;
+                        long currTime = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                         long delta = currTime - m_lastTime;
                         m_lastTime = currTime;
                         // Skips zero or negative steps, for example when the clock goes back.
