@@ -174,9 +174,9 @@ namespace ENetClient.Communication.Http
                             }
                             else
                             {
-                                var specific = new byte[this.m_remainingBytesToRead];
-                                Array.Copy(bodyBytes, 0, specific, 0, this.m_remainingBytesToRead);
-                                this.m_bodyBuffer.AddBytes(specific);
+                                var remainingBodyBytes = new byte[this.m_remainingBytesToRead];
+                                Array.Copy(bodyBytes, 0, remainingBodyBytes, 0, this.m_remainingBytesToRead);
+                                this.m_bodyBuffer.AddBytes(remainingBodyBytes);
                                 this.m_byteBuffer.RemoveAnteriorBytes(this.m_remainingBytesToRead);
                                 this.m_remainingBytesToRead = 0;
                                 if (!this.m_hasChunk && this.m_remainingBytesToRead == 0)
