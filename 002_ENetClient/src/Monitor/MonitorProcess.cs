@@ -107,7 +107,7 @@ namespace ENetClient.Monitor
             {
                 while (true)
                 {
-                    int? hostProcessId = null;
+                    int? monitorProcessId = null;
 
                     // The monitor is found by the same executable name and a command line ending
                     // in " -monitor".
@@ -121,15 +121,15 @@ namespace ENetClient.Monitor
                             var cmdLine = obj["CommandLine"];
                             if (cmdLine != null && cmdLine.ToString().EndsWith(" -monitor"))
                             {
-                                hostProcessId = int.Parse(obj["ProcessID"].ToString());
+                                monitorProcessId = int.Parse(obj["ProcessID"].ToString());
                                 break;
                             }
                         }
                     }
 
-                    if (hostProcessId != null)
+                    if (monitorProcessId != null)
                     {
-                        LOG_CLIENT.LogInfo("Monitor process found, PID: " + hostProcessId);
+                        LOG_CLIENT.LogInfo("Monitor process found, PID: " + monitorProcessId);
 
                         // A fresh deadline gives a monitor that was just found or spawned time to
                         // connect before it is judged hung.
@@ -142,14 +142,14 @@ namespace ENetClient.Monitor
 
                         try
                         {
-                            LOG_CLIENT.LogInfo("Killing running monitor process, PID: " + hostProcessId);
+                            LOG_CLIENT.LogInfo("Killing running monitor process, PID: " + monitorProcessId);
 
-                            Process process = Process.GetProcessById((int)hostProcessId);
+                            Process process = Process.GetProcessById((int)monitorProcessId);
                             process.Kill();
                             process.WaitForExit();
                             process.Close();
 
-                            LOG_CLIENT.LogInfo("Monitor process killed, PID: " + hostProcessId);
+                            LOG_CLIENT.LogInfo("Monitor process killed, PID: " + monitorProcessId);
 
                             continue;
                         }
@@ -190,7 +190,7 @@ namespace ENetClient.Monitor
         {
             m_monitorDisabled = true;
 
-            int? hostProcessId = null;
+            int? monitorProcessId = null;
 
             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
             using var searcher = new ManagementClass("Win32_Process");
@@ -202,18 +202,18 @@ namespace ENetClient.Monitor
                     var cmdLine = obj["CommandLine"];
                     if (cmdLine != null && cmdLine.ToString().EndsWith(" -monitor"))
                     {
-                        hostProcessId = int.Parse(obj["ProcessID"].ToString());
+                        monitorProcessId = int.Parse(obj["ProcessID"].ToString());
                         break;
                     }
                 }
             }
 
-            if (hostProcessId != null)
+            if (monitorProcessId != null)
             {
                 LOG_CLIENT.LogInfo("Stopping monitor process");
                 try
                 {
-                    Process process = Process.GetProcessById((int)hostProcessId);
+                    Process process = Process.GetProcessById((int)monitorProcessId);
                     process.Kill();
                     process.WaitForExit();
                     process.Close();
