@@ -114,14 +114,14 @@ namespace ENetClient.Monitor
                     String processName = Process.GetCurrentProcess().MainModule.ModuleName;
                     using var searcher = new ManagementClass("Win32_Process");
                     using var instances = searcher.GetInstances();
-                    foreach (ManagementObject obj in instances)
+                    foreach (ManagementObject win32Process in instances)
                     {
-                        if (obj["Name"].Equals(processName))
+                        if (win32Process["Name"].Equals(processName))
                         {
-                            var cmdLine = obj["CommandLine"];
+                            var cmdLine = win32Process["CommandLine"];
                             if (cmdLine != null && cmdLine.ToString().EndsWith(" -monitor"))
                             {
-                                monitorProcessId = int.Parse(obj["ProcessID"].ToString());
+                                monitorProcessId = int.Parse(win32Process["ProcessID"].ToString());
                                 break;
                             }
                         }
@@ -195,14 +195,14 @@ namespace ENetClient.Monitor
             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
             using var searcher = new ManagementClass("Win32_Process");
             using var instances = searcher.GetInstances();
-            foreach (ManagementObject obj in instances)
+            foreach (ManagementObject win32Process in instances)
             {
-                if (obj["Name"].Equals(processName))
+                if (win32Process["Name"].Equals(processName))
                 {
-                    var cmdLine = obj["CommandLine"];
+                    var cmdLine = win32Process["CommandLine"];
                     if (cmdLine != null && cmdLine.ToString().EndsWith(" -monitor"))
                     {
-                        monitorProcessId = int.Parse(obj["ProcessID"].ToString());
+                        monitorProcessId = int.Parse(win32Process["ProcessID"].ToString());
                         break;
                     }
                 }
@@ -332,18 +332,18 @@ namespace ENetClient.Monitor
                             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
                             using var searcher = new ManagementClass("Win32_Process");
                             using var instances = searcher.GetInstances();
-                            foreach (ManagementObject obj in instances)
+                            foreach (ManagementObject win32Process in instances)
                             {
-                                if (obj["Name"].Equals(processName))
+                                if (win32Process["Name"].Equals(processName))
                                 {
-                                    var cmdLine = obj["CommandLine"];
+                                    var cmdLine = win32Process["CommandLine"];
                                     // Any process with the same executable name not started with "
                                     // -monitor" is taken as the host.
                                     if (cmdLine == null || !cmdLine.ToString().EndsWith(" -monitor"))
                                     {
                                         try
                                         {
-                                            hostProcess = Process.GetProcessById(int.Parse(obj["ProcessID"].ToString()));
+                                            hostProcess = Process.GetProcessById(int.Parse(win32Process["ProcessID"].ToString()));
                                             if (hostProcess.Id != killedHostProcessId)
                                             {
                                                 // The first CPU sample is measured from here.
