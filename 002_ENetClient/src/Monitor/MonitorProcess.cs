@@ -304,7 +304,7 @@ namespace ENetClient.Monitor
                     }
 
                     TimeSpan lastProcessTime = TimeSpan.Zero;
-                    DateTime expandTime = DateTime.Now + CPU_LOAD_INTERVAL;
+                    DateTime nextSampleTime = DateTime.Now + CPU_LOAD_INTERVAL;
                     DateTime lastTime = DateTime.Now;
                     Process hostProcess = null;
 
@@ -373,7 +373,7 @@ namespace ENetClient.Monitor
                         {
                             var now = DateTime.Now;
 
-                            if (now >= expandTime)
+                            if (now >= nextSampleTime)
                             {
                                 double workingCores;
 
@@ -394,7 +394,7 @@ namespace ENetClient.Monitor
                                     }
                                     lastProcessTime = currentProcessTotalTimeSpan;
                                     lastTime = now;
-                                    expandTime = now + CPU_LOAD_INTERVAL;
+                                    nextSampleTime = now + CPU_LOAD_INTERVAL;
 
                                     // Rolling sum: the oldest sample is removed and the newest
                                     // added, so the sum always covers the last processQueueLength
