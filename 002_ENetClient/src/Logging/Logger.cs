@@ -324,11 +324,11 @@ namespace ENetClient.Logging
         {
             lock (m_messageConsumers)
             {
-                foreach (IMessageConsumer logger in m_messageConsumers)
+                foreach (IMessageConsumer messageConsumer in m_messageConsumers)
                 {
-                    lock (logger)
+                    lock (messageConsumer)
                     {
-                        logger.Log(message);
+                        messageConsumer.Log(message);
                     }
                 }
             }
@@ -368,9 +368,9 @@ namespace ENetClient.Logging
         {
             lock (m_messageConsumers)
             {
-                foreach (IMessageConsumer logger in m_messageConsumers)
+                foreach (IMessageConsumer messageConsumer in m_messageConsumers)
                 {
-                    logger.Reset();
+                    messageConsumer.Reset();
                 }
             }
         }
