@@ -172,17 +172,17 @@ namespace ENetClient.Logging.Consumer
                     lock(m_logNames)
                     {
                         m_logNames.Clear();
-                        foreach (string name_ in logNames)
+                        foreach (string logName in logNames)
                         {
-                            m_logNames.Add(name_);
+                            m_logNames.Add(logName);
                         }
 
                         if (delList.Count > 0)
                         {
-                            foreach (string name_ in delList)
+                            foreach (string logName in delList)
                             {
-                                File.Delete(name_);
-                                m_logNames.Remove(name_);
+                                File.Delete(logName);
+                                m_logNames.Remove(logName);
                             }
                         }
                     }
