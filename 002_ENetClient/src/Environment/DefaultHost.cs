@@ -41,10 +41,10 @@ namespace ENetClient.Environment
             string servicePack = operatingSystem.ServicePack;
             if (string.IsNullOrEmpty(servicePack)) return false;
             // The service pack number is the last word of the string, so "Service Pack 2" gives 2.
-            string[] temparr = servicePack.Split(' ');
+            string[] servicePackWords = servicePack.Split(' ');
             try
             {
-                return int.Parse(temparr[temparr.Length - 1]) >= 2;
+                return int.Parse(servicePackWords[servicePackWords.Length - 1]) >= 2;
             }
             catch (FormatException)
             {
