@@ -159,9 +159,9 @@ namespace ENetClient.Environment
             ManagementBaseObject inParams = mgmtClass.GetMethodParameters("Win32Shutdown");
             inParams["Flags"] = forced ? "6" : "2";
             inParams["Reserved"] = "0";
-            foreach (ManagementObject obj in mgmtClass.GetInstances())
+            foreach (ManagementObject operatingSystem in mgmtClass.GetInstances())
             {
-                obj.InvokeMethod("Win32Shutdown", inParams, null);
+                operatingSystem.InvokeMethod("Win32Shutdown", inParams, null);
             }
             PluginManager.DisposePluginInstances();
             MonitorProcess.StopMonitoring();
@@ -179,9 +179,9 @@ namespace ENetClient.Environment
             ManagementBaseObject inParams = mgmtClass.GetMethodParameters("Win32Shutdown");
             inParams["Flags"] = forced ? "12" : "8";
             inParams["Reserved"] = "0";
-            foreach (ManagementObject obj in mgmtClass.GetInstances())
+            foreach (ManagementObject operatingSystem in mgmtClass.GetInstances())
             {
-                obj.InvokeMethod("Win32Shutdown", inParams, null);
+                operatingSystem.InvokeMethod("Win32Shutdown", inParams, null);
             }
             PluginManager.DisposePluginInstances();
             MonitorProcess.StopMonitoring();
