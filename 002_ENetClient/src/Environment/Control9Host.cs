@@ -309,20 +309,20 @@ namespace ENetClient.Environment
         /// </summary>
         public override bool SetNetConfiguration(string networkInterfaceID, IPAddress ipAddress, IPAddress subnetMask, IPAddress gateway, IPAddress dns)
         {
-            ManagementObject obj = GetManagementObject(networkInterfaceID);
-            if (obj == null) return false;
+            ManagementObject adapterConfiguration = GetManagementObject(networkInterfaceID);
+            if (adapterConfiguration == null) return false;
             try
             {
                 if (ipAddress == null)
                 {
                     LOG.LogInfo("Enabling DHCP");
-                    obj.InvokeMethod("EnableDHCP", null, null);
+                    adapterConfiguration.InvokeMethod("EnableDHCP", null, null);
                     LOG.LogInfo("Setting auto DNS server");
-                    ManagementBaseObject setNameServer = obj.GetMethodParameters("SetDNSServerSearchOrder");
+                    ManagementBaseObject setNameServer = adapterConfiguration.GetMethodParameters("SetDNSServerSearchOrder");
                     // Passing null as the search order clears the static DNS list, so the DNS
                     // servers come from DHCP.
                     setNameServer["DNSServerSearchOrder"] = null;
-                    obj.InvokeMethod("SetDNSServerSearchOrder", setNameServer, null);
+                    adapterConfiguration.InvokeMethod("SetDNSServerSearchOrder", setNameServer, null);
                     DateTime timeout = DateTime.Now + TimeSpan.FromSeconds(30);
                     while (timeout > DateTime.Now)
                     {
@@ -338,19 +338,19 @@ namespace ENetClient.Environment
                     // it was on before.
                     bool dhcpEnabled = IsDHCPEnabled(networkInterfaceID);
                     LOG.LogInfo("Setting static IP address: " + ipAddress + ", subnet mask: " + subnetMask);
-                    ManagementBaseObject setIP = obj.GetMethodParameters("EnableStatic");
+                    ManagementBaseObject setIP = adapterConfiguration.GetMethodParameters("EnableStatic");
                     setIP["IPAddress"] = new string[] { ipAddress.ToString() };
                     setIP["SubnetMask"] = new string[] { subnetMask.ToString() };
-                    obj.InvokeMethod("EnableStatic", setIP, null);
+                    adapterConfiguration.InvokeMethod("EnableStatic", setIP, null);
                     LOG.LogInfo("Setting gateway: " + gateway);
-                    ManagementBaseObject setGateway = obj.GetMethodParameters("SetGateways");
+                    ManagementBaseObject setGateway = adapterConfiguration.GetMethodParameters("SetGateways");
                     setGateway["DefaultIPGateway"] = new string[] { gateway.ToString() };
                     setGateway["GatewayCostMetric"] = new int[] { 1 };
-                    obj.InvokeMethod("SetGateways", setGateway, null);
+                    adapterConfiguration.InvokeMethod("SetGateways", setGateway, null);
                     LOG.LogInfo("Setting DNS server: " + dns);
-                    ManagementBaseObject setDNS = obj.GetMethodParameters("SetDNSServerSearchOrder");
+                    ManagementBaseObject setDNS = adapterConfiguration.GetMethodParameters("SetDNSServerSearchOrder");
                     setDNS["DNSServerSearchOrder"] = new string[] { dns.ToString() };
-                    obj.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
+                    adapterConfiguration.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
                     DateTime timeout = DateTime.Now + TimeSpan.FromSeconds(30);
                     while (timeout > DateTime.Now)
                     {
@@ -368,11 +368,11 @@ namespace ENetClient.Environment
                     // off.
                     if(!dhcpEnabled || IsDHCPEnabled(networkInterfaceID)) return false;
                     LOG.LogInfo("Re-Enabling DHCP");
-                    obj.InvokeMethod("EnableDHCP", null, null);
+                    adapterConfiguration.InvokeMethod("EnableDHCP", null, null);
                     LOG.LogInfo("Setting auto DNS server");
-                    setDNS = obj.GetMethodParameters("SetDNSServerSearchOrder");
+                    setDNS = adapterConfiguration.GetMethodParameters("SetDNSServerSearchOrder");
                     setDNS["DNSServerSearchOrder"] = null;
-                    obj.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
+                    adapterConfiguration.InvokeMethod("SetDNSServerSearchOrder", setDNS, null);
                     // Even after DHCP is restored the method still returns false, because the
                     // requested configuration was never applied.
                     timeout = DateTime.Now + TimeSpan.FromSeconds(30);
