@@ -407,8 +407,8 @@ namespace ENetClient.Environment
 
         public override bool SetNetConfiguration(string networkInterfaceID, IPAddress ipAddress, IPAddress subnetMask, IPAddress gateway, IPAddress dns)
         {
-            ManagementObject m = GetManagementObject(networkInterfaceID);
-            if (m == null)
+            ManagementObject adapterConfiguration = GetManagementObject(networkInterfaceID);
+            if (adapterConfiguration == null)
             {
                 return false;
             }
@@ -421,12 +421,12 @@ namespace ENetClient.Environment
                 { //DHCP
 
                     LOG.LogInfo("Enabling DHCP");
-                    m.InvokeMethod("EnableDHCP", null, null);
+                    adapterConfiguration.InvokeMethod("EnableDHCP", null, null);
 
                     LOG.LogInfo("Setting auto DNS server");
-                    ManagementBaseObject newDNS = m.GetMethodParameters("SetDNSServerSearchOrder");
+                    ManagementBaseObject newDNS = adapterConfiguration.GetMethodParameters("SetDNSServerSearchOrder");
                     newDNS["DNSServerSearchOrder"] = null;
-                    m.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                    adapterConfiguration.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
 
                     // Polls once a second for up to 30 s for an address. If none appears, control
                     // falls through to return false.
@@ -447,21 +447,21 @@ namespace ENetClient.Environment
                     bool wasDHCP = IsDHCPEnabled(networkInterfaceID);
 
                     LOG.LogInfo("Setting static IP address: " + ipAddress + ", subnet mask: " + subnetMask);
-                    ManagementBaseObject newIP = m.GetMethodParameters("EnableStatic");
+                    ManagementBaseObject newIP = adapterConfiguration.GetMethodParameters("EnableStatic");
                     newIP["IPAddress"] = new string[] { ipAddress.ToString() };
                     newIP["SubnetMask"] = new string[] { subnetMask.ToString() };
-                    m.InvokeMethod("EnableStatic", newIP, null);
+                    adapterConfiguration.InvokeMethod("EnableStatic", newIP, null);
 
                     LOG.LogInfo("Setting gateway: " + gateway);
-                    ManagementBaseObject newGateway = m.GetMethodParameters("SetGateways");
+                    ManagementBaseObject newGateway = adapterConfiguration.GetMethodParameters("SetGateways");
                     newGateway["DefaultIPGateway"] = new string[] { gateway.ToString() };
                     newGateway["GatewayCostMetric"] = new int[] { 1 };
-                    m.InvokeMethod("SetGateways", newGateway, null);
+                    adapterConfiguration.InvokeMethod("SetGateways", newGateway, null);
 
                     LOG.LogInfo("Setting DNS server: " + dns);
-                    ManagementBaseObject newDNS = m.GetMethodParameters("SetDNSServerSearchOrder");
+                    ManagementBaseObject newDNS = adapterConfiguration.GetMethodParameters("SetDNSServerSearchOrder");
                     newDNS["DNSServerSearchOrder"] = new string[] { dns.ToString() };
-                    m.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                    adapterConfiguration.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
 
                     DateTime timeout = DateTime.Now + TimeSpan.FromSeconds(30);
                     while (timeout > DateTime.Now) 
@@ -482,12 +482,12 @@ namespace ENetClient.Environment
                     if (wasDHCP && !IsDHCPEnabled(networkInterfaceID))
                     {
                         LOG.LogInfo("Re-Enabling DHCP");
-                        m.InvokeMethod("EnableDHCP", null, null);
+                        adapterConfiguration.InvokeMethod("EnableDHCP", null, null);
 
                         LOG.LogInfo("Setting auto DNS server");
-                        newDNS = m.GetMethodParameters("SetDNSServerSearchOrder");
+                        newDNS = adapterConfiguration.GetMethodParameters("SetDNSServerSearchOrder");
                         newDNS["DNSServerSearchOrder"] = null;
-                        m.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
+                        adapterConfiguration.InvokeMethod("SetDNSServerSearchOrder", newDNS, null);
 
                         timeout = DateTime.Now + TimeSpan.FromSeconds(30);
                         while (timeout > DateTime.Now)
