@@ -348,8 +348,8 @@ namespace ENetClient.Environment
                 LOG.LogWarning("Registry key HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System not found.");
                 return;
             }
-            object model = key.GetValue("EnableLUA");
-            if (model == null)
+            object enableLuaValue = key.GetValue("EnableLUA");
+            if (enableLuaValue == null)
             {
                 LOG.LogWarning("Registry value HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System\\EnableLUA not found.");
                 return;
@@ -359,8 +359,8 @@ namespace ENetClient.Environment
             else
                 key.SetValue("EnableLUA", 0);
 
-            object model2 = key.GetValue("ConsentPromptBehaviorAdmin");
-            if (model2 == null)
+            object consentPromptBehaviorAdminValue = key.GetValue("ConsentPromptBehaviorAdmin");
+            if (consentPromptBehaviorAdminValue == null)
             {
                 LOG.LogWarning("Registry value HKEY_LOCAL_MACHINE\\Software\\Microsoft\\Windows\\CurrentVersion\\Policies\\System\\ConsentPromptBehaviorAdmin not found.");
                 return;
