@@ -346,9 +346,9 @@ namespace ENetClient.Settings
             return bool.TryParse(GetValue("can.access.files"), out result) ? result : false;
         }
 
-        public void SetCanAccessFiles(bool canDownload)
+        public void SetCanAccessFiles(bool canAccessFiles)
         {
-            SetValue("can.access.files", canDownload ? bool.TrueString : bool.FalseString);
+            SetValue("can.access.files", canAccessFiles ? bool.TrueString : bool.FalseString);
         }
 
         public bool IsKeyboardEnabled()
