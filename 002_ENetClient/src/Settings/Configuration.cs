@@ -474,9 +474,9 @@ namespace ENetClient.Settings
             return GetValue("update.step");
         }
 
-        public void SetUpdateStep(String version)
+        public void SetUpdateStep(String step)
         {
-            SetValue("update.step", version);
+            SetValue("update.step", step);
         }
 
         public string GetMinWebGUIVersion()
