@@ -108,7 +108,7 @@ namespace ENetClient.Settings
 
         private void SetValue(string key, string value)
         {
-            IEnumerable<XAttribute> v =
+            IEnumerable<XAttribute> valueAttributes =
                 from e in this.m_xml.Elements(ENTRY_ELEMENT_NAME)
                 where ((string)e.Attribute(KEY_ATTRIBUTE_NAME)).Equals(key)
                 select e.Attribute(VALUE_ATTRIBUTE_NAME);
@@ -119,7 +119,7 @@ namespace ENetClient.Settings
             {
                 try
                 {
-                    v.First().Parent.Remove();
+                    valueAttributes.First().Parent.Remove();
                 }
                 catch (InvalidOperationException)
                 {
@@ -132,15 +132,15 @@ namespace ENetClient.Settings
                 {
                     // Count runs the query and makes an empty result fall through to the catch,
                     // which appends a new entry.
-                    int x = v.Count(); // force exception if element does not exist
-                    XAttribute lv = v.First();
-                    if (lv != null)
+                    int x = valueAttributes.Count(); // force exception if element does not exist
+                    XAttribute valueAttribute = valueAttributes.First();
+                    if (valueAttribute != null)
                     {
                         // Skips both the update and the save when the stored value is unchanged.
-                        if (value.Equals(lv.Value)) // no change
+                        if (value.Equals(valueAttribute.Value)) // no change
                             return;
                         else
-                            v.First().SetValue(value);
+                            valueAttributes.First().SetValue(value);
                     }
                     else
                         m_xml.Add(new XElement(ENTRY_ELEMENT_NAME, new XAttribute(KEY_ATTRIBUTE_NAME, key), new XAttribute(VALUE_ATTRIBUTE_NAME, value)));
