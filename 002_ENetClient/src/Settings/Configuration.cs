@@ -132,7 +132,7 @@ namespace ENetClient.Settings
                 {
                     // Count runs the query and makes an empty result fall through to the catch,
                     // which appends a new entry.
-                    int x = valueAttributes.Count(); // force exception if element does not exist
+                    valueAttributes.Count(); // force exception if element does not exist
                     XAttribute valueAttribute = valueAttributes.First();
                     if (valueAttribute != null)
                     {
