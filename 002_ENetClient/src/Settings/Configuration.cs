@@ -594,7 +594,7 @@ namespace ENetClient.Settings
             String minWebGUIVersion = GetValue("min.webgui.version"); // this entry is not allowed to reset
             String debugKeys = GetValue("debug.keys.enabled"); // this entry is not allowed to reset
             String updateURL = GetValue("update.url"); // deprecated
-            String htmlPath = GetValue("html.path.debug");
+            String htmlDebugPath = GetValue("html.path.debug");
             String htmlPathOverride = GetValue("html.path.debug.override");
             String enableHTTPS = GetValue("https.enabled");
             // The root is replaced before the keys are restored, so each restore adds a new entry.
@@ -604,7 +604,7 @@ namespace ENetClient.Settings
             SetValue("min.webgui.version", minWebGUIVersion); // this entry is not allowed to reset
             SetValue("debug.keys.enabled", debugKeys); // this entry is not allowed to reset
             SetValue("update.url", updateURL); // deprecated
-            SetValue("html.path.debug", htmlPath);
+            SetValue("html.path.debug", htmlDebugPath);
             SetValue("html.path.debug.override", htmlPathOverride);
             SetValue("https.enabled", enableHTTPS);
         }
