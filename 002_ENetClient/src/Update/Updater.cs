@@ -407,11 +407,11 @@ namespace ENetClient.Update
                 );
             String msiFile = Path.Combine(Configuration.GetInstance().GetDataPath(), MSI_FILE_NAME);
             String batFile = Path.Combine(Configuration.GetInstance().GetDataPath(), BAT_FILE_NAME);
-            String backupConfigFile = Path.Combine(Configuration.GetInstance().GetBackupDataPath(), "config.xml");
+            String backupConfigFile = Path.Combine(Configuration.GetInstance().GetBackupDataPath(), Configuration.CONFIG_XML_FILE_NAME);
             String currentConfigFile;
             {
                 // get current config path
-                currentConfigFile = Path.Combine(Configuration.GetInstance().GetDataPath(), "config.xml");
+                currentConfigFile = Path.Combine(Configuration.GetInstance().GetDataPath(), Configuration.CONFIG_XML_FILE_NAME);
             }
             String currentCookieFile = Configuration.GetInstance().GetBrowserCookiePath();
             String cookieFilename = Path.GetFileName(currentCookieFile);
