@@ -41,10 +41,10 @@ namespace ENetClient.Environment
             string servicePack = operatingSystem.ServicePack;
             if (string.IsNullOrEmpty(servicePack)) return false;
             // The service pack number is the last word of the string, so "Service Pack 2" gives 2.
-            string[] temparr = servicePack.Split(' ');
+            string[] servicePackWords = servicePack.Split(' ');
             try
             {
-                return int.Parse(temparr[temparr.Length - 1]) >= 2;
+                return int.Parse(servicePackWords[servicePackWords.Length - 1]) >= 2;
             }
             catch (FormatException)
             {
@@ -159,9 +159,9 @@ namespace ENetClient.Environment
             ManagementBaseObject inParams = mgmtClass.GetMethodParameters("Win32Shutdown");
             inParams["Flags"] = forced ? "6" : "2";
             inParams["Reserved"] = "0";
-            foreach (ManagementObject obj in mgmtClass.GetInstances())
+            foreach (ManagementObject operatingSystem in mgmtClass.GetInstances())
             {
-                obj.InvokeMethod("Win32Shutdown", inParams, null);
+                operatingSystem.InvokeMethod("Win32Shutdown", inParams, null);
             }
             PluginManager.DisposePluginInstances();
             MonitorProcess.StopMonitoring();
@@ -179,9 +179,9 @@ namespace ENetClient.Environment
             ManagementBaseObject inParams = mgmtClass.GetMethodParameters("Win32Shutdown");
             inParams["Flags"] = forced ? "12" : "8";
             inParams["Reserved"] = "0";
-            foreach (ManagementObject obj in mgmtClass.GetInstances())
+            foreach (ManagementObject operatingSystem in mgmtClass.GetInstances())
             {
-                obj.InvokeMethod("Win32Shutdown", inParams, null);
+                operatingSystem.InvokeMethod("Win32Shutdown", inParams, null);
             }
             PluginManager.DisposePluginInstances();
             MonitorProcess.StopMonitoring();

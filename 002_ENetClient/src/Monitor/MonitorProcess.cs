@@ -107,29 +107,29 @@ namespace ENetClient.Monitor
             {
                 while (true)
                 {
-                    int? hostProcessId = null;
+                    int? monitorProcessId = null;
 
                     // The monitor is found by the same executable name and a command line ending
                     // in " -monitor".
                     String processName = Process.GetCurrentProcess().MainModule.ModuleName;
                     using var searcher = new ManagementClass("Win32_Process");
                     using var instances = searcher.GetInstances();
-                    foreach (ManagementObject obj in instances)
+                    foreach (ManagementObject win32Process in instances)
                     {
-                        if (obj["Name"].Equals(processName))
+                        if (win32Process["Name"].Equals(processName))
                         {
-                            var cmdLine = obj["CommandLine"];
+                            var cmdLine = win32Process["CommandLine"];
                             if (cmdLine != null && cmdLine.ToString().EndsWith(" -monitor"))
                             {
-                                hostProcessId = int.Parse(obj["ProcessID"].ToString());
+                                monitorProcessId = int.Parse(win32Process["ProcessID"].ToString());
                                 break;
                             }
                         }
                     }
 
-                    if (hostProcessId != null)
+                    if (monitorProcessId != null)
                     {
-                        LOG_CLIENT.LogInfo("Monitor process found, PID: " + hostProcessId);
+                        LOG_CLIENT.LogInfo("Monitor process found, PID: " + monitorProcessId);
 
                         // A fresh deadline gives a monitor that was just found or spawned time to
                         // connect before it is judged hung.
@@ -142,14 +142,14 @@ namespace ENetClient.Monitor
 
                         try
                         {
-                            LOG_CLIENT.LogInfo("Killing running monitor process, PID: " + hostProcessId);
+                            LOG_CLIENT.LogInfo("Killing running monitor process, PID: " + monitorProcessId);
 
-                            Process process = Process.GetProcessById((int)hostProcessId);
+                            Process process = Process.GetProcessById((int)monitorProcessId);
                             process.Kill();
                             process.WaitForExit();
                             process.Close();
 
-                            LOG_CLIENT.LogInfo("Monitor process killed, PID: " + hostProcessId);
+                            LOG_CLIENT.LogInfo("Monitor process killed, PID: " + monitorProcessId);
 
                             continue;
                         }
@@ -190,30 +190,30 @@ namespace ENetClient.Monitor
         {
             m_monitorDisabled = true;
 
-            int? hostProcessId = null;
+            int? monitorProcessId = null;
 
             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
             using var searcher = new ManagementClass("Win32_Process");
             using var instances = searcher.GetInstances();
-            foreach (ManagementObject obj in instances)
+            foreach (ManagementObject win32Process in instances)
             {
-                if (obj["Name"].Equals(processName))
+                if (win32Process["Name"].Equals(processName))
                 {
-                    var cmdLine = obj["CommandLine"];
+                    var cmdLine = win32Process["CommandLine"];
                     if (cmdLine != null && cmdLine.ToString().EndsWith(" -monitor"))
                     {
-                        hostProcessId = int.Parse(obj["ProcessID"].ToString());
+                        monitorProcessId = int.Parse(win32Process["ProcessID"].ToString());
                         break;
                     }
                 }
             }
 
-            if (hostProcessId != null)
+            if (monitorProcessId != null)
             {
                 LOG_CLIENT.LogInfo("Stopping monitor process");
                 try
                 {
-                    Process process = Process.GetProcessById((int)hostProcessId);
+                    Process process = Process.GetProcessById((int)monitorProcessId);
                     process.Kill();
                     process.WaitForExit();
                     process.Close();
@@ -304,7 +304,7 @@ namespace ENetClient.Monitor
                     }
 
                     TimeSpan lastProcessTime = TimeSpan.Zero;
-                    DateTime expandTime = DateTime.Now + CPU_LOAD_INTERVAL;
+                    DateTime nextSampleTime = DateTime.Now + CPU_LOAD_INTERVAL;
                     DateTime lastTime = DateTime.Now;
                     Process hostProcess = null;
 
@@ -332,18 +332,18 @@ namespace ENetClient.Monitor
                             String processName = Process.GetCurrentProcess().MainModule.ModuleName;
                             using var searcher = new ManagementClass("Win32_Process");
                             using var instances = searcher.GetInstances();
-                            foreach (ManagementObject obj in instances)
+                            foreach (ManagementObject win32Process in instances)
                             {
-                                if (obj["Name"].Equals(processName))
+                                if (win32Process["Name"].Equals(processName))
                                 {
-                                    var cmdLine = obj["CommandLine"];
+                                    var cmdLine = win32Process["CommandLine"];
                                     // Any process with the same executable name not started with "
                                     // -monitor" is taken as the host.
                                     if (cmdLine == null || !cmdLine.ToString().EndsWith(" -monitor"))
                                     {
                                         try
                                         {
-                                            hostProcess = Process.GetProcessById(int.Parse(obj["ProcessID"].ToString()));
+                                            hostProcess = Process.GetProcessById(int.Parse(win32Process["ProcessID"].ToString()));
                                             if (hostProcess.Id != killedHostProcessId)
                                             {
                                                 // The first CPU sample is measured from here.
@@ -373,7 +373,7 @@ namespace ENetClient.Monitor
                         {
                             var now = DateTime.Now;
 
-                            if (now >= expandTime)
+                            if (now >= nextSampleTime)
                             {
                                 double workingCores;
 
@@ -394,7 +394,7 @@ namespace ENetClient.Monitor
                                     }
                                     lastProcessTime = currentProcessTotalTimeSpan;
                                     lastTime = now;
-                                    expandTime = now + CPU_LOAD_INTERVAL;
+                                    nextSampleTime = now + CPU_LOAD_INTERVAL;
 
                                     // Rolling sum: the oldest sample is removed and the newest
                                     // added, so the sum always covers the last processQueueLength

@@ -108,7 +108,7 @@ namespace ENetClient.Settings
 
         private void SetValue(string key, string value)
         {
-            IEnumerable<XAttribute> v =
+            IEnumerable<XAttribute> valueAttributes =
                 from e in this.m_xml.Elements(ENTRY_ELEMENT_NAME)
                 where ((string)e.Attribute(KEY_ATTRIBUTE_NAME)).Equals(key)
                 select e.Attribute(VALUE_ATTRIBUTE_NAME);
@@ -119,7 +119,7 @@ namespace ENetClient.Settings
             {
                 try
                 {
-                    v.First().Parent.Remove();
+                    valueAttributes.First().Parent.Remove();
                 }
                 catch (InvalidOperationException)
                 {
@@ -132,15 +132,15 @@ namespace ENetClient.Settings
                 {
                     // Count runs the query and makes an empty result fall through to the catch,
                     // which appends a new entry.
-                    int x = v.Count(); // force exception if element does not exist
-                    XAttribute lv = v.First();
-                    if (lv != null)
+                    valueAttributes.Count(); // force exception if element does not exist
+                    XAttribute valueAttribute = valueAttributes.First();
+                    if (valueAttribute != null)
                     {
                         // Skips both the update and the save when the stored value is unchanged.
-                        if (value.Equals(lv.Value)) // no change
+                        if (value.Equals(valueAttribute.Value)) // no change
                             return;
                         else
-                            v.First().SetValue(value);
+                            valueAttributes.First().SetValue(value);
                     }
                     else
                         m_xml.Add(new XElement(ENTRY_ELEMENT_NAME, new XAttribute(KEY_ATTRIBUTE_NAME, key), new XAttribute(VALUE_ATTRIBUTE_NAME, value)));
@@ -346,9 +346,9 @@ namespace ENetClient.Settings
             return bool.TryParse(GetValue("can.access.files"), out result) ? result : false;
         }
 
-        public void SetCanAccessFiles(bool canDownload)
+        public void SetCanAccessFiles(bool canAccessFiles)
         {
-            SetValue("can.access.files", canDownload ? bool.TrueString : bool.FalseString);
+            SetValue("can.access.files", canAccessFiles ? bool.TrueString : bool.FalseString);
         }
 
         public bool IsKeyboardEnabled()
@@ -474,9 +474,9 @@ namespace ENetClient.Settings
             return GetValue("update.step");
         }
 
-        public void SetUpdateStep(String version)
+        public void SetUpdateStep(String step)
         {
-            SetValue("update.step", version);
+            SetValue("update.step", step);
         }
 
         public string GetMinWebGUIVersion()
@@ -594,7 +594,7 @@ namespace ENetClient.Settings
             String minWebGUIVersion = GetValue("min.webgui.version"); // this entry is not allowed to reset
             String debugKeys = GetValue("debug.keys.enabled"); // this entry is not allowed to reset
             String updateURL = GetValue("update.url"); // deprecated
-            String htmlPath = GetValue("html.path.debug");
+            String htmlDebugPath = GetValue("html.path.debug");
             String htmlPathOverride = GetValue("html.path.debug.override");
             String enableHTTPS = GetValue("https.enabled");
             // The root is replaced before the keys are restored, so each restore adds a new entry.
@@ -604,7 +604,7 @@ namespace ENetClient.Settings
             SetValue("min.webgui.version", minWebGUIVersion); // this entry is not allowed to reset
             SetValue("debug.keys.enabled", debugKeys); // this entry is not allowed to reset
             SetValue("update.url", updateURL); // deprecated
-            SetValue("html.path.debug", htmlPath);
+            SetValue("html.path.debug", htmlDebugPath);
             SetValue("html.path.debug.override", htmlPathOverride);
             SetValue("https.enabled", enableHTTPS);
         }
