@@ -40,14 +40,14 @@ namespace ENetClient.Plugins
                         try
                         {
                             XElement xml = XElement.Load(System.Xml.XmlReader.Create(new MemoryStream(CommonUtils.ReadAllBytes(file.GetInputStream(entry)))));
-                            var v1 = from e in xml.Elements("class") select (String)e.Attribute("nsclient");
-                            this.m_mainClassName = v1.FirstOrDefault();
-                            var v2 = from e in xml.Elements("class") select (String)e.Attribute("max_instance_count");
+                            var mainClassNames = from e in xml.Elements("class") select (String)e.Attribute("nsclient");
+                            this.m_mainClassName = mainClassNames.FirstOrDefault();
+                            var maxInstanceCounts = from e in xml.Elements("class") select (String)e.Attribute("max_instance_count");
                             // A missing attribute gives 0; an unparsable one makes Parse throw, which
                             // also skips the master id below, because all three share one try block.
-                            this.m_maxInstances = Int32.Parse(v2.FirstOrDefault() ?? "0");
-                            var v3 = from e in xml.Elements("master") select (String)e.Attribute("id");
-                            this.m_masterPluginID = v3.FirstOrDefault();
+                            this.m_maxInstances = Int32.Parse(maxInstanceCounts.FirstOrDefault() ?? "0");
+                            var masterIDs = from e in xml.Elements("master") select (String)e.Attribute("id");
+                            this.m_masterPluginID = masterIDs.FirstOrDefault();
                         }
                         catch (Exception e)
                         {
@@ -110,12 +110,12 @@ namespace ENetClient.Plugins
                         try
                         {
                             XElement xml = XElement.Load(System.Xml.XmlReader.Create(new MemoryStream(CommonUtils.ReadAllBytes(file.GetInputStream(entry)))));
-                            var v1 = from e in xml.Elements("header") select e.Element("id").Value;
+                            var headerValues = from e in xml.Elements("header") select e.Element("id").Value;
                             // This replaces the id given to the constructor, so GetID returns the
                             // id from version.xml, or null if no header is found.
-                            this.m_id = v1.FirstOrDefault();
-                            v1 = from e in xml.Elements("header") select e.Element("name").Value;
-                            this.m_name = v1.FirstOrDefault();
+                            this.m_id = headerValues.FirstOrDefault();
+                            headerValues = from e in xml.Elements("header") select e.Element("name").Value;
+                            this.m_name = headerValues.FirstOrDefault();
                         }
                         catch (Exception e)
                         {
