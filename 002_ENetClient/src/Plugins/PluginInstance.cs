@@ -99,13 +99,12 @@ namespace ENetClient.Plugins
                 mainForm.Invoke(new MainForm.RunHaltReal(HaltReal));
             }
             // dispose old canvas (may exist after plug-in code update):
-            MainForm mainFormForCanvas = MainForm.GetInstance();
             if (m_canvas != null)
             {
-                mainFormForCanvas.Invoke(new MainForm.AddRemoveCanvasCallBack(mainFormForCanvas.DisposeCanvas), new Object[] { m_canvas });
+                mainForm.Invoke(new MainForm.AddRemoveCanvasCallBack(mainForm.DisposeCanvas), new Object[] { m_canvas });
             }
             // create (new) canvas:
-            m_canvas = (Canvas)mainFormForCanvas.Invoke(new MainForm.CreateCanvasCallBack(mainFormForCanvas.CreateCanvas));
+            m_canvas = (Canvas)mainForm.Invoke(new MainForm.CreateCanvasCallBack(mainForm.CreateCanvas));
             // create new object:
             Assembly assembly = m_plugin.GetAssembly();
             if (assembly == null)
