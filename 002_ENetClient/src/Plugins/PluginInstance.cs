@@ -104,7 +104,7 @@ namespace ENetClient.Plugins
                 mainForm.Invoke(new MainForm.AddRemoveCanvasCallBack(mainForm.DisposeCanvas), new Object[] { m_canvas });
             }
             // create (new) canvas:
-            m_canvas = (Canvas)mainForm.Invoke(new MainForm.CreateCanvasCallBack(mainForm.CreateCanvas));
+            m_canvas = mainForm.Invoke(new MainForm.CreateCanvasCallBack(mainForm.CreateCanvas));
             // create new object:
             Assembly assembly = m_plugin.GetAssembly();
             if (assembly == null)
