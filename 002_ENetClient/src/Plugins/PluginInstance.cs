@@ -126,7 +126,6 @@ namespace ENetClient.Plugins
                 return;  // exception handled and logged above
             }
             m_object = (IQuadContent)obj;
-            m_plugin.GetURL();
             mainForm.Invoke(new MainForm.InitReal(InitReal), new Object[] { m_id, GetName() });
             // m_initialized is false only before the first SetConfiguration, so this is logged
             // only for the first object.
