@@ -120,12 +120,12 @@ namespace ENetClient.Plugins
                 LOG.LogWarning("Can't instanciate plug-in because main class was not found: " + m_uuid + ", main class: " + mainClassName);
                 return;
             }
-            Object obj = mainForm.Invoke(new MainForm.CreateInstanceReal(CreateReal), new Object[] { mainClass });
-            if (obj == null)
+            Object pluginObject = mainForm.Invoke(new MainForm.CreateInstanceReal(CreateReal), new Object[] { mainClass });
+            if (pluginObject == null)
             {
                 return;  // exception handled and logged above
             }
-            m_object = (IQuadContent)obj;
+            m_object = (IQuadContent)pluginObject;
             mainForm.Invoke(new MainForm.InitReal(InitReal), new Object[] { m_id, GetName() });
             // m_initialized is false only before the first SetConfiguration, so this is logged
             // only for the first object.
@@ -286,13 +286,13 @@ namespace ENetClient.Plugins
         {
             try
             {
-                Object obj = Activator.CreateInstance(mainClass);
-                if (!(obj is IQuadContent))
+                Object pluginObject = Activator.CreateInstance(mainClass);
+                if (!(pluginObject is IQuadContent))
                 {
                     LOG.LogWarning("Can't instanciate plug-in because it does not implement the IQuadContent interface: " + m_uuid);
                     return null;
                 }
-                return (IQuadContent)obj;
+                return (IQuadContent)pluginObject;
             }
             catch (Exception e)
             {
