@@ -180,12 +180,12 @@ namespace ENetClient.Plugins
             // ignore configuration in configuration mode iff configuration is not temporary:
             if (m_initialized && m_configurationMode)
             {
-                Object tmpStr;
-                bool tmp;
+                Object temporaryValue;
+                bool temporary;
                 // In configuration mode, only a configuration whose "temporary" value parses as
                 // true gets through. A missing key, an unparsable value or false drops it. Before
                 // the first initialisation there is no such filter.
-                if (!configuration.TryGetValue("temporary", out tmpStr) || !bool.TryParse(tmpStr.ToString(), out tmp) || !tmp)
+                if (!configuration.TryGetValue("temporary", out temporaryValue) || !bool.TryParse(temporaryValue.ToString(), out temporary) || !temporary)
                 {
                     return;
                 }
