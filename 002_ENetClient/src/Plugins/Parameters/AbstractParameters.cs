@@ -85,12 +85,12 @@ namespace ENetClient.Plugins.Parameters
       {
         if(child is hs_client_framework.UI.Module.CConfigButton)
         {
-          FieldInfo onShortClick = typeof(hs_client_framework.UI.Module.CConfigButton).GetField("action",
+          FieldInfo action = typeof(hs_client_framework.UI.Module.CConfigButton).GetField("action",
             BindingFlags.NonPublic | BindingFlags.Instance);
 
-          if(onShortClick != null)
+          if(action != null)
           {
-            ((Action)onShortClick.GetValue(child)).Invoke();
+            ((Action)action.GetValue(child)).Invoke();
           }
         }
       }
