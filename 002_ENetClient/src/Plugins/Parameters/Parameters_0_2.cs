@@ -71,12 +71,12 @@ namespace ENetClient.Plugins.Parameters
 
             // Each button gets three keys suffixed with its zero-based index, e.g. cmd0, text0 and
             // data0 for the first button.
-            for (int buttonCount = 0; buttonCount < BUTTON_COUNT; buttonCount++)
+            for (int buttonIndex = 0; buttonIndex < BUTTON_COUNT; buttonIndex++)
             {
                 IDictionary<string, object> camBtnCmd = new Dictionary<string, object>();
-                camBtnCmd.Add("key", "cmd" + buttonCount);
+                camBtnCmd.Add("key", "cmd" + buttonIndex);
                 camBtnCmd.Add("instance", "cam");
-                camBtnCmd.Add("name", "cam.button.cmd" + buttonCount);
+                camBtnCmd.Add("name", "cam.button.cmd" + buttonIndex);
                 camBtnCmd.Add("type", LIST_PARAMETER_TYPE);
                 IList<IDictionary<string, object>> camBtnCmdList = new List<IDictionary<string, object>>();
 
@@ -101,23 +101,23 @@ namespace ENetClient.Plugins.Parameters
                 // Text and tag are shown only while cmd is not "none" (optionfun "neq" against
                 // optionref "none"), matching the skip in CreateProjectData.
                 IDictionary<string, object> camBtnText = new Dictionary<string, object>();
-                camBtnText.Add("key", "text" + buttonCount);
+                camBtnText.Add("key", "text" + buttonIndex);
                 camBtnText.Add("instance", "cam");
-                camBtnText.Add("option", "cmd" + buttonCount);
+                camBtnText.Add("option", "cmd" + buttonIndex);
                 camBtnText.Add("optionfun", "neq");
                 camBtnText.Add("optionref", "none");
-                camBtnText.Add("name", "cam.button.name" + buttonCount);
+                camBtnText.Add("name", "cam.button.name" + buttonIndex);
                 camBtnText.Add("type", INLINE_TEXT_PARAMETER_TYPE);
                 camBtnText.Add("max", 255);
                 m_parameterInfo.Add(camBtnText);
 
                 IDictionary<string, object> camBtnTag = new Dictionary<string, object>();
-                camBtnTag.Add("key", "data" + buttonCount);
+                camBtnTag.Add("key", "data" + buttonIndex);
                 camBtnTag.Add("instance", "cam");
-                camBtnTag.Add("option", "cmd" + buttonCount);
+                camBtnTag.Add("option", "cmd" + buttonIndex);
                 camBtnTag.Add("optionfun", "neq");
                 camBtnTag.Add("optionref", "none");
-                camBtnTag.Add("name", "cam.button.data" + buttonCount);
+                camBtnTag.Add("name", "cam.button.data" + buttonIndex);
                 camBtnTag.Add("type", INPUT_PARAMETER_TYPE);
                 m_parameterInfo.Add(camBtnTag);
             }
@@ -161,14 +161,14 @@ namespace ENetClient.Plugins.Parameters
                 // written with buttons="0".
                 bool btnAvailable = false;
 
-                for (int buttonCount = 0; buttonCount < BUTTON_COUNT; buttonCount++)
+                for (int buttonIndex = 0; buttonIndex < BUTTON_COUNT; buttonIndex++)
                 {
                     // A button with any missing key is skipped on its own, so the other buttons
                     // and the camera element are still written.
                     try
                     {
-                        object btnCmd = item["cmd" + buttonCount];
-                        object btnTag = item["data" + buttonCount];
+                        object btnCmd = item["cmd" + buttonIndex];
+                        object btnTag = item["data" + buttonIndex];
 
                         if (btnCmd.Equals("none"))
                         {
@@ -177,11 +177,11 @@ namespace ENetClient.Plugins.Parameters
 
                         // pos is one-based, so cmd0 becomes pos="1" and cmd5 becomes pos="6".
                         camNode.Add(new XElement("cmd",
-                            new XAttribute("pos", buttonCount + 1),
+                            new XAttribute("pos", buttonIndex + 1),
                             new XAttribute("op", btnCmd),
-                            new XAttribute("text", item["text" + buttonCount]),
+                            new XAttribute("text", item["text" + buttonIndex]),
                             new XAttribute("value", (int)1),
-                            new XAttribute("tag", PluginManager.GetKObject(item["data" + buttonCount].ToString()))));
+                            new XAttribute("tag", PluginManager.GetKObject(item["data" + buttonIndex].ToString()))));
 
                         btnAvailable = true;
                     }
