@@ -180,7 +180,7 @@ namespace ENetClient.Plugins.Parameters
                             new XAttribute("pos", buttonIndex + 1),
                             new XAttribute("op", btnCmd),
                             new XAttribute("text", item["text" + buttonIndex]),
-                            new XAttribute("value", (int)1),
+                            new XAttribute("value", 1),
                             new XAttribute("tag", PluginManager.GetKObject(item["data" + buttonIndex].ToString()))));
 
                         btnAvailable = true;
