@@ -40,16 +40,16 @@ namespace ENetClient.Plugins.Parameters
             m_parameterInfo.Add(lineAxisCount);
 
             // Axis settings use zero-based suffixes (prec0, unit1 and so on). optionfun "gt" with
-            // optionref axe shows them only while the axis count is greater than the index, so
+            // optionref axisIndex shows them only while the axis count is greater than the index, so
             // axis 1 is hidden when the count is 1.
-            for (int axe = 0; axe < AXIS_COUNT; axe++)
+            for (int axisIndex = 0; axisIndex < AXIS_COUNT; axisIndex++)
             {
                 IDictionary<string, object> axisPrecision = new Dictionary<string, object>();
-                axisPrecision.Add("key", "prec" + axe);
+                axisPrecision.Add("key", "prec" + axisIndex);
                 axisPrecision.Add("option", "axis");
                 axisPrecision.Add("optionfun", "gt");
-                axisPrecision.Add("optionref", axe);
-                axisPrecision.Add("name", "axis.precision" + axe);
+                axisPrecision.Add("optionref", axisIndex);
+                axisPrecision.Add("name", "axis.precision" + axisIndex);
                 axisPrecision.Add("type", LIST_PARAMETER_TYPE);
 
                 IList<IDictionary<string, object>> precisionList = new List<IDictionary<string, object>>();
@@ -67,39 +67,39 @@ namespace ENetClient.Plugins.Parameters
                 m_parameterInfo.Add(axisPrecision);
 
                 IDictionary<string, object> axisUnit = new Dictionary<string, object>();
-                axisUnit.Add("key", "unit" + axe);
+                axisUnit.Add("key", "unit" + axisIndex);
                 axisUnit.Add("option", "axis");
                 axisUnit.Add("optionfun", "gt");
-                axisUnit.Add("optionref", axe);
-                axisUnit.Add("name", "axis.unit" + axe);
+                axisUnit.Add("optionref", axisIndex);
+                axisUnit.Add("name", "axis.unit" + axisIndex);
                 axisUnit.Add("type", INLINE_TEXT_PARAMETER_TYPE);
                 axisUnit.Add("min", 1);
                 axisUnit.Add("max", 2);
                 m_parameterInfo.Add(axisUnit);
 
                 IDictionary<string, object> axisRange = new Dictionary<string, object>();
-                axisRange.Add("key", "range" + axe);
+                axisRange.Add("key", "range" + axisIndex);
                 axisRange.Add("option", "axis");
                 axisRange.Add("optionfun", "gt");
-                axisRange.Add("optionref", axe);
-                axisRange.Add("name", "axis.range" + axe);
+                axisRange.Add("optionref", axisIndex);
+                axisRange.Add("name", "axis.range" + axisIndex);
                 axisRange.Add("type", CHECK_PARAMETER_TYPE);
-                axisRange.Add("text", "axis.range" + axe + ".text");
+                axisRange.Add("text", "axis.range" + axisIndex + ".text");
                 m_parameterInfo.Add(axisRange);
 
                 // Minimum and maximum are shown only while the range checkbox of the same axis is
                 // set. They are written to the XML only in that case too.
                 IDictionary<string, object> axisMin = new Dictionary<string, object>();
-                axisMin.Add("key", "min" + axe);
-                axisMin.Add("option", "range" + axe);
-                axisMin.Add("name", "axis.minimum" + axe);
+                axisMin.Add("key", "min" + axisIndex);
+                axisMin.Add("option", "range" + axisIndex);
+                axisMin.Add("name", "axis.minimum" + axisIndex);
                 axisMin.Add("type", INLINE_INT_PARAMETER_TYPE);
                 m_parameterInfo.Add(axisMin);
 
                 IDictionary<string, object> axisMax = new Dictionary<string, object>();
-                axisMax.Add("key", "max" + axe);
-                axisMax.Add("option", "range" + axe);
-                axisMax.Add("name", "axis.maximum" + axe);
+                axisMax.Add("key", "max" + axisIndex);
+                axisMax.Add("option", "range" + axisIndex);
+                axisMax.Add("name", "axis.maximum" + axisIndex);
                 axisMax.Add("type", INLINE_INT_PARAMETER_TYPE);
                 m_parameterInfo.Add(axisMax);
             }
