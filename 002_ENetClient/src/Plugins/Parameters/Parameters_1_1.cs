@@ -245,15 +245,15 @@ namespace ENetClient.Plugins.Parameters
                     // Any protocol other than the exact, case-sensitive "POP3" falls through to
                     // the IMAP branch, so a lowercase "pop3" is written with IMAP ports.
                     string protocol = account["protocol"].ToString();
-                    object sslObj;
+                    object value;
                     bool ssl = false;
                     // An absent or unparsable ssl value leaves ssl false, which selects the plain
                     // port keys and defaults.
-                    if (account.TryGetValue("ssl", out sslObj))
+                    if (account.TryGetValue("ssl", out value))
                     {
                         // bool.TryParse accepts "True" and "false" in any casing, but not "1" or
                         // "on".
-                        bool.TryParse(sslObj.ToString(), out ssl);
+                        bool.TryParse(value.ToString(), out ssl);
                     }
                     // Each branch below either assigns a default or calls TryParse, which always
                     // sets port, so port is definitely assigned at the attribute below.
@@ -262,15 +262,15 @@ namespace ENetClient.Plugins.Parameters
                     {
                         if (ssl)
                         {
-                            // sslObj is reused to hold the port value; it no longer refers to the
+                            // value is reused to hold the stored port; it no longer refers to the
                             // ssl setting from here on.
-                            if (account.TryGetValue("sslport.pop3", out sslObj))
+                            if (account.TryGetValue("sslport.pop3", out value))
                             {
                                 // A stored port that fails to parse yields 0, not the 995 default,
                                 // because TryParse sets its out value to 0 on failure.
                                 // NumberStyles.Any with the current culture also accepts group
                                 // separators, so "1,100" reads as 1100 under an English culture.
-                                int.TryParse(sslObj.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
+                                int.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
                             }
                             else
                             {
@@ -281,9 +281,9 @@ namespace ENetClient.Plugins.Parameters
                         }
                         else
                         {
-                            if (account.TryGetValue("port.pop3", out sslObj))
+                            if (account.TryGetValue("port.pop3", out value))
                             {
-                                int.TryParse(sslObj.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
+                                int.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
                             }
                             else
                             {
@@ -297,9 +297,9 @@ namespace ENetClient.Plugins.Parameters
                     {
                         if (ssl)
                         {
-                            if (account.TryGetValue("sslport.imap", out sslObj))
+                            if (account.TryGetValue("sslport.imap", out value))
                             {
-                                int.TryParse(sslObj.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
+                                int.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
                             }
                             else
                             {
@@ -310,9 +310,9 @@ namespace ENetClient.Plugins.Parameters
                         }
                         else
                         {
-                            if (account.TryGetValue("port.imap", out sslObj))
+                            if (account.TryGetValue("port.imap", out value))
                             {
-                                int.TryParse(sslObj.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
+                                int.TryParse(value.ToString(), System.Globalization.NumberStyles.Any, System.Threading.Thread.CurrentThread.CurrentCulture, out port);
                             }
                             else
                             {
