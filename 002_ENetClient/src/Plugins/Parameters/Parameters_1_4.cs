@@ -137,13 +137,13 @@ namespace ENetClient.Plugins.Parameters {
         public override byte[] CreateProjectData(IDictionary<String, Object> configuration) {
 			XElement project = new XElement("project");
 	
-	        Object countObj;
+	        Object moduleList;
 	        // A missing or non-list "module" entry yields null rather than an empty project.
-	        if (!configuration.TryGetValue("module", out countObj) || !(countObj is List<Object>)) {
+	        if (!configuration.TryGetValue("module", out moduleList) || !(moduleList is List<Object>)) {
 	            return null;
 	        }
 			
-			var modules = (List<Object>)countObj;
+			var modules = (List<Object>)moduleList;
 			int idx = 0;
 			// A module without "type" or archive data is skipped. Because idx only advances after
 			// a successful Add, the written indices stay gapless (0, 1, 2, …).
@@ -168,12 +168,12 @@ namespace ENetClient.Plugins.Parameters {
         /// <param name="configuration">The configuration</param>
         public override byte[] CreateUserData(IDictionary<String, Object> configuration) {
 			XElement userdef = new XElement("userdef");
-			Object countObj;
+			Object moduleList;
 	        // Same null contract as CreateProjectData.
-	        if (!configuration.TryGetValue("module", out countObj) || !(countObj is List<Object>)) {
+	        if (!configuration.TryGetValue("module", out moduleList) || !(moduleList is List<Object>)) {
 	            return null;
 	        }
-			var modules = (List<Object>)countObj;
+			var modules = (List<Object>)moduleList;
 			List<String> types = new List<string>();
 			foreach (IDictionary<String, Object> module in modules) {
 				string type;
