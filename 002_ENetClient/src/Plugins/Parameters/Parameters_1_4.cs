@@ -285,7 +285,6 @@ namespace ENetClient.Plugins.Parameters {
 	                    m_keys = new List<string>();
 						m_values = new List<string>();
 						
-						var thiz = this;
 	                    new Thread(() => {
 	                                   // Polls every 100 ms until the instance shows or 60 s pass.
 	                                   long timeout = DateTime.Now.Ticks + BROADCAST_DELAY_TIMEOUT * TimeSpan.TicksPerMillisecond;
@@ -295,7 +294,7 @@ namespace ENetClient.Plugins.Parameters {
 
                                        // The same lock as the producer, so no key can be added
                                        // while the queue is flushed and cleared.
-                                       lock (thiz) {
+                                       lock (this) {
                                            if (pluginInstance.IsShowing()) {
 												var currentKeys = m_keys;
                                                // Keys and values are appended together, so index i
