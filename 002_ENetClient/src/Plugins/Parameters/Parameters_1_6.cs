@@ -87,13 +87,13 @@ namespace ENetClient.Plugins.Parameters
 
         private static string GetCommonDocumentsFolder()
         {
-            StringBuilder str = new StringBuilder(1024);
+            StringBuilder path = new StringBuilder(1024);
 
             // The result is only read from the buffer. The return value is not checked, so a
             // failure yields whatever the buffer holds.
-            SHGetSpecialFolderPath(0, str, 0x002e, 0);
+            SHGetSpecialFolderPath(0, path, 0x002e, 0);
 
-            return str.ToString();
+            return path.ToString();
         }
 
         /// <summary>
