@@ -99,13 +99,12 @@ namespace ENetClient.Plugins
                 mainForm.Invoke(new MainForm.RunHaltReal(HaltReal));
             }
             // dispose old canvas (may exist after plug-in code update):
-            MainForm mainFormForCanvas = MainForm.GetInstance();
             if (m_canvas != null)
             {
-                mainFormForCanvas.Invoke(new MainForm.AddRemoveCanvasCallBack(mainFormForCanvas.DisposeCanvas), new Object[] { m_canvas });
+                mainForm.Invoke(new MainForm.AddRemoveCanvasCallBack(mainForm.DisposeCanvas), new Object[] { m_canvas });
             }
             // create (new) canvas:
-            m_canvas = (Canvas)mainFormForCanvas.Invoke(new MainForm.CreateCanvasCallBack(mainFormForCanvas.CreateCanvas));
+            m_canvas = mainForm.Invoke(new MainForm.CreateCanvasCallBack(mainForm.CreateCanvas));
             // create new object:
             Assembly assembly = m_plugin.GetAssembly();
             if (assembly == null)
@@ -121,13 +120,12 @@ namespace ENetClient.Plugins
                 LOG.LogWarning("Can't instanciate plug-in because main class was not found: " + m_uuid + ", main class: " + mainClassName);
                 return;
             }
-            Object obj = mainForm.Invoke(new MainForm.CreateInstanceReal(CreateReal), new Object[] { mainClass });
-            if (obj == null)
+            Object pluginObject = mainForm.Invoke(new MainForm.CreateInstanceReal(CreateReal), new Object[] { mainClass });
+            if (pluginObject == null)
             {
                 return;  // exception handled and logged above
             }
-            m_object = (IQuadContent)obj;
-            m_plugin.GetURL();
+            m_object = (IQuadContent)pluginObject;
             mainForm.Invoke(new MainForm.InitReal(InitReal), new Object[] { m_id, GetName() });
             // m_initialized is false only before the first SetConfiguration, so this is logged
             // only for the first object.
@@ -182,12 +180,12 @@ namespace ENetClient.Plugins
             // ignore configuration in configuration mode iff configuration is not temporary:
             if (m_initialized && m_configurationMode)
             {
-                Object tmpStr;
-                bool tmp;
+                Object temporaryValue;
+                bool temporary;
                 // In configuration mode, only a configuration whose "temporary" value parses as
                 // true gets through. A missing key, an unparsable value or false drops it. Before
                 // the first initialisation there is no such filter.
-                if (!configuration.TryGetValue("temporary", out tmpStr) || !bool.TryParse(tmpStr.ToString(), out tmp) || !tmp)
+                if (!configuration.TryGetValue("temporary", out temporaryValue) || !bool.TryParse(temporaryValue.ToString(), out temporary) || !temporary)
                 {
                     return;
                 }
@@ -288,13 +286,13 @@ namespace ENetClient.Plugins
         {
             try
             {
-                Object obj = Activator.CreateInstance(mainClass);
-                if (!(obj is IQuadContent))
+                Object pluginObject = Activator.CreateInstance(mainClass);
+                if (!(pluginObject is IQuadContent))
                 {
                     LOG.LogWarning("Can't instanciate plug-in because it does not implement the IQuadContent interface: " + m_uuid);
                     return null;
                 }
-                return (IQuadContent)obj;
+                return (IQuadContent)pluginObject;
             }
             catch (Exception e)
             {

@@ -137,13 +137,13 @@ namespace ENetClient.Plugins.Parameters {
         public override byte[] CreateProjectData(IDictionary<String, Object> configuration) {
 			XElement project = new XElement("project");
 	
-	        Object countObj;
+	        Object moduleList;
 	        // A missing or non-list "module" entry yields null rather than an empty project.
-	        if (!configuration.TryGetValue("module", out countObj) || !(countObj is List<Object>)) {
+	        if (!configuration.TryGetValue("module", out moduleList) || !(moduleList is List<Object>)) {
 	            return null;
 	        }
 			
-			var modules = (List<Object>)countObj;
+			var modules = (List<Object>)moduleList;
 			int idx = 0;
 			// A module without "type" or archive data is skipped. Because idx only advances after
 			// a successful Add, the written indices stay gapless (0, 1, 2, …).
@@ -168,12 +168,12 @@ namespace ENetClient.Plugins.Parameters {
         /// <param name="configuration">The configuration</param>
         public override byte[] CreateUserData(IDictionary<String, Object> configuration) {
 			XElement userdef = new XElement("userdef");
-			Object countObj;
+			Object moduleList;
 	        // Same null contract as CreateProjectData.
-	        if (!configuration.TryGetValue("module", out countObj) || !(countObj is List<Object>)) {
+	        if (!configuration.TryGetValue("module", out moduleList) || !(moduleList is List<Object>)) {
 	            return null;
 	        }
-			var modules = (List<Object>)countObj;
+			var modules = (List<Object>)moduleList;
 			List<String> types = new List<string>();
 			foreach (IDictionary<String, Object> module in modules) {
 				string type;
@@ -285,7 +285,6 @@ namespace ENetClient.Plugins.Parameters {
 	                    m_keys = new List<string>();
 						m_values = new List<string>();
 						
-						var thiz = this;
 	                    new Thread(() => {
 	                                   // Polls every 100 ms until the instance shows or 60 s pass.
 	                                   long timeout = DateTime.Now.Ticks + BROADCAST_DELAY_TIMEOUT * TimeSpan.TicksPerMillisecond;
@@ -295,7 +294,7 @@ namespace ENetClient.Plugins.Parameters {
 
                                        // The same lock as the producer, so no key can be added
                                        // while the queue is flushed and cleared.
-                                       lock (thiz) {
+                                       lock (this) {
                                            if (pluginInstance.IsShowing()) {
 												var currentKeys = m_keys;
                                                // Keys and values are appended together, so index i
